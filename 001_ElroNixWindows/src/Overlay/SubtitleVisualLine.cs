@@ -1,0 +1,3 @@
+namespace ElroNix.Windows.Overlay;
+
+sealed record SubtitleVisualLine(string Text,bool IsFinal);
