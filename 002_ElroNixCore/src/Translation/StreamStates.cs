@@ -1,0 +1,13 @@
+namespace ElroNix.Core.Translation;
+
+/// <summary>State of one <see cref="TranslationSession"/>.</summary>
+public enum SessionState { Created, Connecting, Streaming, Stopping, Paused, Stopped, Error }
+
+/// <summary>State of the live controller; Paused is the silence pause (connection closed, still listening).</summary>
+public enum LiveStreamState { Stopped, Connecting, Streaming, Paused, Recovering, Failed }
+
+/// <summary>What the health panel shows for a live stream.</summary>
+public enum StreamHealth
+{
+    Stopped, Failed, Recovering, Connecting, WaitingSound, RelayDelayed, CaptionDelayed, WaitingCaption, Receiving
+}

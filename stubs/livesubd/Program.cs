@@ -1,0 +1,2 @@
+// placeholder, replaced by the stub service
+Console.WriteLine("livesubd");
