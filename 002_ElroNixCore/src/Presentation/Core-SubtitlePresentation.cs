@@ -53,6 +53,12 @@ public sealed record SubtitlePreferences
     public int FutureLightSizePercent => FutureLightSizeValue.ValueKind == System.Text.Json.JsonValueKind.Number &&
         FutureLightSizeValue.TryGetInt32(out var value) ? FutureLightLayout.Normalize(value) : 100;
     public SubtitlePreferences WithFutureLightSize(int percent) => this with { FutureLightSizeValue = JsonSerializer.SerializeToElement(FutureLightLayout.Normalize(percent)) };
+    [JsonPropertyName("TranslationModel"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public JsonElement TranslationModelValue { get; init; }
+    [JsonIgnore]
+    public string TranslationModel => TranslationModelValue.ValueKind == JsonValueKind.String &&
+        TranslationModelValue.GetString() is "advanced" ? "advanced" : "standard";
+    public SubtitlePreferences WithTranslationModel(string model) => this with { TranslationModelValue = JsonSerializer.SerializeToElement(model == "advanced" ? "advanced" : "standard") };
     public bool DoubleClickAdjust { get; init; } = true;
     public double FontSize { get; init; } = 20.0;
     public double Opacity { get; init; } = 0.72;
@@ -69,7 +75,9 @@ public sealed record SubtitlePreferences
         Left = Left is double left && double.IsFinite(left) ? left : null,
         Top = Top is double top && double.IsFinite(top) ? top : null,
         Width = double.IsFinite(Width) ? Math.Clamp(Width, 360, 2400) : 720,
-        Height = double.IsFinite(Height) ? Math.Clamp(Height, 190, 1600) : 200 };
+        Height = double.IsFinite(Height) ? Math.Clamp(Height, 190, 1600) : 200,
+        TranslationModelValue = TranslationModelValue.ValueKind == JsonValueKind.String &&
+            TranslationModelValue.GetString() is "standard" or "advanced" ? TranslationModelValue : default };
 }
 public sealed class SubtitleMotionTrack
 {

@@ -17,8 +17,8 @@ public readonly record struct FutureLightPixelGrid(
         double height,
         double scaleX,
         double scaleY,
-        double originX,
-        double originY)
+        double originX = 0,
+        double originY = 0)
     {
         if (!double.IsFinite(scaleX) || !double.IsFinite(scaleY) ||
             scaleX <= 0 || scaleY <= 0 ||
