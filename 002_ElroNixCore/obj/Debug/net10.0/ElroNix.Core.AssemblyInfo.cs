@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("ElroNix.Core")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+ce463b133ee4a9e49354d7bf00f924d6a064f77c")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+2c6005da8bd3edf33583a1c2b7d702afb652b7ee")]
 [assembly: System.Reflection.AssemblyProductAttribute("ElroNix.Core")]
 [assembly: System.Reflection.AssemblyTitleAttribute("ElroNix.Core")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
