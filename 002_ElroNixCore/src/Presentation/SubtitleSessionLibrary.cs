@@ -61,8 +61,8 @@ public sealed class SubtitleSessionLibrary(string directory)
     public Guid? ActiveId => _active?.Id;
     public string? Message => _writeMessage ?? _readMessage;
 
-    /// <summary>The owner's sessions, newest first, the active one included.</summary>
-    public IReadOnlyList<SavedSubtitleSession> Sessions { get { Materialize(); return _sessions; } }
+    /// <summary>A snapshot of the owner's sessions, newest first, the active one included.</summary>
+    public IReadOnlyList<SavedSubtitleSession> Sessions { get { Materialize(); return _sessions.ToArray(); } }
 
     public static string OwnerPartition(string owner) =>
         "owner-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(owner)))[..32];
