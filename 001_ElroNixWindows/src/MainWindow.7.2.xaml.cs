@@ -138,11 +138,4 @@ public partial class MainWindow : Window
         }
     }
 
-    private static async Task CancelFeedOnSessionEndAsync(
-        TranslationSession session, CancellationTokenSource feed)
-    {
-        await session.Completion;
-        if (!feed.IsCancellationRequested) feed.Cancel();
-    }
-
 }
