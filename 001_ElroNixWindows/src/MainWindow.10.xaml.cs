@@ -26,7 +26,7 @@ namespace ElroNix.Windows;
 
 public partial class MainWindow
 {
-    private async Task StartStopAsync(bool resume = false)
+    private async Task RunSystemCommunicationAsync(bool resume = false)
     {
         // Linking to the window lifetime means closing the window also stops this run.
         var cancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
@@ -48,7 +48,7 @@ public partial class MainWindow
         var sourceDeviceId = (DeviceBox.SelectedItem as Audio.Windows.OutputDevice)?.Id;
         // When an operator acceptance is present, automatic recovery is off (0 instead of 3). In
         // local mode the transport always counts as usable.
-        var live = new LiveTranslationController(ActiveEndpoint, ActiveAccessTokenAsync, item => Dispatcher.InvokeAsync(() => LiveEvent(item)).Task, options: new() { PauseOnSilence = AutoSilenceBox.IsChecked == true, Configuration = SelectedConfiguration(), MaximumRecoveries = ((App)WpfApplication.Current).OperatorAcceptance is null ? 3 : 0 }, isTransportUsable: () => !RemoteMode || RemoteConnectionUsable);
+        var live = new LiveTranslationController(ActiveEndpoint, ActiveAccessTokenAsync, item => Dispatcher.InvokeAsync(() => LiveEvent(item)).Task, options: new() { PauseOnSilence = AutoSilenceBox.IsChecked == true, Configuration = SelectedConfiguration(), MaximumRecoveries = ((App)WpfApplication.Current).OperatorAcceptance is null ? 3 : 0 }, connectionUsable: () => !RemoteMode || RemoteConnectionUsable);
         _live = live; _lastLive = null; _liveGeneration = 0; _overlay?.Show(); SetOverlayState(OverlayState.WaitingSound);
         TranslationStatus.Text = RemoteMode ? "正在监听所选播放设备，等待声音后发送至真实后台。" : "本地监听已启动；等待声音，字幕仍为模拟结果。";
         // Every 250 ms the health display is refreshed on the dispatcher until the timer is
@@ -62,9 +62,13 @@ public partial class MainWindow
         {
             var now = NonNegativeMilliseconds(elapsed);
             if (now - lastUpdate >= 20) lastUpdate = now;
-            // Each chunk is passed on with its capture timestamp under the run's token.
-            return live.SubmitAudioAsync(data, elapsed, cancellation.Token);
-        }, statistics => ((App)WpfApplication.Current).OperatorAcceptance?.RecordCapture(statistics), cancellation.Token);
+            // A frame the acceptance harness refuses is dropped and ends the capture; every other
+            // chunk is offered with its capture timestamp.
+            var acceptance = ((App)WpfApplication.Current).OperatorAcceptance;
+            if (acceptance is not null && !acceptance.AdmitCaptureFrame()) cancellation.Cancel();
+            else live.OfferCaptured(data, elapsed);
+            return Task.CompletedTask;
+        }, statistics => { _audioStarted?.TrySetResult(); ((App)WpfApplication.Current).OperatorAcceptance?.RecordCapture(statistics); }, cancellation.Token);
         var failed = false;
         Exception? captureFailure = null; Exception? translationFailure = null;
         try
@@ -92,7 +96,7 @@ public partial class MainWindow
         }
         if (!failed) TranslationStatus.Text = _paused ? "已手动暂停，采集和后台会话均已停止；恢复时只使用当前声音。" : "系统监听和字幕连接已结束。";
         HealthLabel.Text = failed ? "已停止，请检查设备或连接后重新开始" : _paused ? "手动暂停" : "已停止";
-        SetOverlayState(failed ? OverlayState.Error : _paused ? OverlayState.Paused : OverlayState.Off);
+        SetOverlayState(failed ? OverlayState.Failed : _paused ? OverlayState.Paused : OverlayState.Stopped);
         await FinishHistoryAsync(_paused, failed); UpdateControls();
         // Rethrowing after the UI and history are settled keeps the original stack trace.
         if (translationFailure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(translationFailure).Throw();

@@ -2,7 +2,7 @@
  * Runs an end-to-end self-test of the window and toggles pausing. RunSmokeOrClose validates the
  * overlay, logs in and starts a communication run, then pauses and resumes fixed audio or a
  * generated tone, checking capture, session and billing after each step, before writing JSON
- * reports, renewing, logging out and closing. PauseWakeAsync shares the _paused, _pauseRequested,
+ * reports, renewing, logging out and closing. TogglePauseAsync shares the _paused, _pauseRequested,
  * _stopping and _commandBusy flags with that run. ModelPresentation maps a model key to display
  * text.
  */
@@ -14,19 +14,10 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using ElroNix.Audio;
 using ElroNix.Audio.Windows;
 using ElroNix.Core.Accounts;
-using ElroNix.Core.Ai;
 using ElroNix.Core.Audio;
-using ElroNix.Core.Backend;
-using ElroNix.Core.Diagnostics;
-using ElroNix.Core.History;
 using ElroNix.Core.Development;
-using ElroNix.Core.Language;
-using ElroNix.Core.Payments;
-using ElroNix.Core.Providers;
-using ElroNix.Core.Runtime;
 using ElroNix.Core.Translation;
 using ElroNix.Windows.Overlay;
 using NAudio.CoreAudioApi;
@@ -154,7 +145,7 @@ public partial class MainWindow : Window
         File.WriteAllText(output + ".passed", fixedAudio ? "WPF overlay, mock login, 10-second PCM, pause/release/resume without replay, caption, refresh and logout passed. No cloud calls." : "WPF overlay, system loopback, pause/release/resume, mock login, PCM, caption, stop, refresh and logout passed. No cloud calls.");
         Close();
     }
-    private async Task PauseWakeAsync()
+    private async Task TogglePauseAsync()
     {
         // Ignored while closing or while another command or stop is in progress.
         if (_closing || _busy || _commandBusy || _stopping) return;
@@ -171,7 +162,7 @@ public partial class MainWindow : Window
         }
         // Pausing needs an unfinished run with a live stream or connected session; it cancels the
         // feed and waits for the run to end.
-        if (_run is { IsCompleted: false } && (_live != null || _session?.State == SessionState.Connected))
+        if (_run is { IsCompleted: false } && (_live != null || _session?.State == SessionState.Streaming))
         {
             _commandBusy = true;
             _pauseRequested = true;

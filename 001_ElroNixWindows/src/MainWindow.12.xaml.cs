@@ -9,6 +9,7 @@ using System.Windows.Threading;
 
 using ElroNix.Core.Accounts;
 using ElroNix.Core.Audio;
+using ElroNix.Core.Connectivity;
 using ElroNix.Core.Development;
 using ElroNix.Core.Presentation;
 using ElroNix.Core.Protocol;
@@ -34,7 +35,7 @@ public partial class MainWindow : Window
     private bool _privateMode;
     private bool _backendModeReady;
     private bool _publicMode;
-    private PublicTranslationConnection _publicConnection;
+    private PublicBackendConnection _publicConnection;
     private AccountClient _mockAccount;
     private PrivateTranslationConnection _privateConnection;
     private CancellationTokenSource _privateConnectCancellation;

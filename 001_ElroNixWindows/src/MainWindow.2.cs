@@ -124,7 +124,7 @@ public partial class MainWindow : Window
             _paused = false; _fixedCursor = null;
             // Runs while _account is still set; it is cleared only after the connections are
             // released.
-            await FinishHistoryAsync(false);
+            await FinishHistoryAsync(false, false);
             await ReleasePrivateConnectionAsync();
             _account = null!;
             ResetLoggedOutView();
@@ -248,7 +248,7 @@ public partial class MainWindow : Window
         // Resume runs concurrently. Once the new session is open, StartClick is invoked, and
         // afterwards the session must be gone and history must hold exactly one session.
         var resumed = TogglePauseAsync();
-        await WaitForAsync(() => _paused && _session is not null);
+        await WaitForAsync(() => !_paused && _session is not null);
         StartClick(this, new RoutedEventArgs());
         await resumed;
         require(!_paused && _session is null && _historyLibrary!.Sessions.Count == 1 && !CaptionKind.Text.Contains("模拟", StringComparison.Ordinal), "private_resume_fresh_connection_one_manual_history_and_mode_labels");
@@ -263,19 +263,19 @@ public partial class MainWindow : Window
         // stream is cut below. The stopped source must not turn this into a silent
         // reconnect or mask the fixed retryable failure.
         bool sourceStopped = false;
-        // This delegate replaces device capture for the next run: it feeds Silence() until
-        // cancelled, then marks that the source stopped.
+        // This delegate replaces device capture for the next run: it offers a silent 200 ms frame
+        // every 200 ms until cancelled, then marks that the source stopped.
         _validationLiveSource = async (live, cancellation) =>
         {
-            await live.RunAsync(Silence(), cancellation);
-            sourceStopped = true;
+            try { while (true) { live.Offer(new byte[6_400]); await Task.Delay(200, cancellation); } }
+            finally { sourceStopped = true; }
         };
         AudioSourceBox.SelectedIndex = 1; AutoSilenceBox.IsChecked = false;
         _run = RunCommunicationAsync(false);
         UpdateControls();
-        // Waits until at least five frames are sent and at least one background translation id
-        // exists, so the stream is live before it is cut.
-        await WaitForAsync(() => _live is not null && _live.Snapshot.SentFrames >= 5 && _live.Snapshot.BackgroundTranslationIds.Count > 0);
+        // Waits until at least five frames (1 s) are sent over an open connection, so the stream is
+        // live before it is cut.
+        await WaitForAsync(() => _live is not null && _live.Snapshot.SentMs >= 1_000 && _live.Snapshot.Connections > 0);
         // Clearing the flag makes the connection unusable mid-stream. The run must end in the
         // Failed state with zero recoveries, and the status must show the disconnect text rather
         // than a cancellation.
@@ -308,7 +308,7 @@ public partial class MainWindow : Window
         catch (BackendException failure) when (failure.Code == "connection_unavailable") { checks.Add("public_no_endpoint_fallback"); }
         // While _busy is set, the profile switch must leave the public selection in place. _busy
         // is reset right after.
-        _busy = true; await ChangeBackendModeAsync(public_: true); require(_publicMode && !_privateMode && BackendModeBox.SelectedIndex == 2, "busy_rejects_profile_switch"); _busy = false;
+        _busy = true; await ChangeBackendModeAsync(true, false); require(_publicMode && !_privateMode && BackendModeBox.SelectedIndex == 2, "busy_rejects_profile_switch"); _busy = false;
         await ConnectPublicBackendAsync();
         // The public path is refused at the same point as the private one, before any connection
         // or account exists.
@@ -329,6 +329,15 @@ public partial class MainWindow : Window
         { version = ProductBrand.Version, ownedMockOnly = true, checks, refusesWithoutEndpoint = true, preloginSent = 0, postloginSent = 0, realCalls = false, privateSpent = false }, new JsonSerializerOptions { WriteIndented = true }));
         File.WriteAllText(output + ".passed", "Private backend UI/lifecycle, pause, ownership loss and history isolation passed against owned mock only.");
         Close();
+
+        async Task WaitForAsync(Func<bool> condition)
+        {
+            for (int attempt = 0; attempt < 500 && !condition(); attempt++)
+            {
+                await Task.Delay(20);
+            }
+            if (!condition()) throw new TimeoutException("Condition was not reached in time.");
+        }
     }
 
     /// <summary>

@@ -65,7 +65,7 @@ public partial class MainWindow
         Pass(TechnicalConnectionSettings.Visibility == Visibility.Collapsed && AdvancedSettings.Visibility == Visibility.Collapsed && !LoginButton.IsEnabled && StartButton.IsEnabled && CaptionPreviewPanel.Visibility == Visibility.Collapsed && !ModeLabel.Text.Contains("公网", StringComparison.Ordinal), "customer_entry_hides_technical_setup_start_opens_login_only");
         // The display version and the assembly version are checked together, so a build that
         // changes one without the other fails here.
-        Pass(ProductBrand.Version == "1.05" && typeof(App).Assembly.GetName().Version == new(1, 0, 5, 0) && Title.Contains("1.05", StringComparison.Ordinal) && ModeLabel.Text.Contains("1.05", StringComparison.Ordinal), "display_and_numeric_versions");
+        Pass(ProductBrand.Version == "1.05" && typeof(App).Assembly.GetName().Version == new Version(1, 0, 5, 0) && Title.Contains("1.05", StringComparison.Ordinal) && ModeLabel.Text.Contains("1.05", StringComparison.Ordinal), "display_and_numeric_versions");
 
         GeneralCategory.IsChecked = true;
         SelectPage(true);
@@ -179,7 +179,7 @@ public partial class MainWindow
             }
             else
             {
-                _publicConnection = await PublicTranslationConnection.ConnectAsync(PublicAddressBox.Text.Trim(), IsValidation, cancellation.Token);
+                _publicConnection = await PublicBackendConnection.ConnectAsync(PublicAddressBox.Text.Trim(), IsValidation, cancellation.Token);
                 _account = _publicConnection.Account;
             }
             // Prefills the email box from the user of a restored session.
@@ -248,7 +248,7 @@ public partial class MainWindow
                             // Phase sweeps upward from 3.8 in steps of 0.12, so index 23 gives 3.8
                             // + 2.76 = 6.56.
                             double phase = 3.8 + index * 0.12;
-                            var sample = FutureLightSample.Preset(FutureLightMode.Core) with { Phase = phase, Amp = 1.339, Logo = 0 };
+                            var sample = FutureLightSample.Preset(FutureLightMode.Listening) with { Phase = phase, Amp = 1.339, Logo = 0 };
                             var context = FutureLightPixelGrid.Calculate(FutureLightLayout.Width(target), FutureLightLayout.Height(target), dpi, dpi, 0.25, 0.375);
                             var frame = renderer.Render(sample, context);
                             // Four bytes per pixel, with a row stride of width × 4.

@@ -13,16 +13,13 @@ using System.Windows.Controls;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using ElroNix.Audio;
 using ElroNix.Audio.Windows;
-using ElroNix.BackendClient;
 using ElroNix.Core;
 using ElroNix.Core.Accounts;
 using ElroNix.Core.Connectivity;
 using ElroNix.Core.Presentation;
 using ElroNix.Core.Protocol;
 using ElroNix.Core.Translation;
-using ElroNix.Core.Updates;
 using ElroNix.Platform.Windows;
 using ElroNix.Windows.Overlay;
 using System.Net.Http;
@@ -30,7 +27,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using ElroNix.Windows.History;
 using Microsoft.Win32;
 
 namespace ElroNix.Windows;
@@ -54,7 +50,7 @@ public partial class MainWindow : Window
         {
             // UpdateLayout runs before the checks so that IsVisible reflects the newly selected
             // General page.
-            GeneralCategory.IsChecked = true; SelectPage(useNavigation: true); UpdateLayout();
+            GeneralCategory.IsChecked = true; SelectPage(true); UpdateLayout();
             check(StartupWithWindowsBox.IsVisible && StartupWithWindowsBox.IsEnabled && StartupWithWindowsBox.IsChecked == false, "startup_switch_in_general_settings_defaults_off");
             // Setting IsChecked from code does not raise Click, so the handler is called directly
             // to act like a user toggle.
@@ -178,6 +174,8 @@ public partial class MainWindow : Window
             // Records both the committed position and the clamped one, so any difference shows
             // where keepVisible moved the overlay.
             placements.Add(new { committed.X, committed.Y, finalX = x, finalY = y });
+            File.WriteAllText(output + ".json", JsonSerializer.Serialize(new { startBounds = new { start.X, start.Y, start.Width, start.Height }, placements },
+                new JsonSerializerOptions { WriteIndented = true }));
         }
         _overlay.PreferencesCommitted += keepVisible;
         // Applies the handler once to the current preferences so the starting placement is also
@@ -256,7 +254,7 @@ public partial class MainWindow : Window
             if (!result) throw new InvalidOperationException("UI validation failed: " + name);
             checks.Add(name);
         }
-        SelectPage(useNavigation: false);
+        SelectPage(false);
         UpdateLayout();
         check(Icon is not null && BrandIcon.Source is not null, "mac_brand_icon_in_window_and_header");
         ValidateHeaderLogo(output, check);
@@ -298,10 +296,10 @@ public partial class MainWindow : Window
         check(TranslationPage.ScrollableWidth < 1 && TranslationPage.ScrollableHeight < 1, "minimum_width_translation_layout");
         Width = 410;
         SubtitleCategory.IsChecked = true;
-        SelectPage(useNavigation: true);
+        SelectPage(true);
         UpdateLayout();
         ValidateStartupSettings(output, check);
-        SubtitleCategory.IsChecked = true; SelectPage(useNavigation: true); UpdateLayout();
+        SubtitleCategory.IsChecked = true; SelectPage(true); UpdateLayout();
         check(SettingsPage.Visibility == Visibility.Visible && TranslationPage.Visibility == Visibility.Collapsed
             , "settings_separate_page");
         SaveViewPreview(this, output + ".settings.png");

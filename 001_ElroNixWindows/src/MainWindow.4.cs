@@ -85,7 +85,7 @@ public partial class MainWindow
             }
             }
             // --security-step takes precedence over --smoke-output; a missing or unrecognised
-            // --smoke-mode falls through to SmokeAsync.
+            // --smoke-mode falls through to RunSmokeOrClose.
             if(Argument("--security-step") is {} securityStep)await SecurityValidationAsync(securityStep);
             else if(Argument("--smoke-output") is not null)
             {
@@ -100,7 +100,7 @@ public partial class MainWindow
                 else if(Argument("--smoke-mode")=="live-health")await LiveHealthValidationAsync(Argument("--smoke-output")!);
                 else if(Argument("--smoke-mode")=="release-paths")await ReleasePathsValidationAsync(Argument("--smoke-output")!);
                 else if(Argument("--smoke-mode")=="ui-layout")await UiLayoutValidationAsync(Argument("--smoke-output")!);
-                else await SmokeAsync(Argument("--smoke-output")!);
+                else await RunSmokeOrClose(Argument("--smoke-output")!);
             }
         }
         catch(OperationCanceledException) when(_closing){}

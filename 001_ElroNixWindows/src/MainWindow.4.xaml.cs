@@ -164,7 +164,7 @@ public partial class MainWindow : Window
         // The overlay's flag is true only when not closing or stopping and something is active: a
         // pause, a live feed or a running session.
         _overlay?.State(state, !_closing && !_stopping && (_paused || _live is not null ||
-                                                           _session?.State == SessionState.Running),
+                                                           _session?.State == SessionState.Streaming),
             RemoteMode);
     }
 
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
         // Pause is enabled to resume a pause, or while running with a live feed or a running
         // session.
         PauseButton.IsEnabled = !_closing && !_busy && !_commandBusy && !_stopping && (_paused ||
-            running && (_live is not null || _session?.State == SessionState.Running));
+            running && (_live is not null || _session?.State == SessionState.Streaming));
         OverlayToggleButton.Content = _overlay?.Visible == true ? "隐藏字幕窗" : "显示字幕窗";
         OverlayEditButton.Content = _overlay?.Display.IsEditing == true ? "完成调整" : "调整字幕";
         OverlayToggleButton.IsEnabled = OverlayEditButton.IsEnabled = OverlayResetButton.IsEnabled =

@@ -12,8 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ElroNix.Audio.Windows;
 using ElroNix.Core.Accounts;
-using ElroNix.Core.Core;
-using ElroNix.Core.Languages;
 using ElroNix.Core.Protocol;
 using ElroNix.Core.Translation;
 using ElroNix.Platform.Windows;

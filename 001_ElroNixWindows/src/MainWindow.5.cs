@@ -87,8 +87,9 @@ public partial class MainWindow
             UpdateControls();
             using var enumerator = new MMDeviceEnumerator();
             using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-            // First throws if no device is active, which ends the run with the generic error code.
-            DeviceBox.SelectedItem = ((ItemsControl)DeviceBox).ItemsSource.Cast<OutputDevice>().First(device => device.Active);
+            // Capture picks the default render endpoint the sample plays to; First throws if it is
+            // not listed, which ends the run with the generic error code.
+            DeviceBox.SelectedItem = ((ItemsControl)DeviceBox).ItemsSource.Cast<OutputDevice>().First(item => item.Id == device.ID);
             input = new WaveFileReader(_fixture);
             // The 19 s cap limits playback to 19,000 ms, below the 20,000 ms bound checked at the
             // end.
@@ -101,11 +102,11 @@ public partial class MainWindow
             operation.Write("running", "first_main_start");
             Check(StartButton.IsEnabled, "main_start_button_enabled");
             StartButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            // Exactly one connection in the Running state rules out a reconnect during start-up.
+            // Exactly one connection in the Streaming state rules out a reconnect during start-up.
             await Until(() =>
             {
                 var live = _live?.Snapshot;
-                return live != null && live.Connections == 1 && live.State == LiveStreamState.Running;
+                return live != null && live.Connections == 1 && live.State == LiveStreamState.Streaming;
             }, "first_ready_actual_main_controller", 12, true);
             report.CaptureRuns++;
             player.Play();
@@ -142,7 +143,7 @@ public partial class MainWindow
             PauseButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             // Resume must produce a new live snapshot with one connection, which shows a fresh
             // session rather than the paused one continuing.
-            await Until(() => !_paused && _live?.Snapshot is { Connections: 1, State: LiveStreamState.Running }, "resume_uses_fresh_main_live_run", 12, true);
+            await Until(() => !_paused && _live?.Snapshot is { Connections: 1, State: LiveStreamState.Streaming }, "resume_uses_fresh_main_live_run", 12, true);
             report.CaptureRuns++;
             await Task.Delay(TimeSpan.FromSeconds(7), _lifetime.Token);
             // The player is stopped before the stop step so that no more audio reaches capture.

@@ -25,8 +25,6 @@ using System.Windows.Media.Imaging;
 using ElroNix.Audio.Windows;
 using ElroNix.Core.Audio;
 using ElroNix.Core.Presentation;
-using ElroNix.Core.ReferenceWord;
-using ElroNix.Core.Registration;
 using ElroNix.Core.Translation;
 using ElroNix.Platform.Windows;
 using ElroNix.Windows.Overlay;
@@ -36,7 +34,7 @@ namespace ElroNix.Windows;
 
 public partial class MainWindow : Window
 {
-    private async void Build84VisualProof(string output)
+    private async Task Build84ValidationAsync(string output)
     {
         // Names of passed checks in order; they go into the report. The first failed check throws,
         // so nothing after it runs and neither the report nor the marker is written.
@@ -134,12 +132,12 @@ public partial class MainWindow : Window
         // is mute. Every sample except wordmark-shell sets Logo to 0.
         var states = new (string Name, FutureLightSample Sample)[]
         {
-            ("quiet-low", FutureLightSample.Preset(FutureLightMode.Active) with { Phase = .9, Logo = 0 }),
-            ("near-white", FutureLightSample.Preset(FutureLightMode.Active) with { Phase = 4.36, Amp = 1.15, Logo = 0 }),
-            ("white-peak", FutureLightSample.Preset(FutureLightMode.Active) with { Phase = 4.95, Amp = 1.339, Logo = 0 }),
-            ("retraction", FutureLightSample.Preset(FutureLightMode.Active) with { Phase = 6.09, Amp = 1.2, Logo = 0 }),
-            ("mute", FutureLightSample.Preset(FutureLightMode.Muted) with { Phase = 4.36, Logo = 0 }),
-            ("wordmark-shell", FutureLightSample.Preset(FutureLightMode.None)),
+            ("quiet-low", FutureLightSample.Preset(FutureLightMode.Listening) with { Phase = .9, Logo = 0 }),
+            ("near-white", FutureLightSample.Preset(FutureLightMode.Listening) with { Phase = 4.36, Amp = 1.15, Logo = 0 }),
+            ("white-peak", FutureLightSample.Preset(FutureLightMode.Listening) with { Phase = 4.95, Amp = 1.339, Logo = 0 }),
+            ("retraction", FutureLightSample.Preset(FutureLightMode.Listening) with { Phase = 6.09, Amp = 1.2, Logo = 0 }),
+            ("mute", FutureLightSample.Preset(FutureLightMode.Mute) with { Phase = 4.36, Logo = 0 }),
+            ("wordmark-shell", FutureLightSample.Preset(FutureLightMode.Idle)),
             ("connecting", FutureLightSample.Preset(FutureLightMode.Connecting) with { Logo = 0 }),
             ("recovering", FutureLightSample.Preset(FutureLightMode.Recovering) with { Logo = 0 }),
             ("stalled", FutureLightSample.Preset(FutureLightMode.Stalled) with { Logo = 0 }),
@@ -185,7 +183,7 @@ public partial class MainWindow : Window
                         states[0].Sample with { Neutral = .5 } })
                     {
                         var image = direct.Render(sample, grid);
-                        var bytes = Bgra(image);
+                        var bytes = Pixels(image);
                         // In BGRA bytes every fourth byte, at index 3, is alpha.
                         var alpha = bytes.Where((_, i) => i % 4 == 3).ToArray();
                         var premultiplied = true;
@@ -229,8 +227,8 @@ public partial class MainWindow : Window
                     Phase = state.GetProperty("phase").GetDouble(),
                     Amp = state.GetProperty("amp").GetDouble()
                 };
-                var reference312 = Bgra(direct.Render(sample, 2, 0, 0));
-                var actual312 = Bgra(antialiased.Render(sample, 2, 0, 0));
+                var reference312 = Pixels(direct.Render(sample, 2, 0, 0));
+                var actual312 = Pixels(antialiased.Render(sample, 2, 0, 0));
                 // This counts differing bytes, not differing pixels.
                 motionDifferences += reference312.Where((value, i) => value != actual312[i]).Count();
                 motionFrames++;
@@ -249,8 +247,8 @@ public partial class MainWindow : Window
                     Phase = state.GetProperty("phase").GetDouble(),
                     Amp = state.GetProperty("amp").GetDouble()
                 };
-                var reference312 = Bgra(direct.Render(sample, 2, 0, 0));
-                var actual312 = Bgra(antialiased.Render(sample, 2, 0, 0));
+                var reference312 = Pixels(direct.Render(sample, 2, 0, 0));
+                var actual312 = Pixels(antialiased.Render(sample, 2, 0, 0));
                 highGateDifferences += reference312.Where((value, i) => value != actual312[i]).Count();
             }
             Check(highGateDifferences > 0, "native_high_gate_uses_distinct_final_white_flow");
@@ -268,7 +266,7 @@ public partial class MainWindow : Window
         _overlay.Show();
         _overlay.BeginConnection("build84-native");
         _overlay.State(OverlayState.Waiting, true, false);
-        _overlay.PreviewCaptions([new CaptionEvent("build84-native", "s", "原生离线字幕 · 锚点和气泡保持不变")]);
+        _overlay.PreviewCaptions([new CaptionEvent("build84-native", "s", "原生离线字幕 · 锚点和气泡保持不变", false)]);
         FutureLightBox.IsChecked = true;
         ApplySubtitlePreferences();
         VerifyWindowIcon(_overlay.Display, "subtitle");
@@ -306,7 +304,7 @@ public partial class MainWindow : Window
                 && Math.Abs(_overlay.Display.Geometry.CaptionY - _overlay.Display.Geometry.MarkerY
                     - _overlay.Display.Geometry.MarkerHeight - 2) < .001, "actual_native_hit_bounds_caption_anchor_gap_" + percent);
             _overlay.NewSubtitle(new CaptionEvent("build84-native", "size-" + checks.Count,
-                "当前尺寸离线字幕"));
+                "当前尺寸离线字幕", false));
             await Task.Delay(180);
             OverlayValidation.Save(_overlay.Display, output + $".native-size-{percent}.png",
                 _overlay.Control);

@@ -19,9 +19,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using ElroNix.Core.Configuration;
-using ElroNix.Core.Diagnostics;
-using ElroNix.Core.Infrastructure;
 using ElroNix.Core.Presentation;
 using ElroNix.Core.Protocol;
 using ElroNix.Core.Translation;
@@ -34,7 +31,7 @@ namespace ElroNix.Windows;
 
 public partial class MainWindow : Window
 {
-private async Task RunValidationAsync(string output)
+private async Task Build86ValidationAsync(string output)
 {
     List<string> checks = new();
     List<double> frames = new();
@@ -101,7 +98,7 @@ private async Task RunValidationAsync(string output)
     foreach (string sample in widthSamples)
     {
         // Measures the widest line in runs at a narrow 360 width as the baseline.
-        _overlay.Display.Width = 360; _overlay.Display.UpdateLayout(); _overlay.PreviewCaptions(new CaptionEvent("offline", "width", sample, true));
+        _overlay.Display.Width = 360; _overlay.Display.UpdateLayout(); _overlay.PreviewCaptions([new CaptionEvent("offline", "width", sample, true)]);
         int shortLines = _overlay.Display.VisibleLines.Max(l => l.Runs.Count);
         _overlay.Display.Width = 900; _overlay.Display.UpdateLayout();
         // At 900 the text must be wider than 700 and the widest line must hold more than twice the
@@ -112,7 +109,7 @@ private async Task RunValidationAsync(string output)
         // position plus one.
         SaveViewPreview(_overlay.Display, output + ".wide-" + checks.Count + ".png");
     }
-    _overlay.PreviewCaptions(new CaptionEvent("offline", "short", "短字幕", true));
+    _overlay.PreviewCaptions([new CaptionEvent("offline", "short", "短字幕", true)]);
     // A three-character caption must shrink the bubble below 120 rather than keep the 900 width.
     Check(_overlay.Display.Geometry.BubbleWidth < 120, "short_bubble_fits_original_text");
 
@@ -133,7 +130,7 @@ private async Task RunValidationAsync(string output)
                 {
                     foreach (double amp in new[] { .94, 1.15, 1.339 })
                     {
-                        var sample = FutureLightSample.Preset(FutureLightMode.Mixed) with
+                        var sample = FutureLightSample.Preset(FutureLightMode.Listening) with
                         {
                             Phase = 4.95, Amp = amp, Logo = 0, Weave = -.18, PeakA = .32, PeakB = -.24,
                             VioletCyan = palette == 1 ? .96 : 0, RedBlue = palette == 2 ? .92 : 0
@@ -169,10 +166,10 @@ private async Task RunValidationAsync(string output)
                 // and frame, because GetProperty throws when a name is absent.
                 foreach (var entry in document.RootElement.GetProperty("samples").EnumerateArray())
                 {
-                    var reference86 = FutureLightSample.Preset(FutureLightMode.Mixed) with { Logo = 0 };
-                    reference86.Phase = entry.GetProperty("phase").GetDouble(); reference86.Amp = entry.GetProperty("amp").GetDouble(); reference86.Weave = entry.GetProperty("uWeave").GetDouble();
-                    reference86.PeakA = entry.GetProperty("uPeakA").GetDouble(); reference86.PeakB = entry.GetProperty("uPeakB").GetDouble(); reference86.VioletCyan = entry.GetProperty("uVioletCyan").GetDouble();
-                    reference86.RedBlue = entry.GetProperty("uRedBlue").GetDouble(); var sample = reference86; int frame = entry.GetProperty("frame").GetInt32();
+                    var reference86 = FutureLightSample.Preset(FutureLightMode.Listening) with { Logo = 0,
+                    Phase = entry.GetProperty("phase").GetDouble(), Amp = entry.GetProperty("amp").GetDouble(), Weave = entry.GetProperty("uWeave").GetDouble(),
+                    PeakA = entry.GetProperty("uPeakA").GetDouble(), PeakB = entry.GetProperty("uPeakB").GetDouble(), VioletCyan = entry.GetProperty("uVioletCyan").GetDouble(),
+                    RedBlue = entry.GetProperty("uRedBlue").GetDouble() }; var sample = reference86; int frame = entry.GetProperty("frame").GetInt32();
                     // These reference frames only check that their dimensions match the grid.
                     // Their images go to the sheets for visual comparison.
                     var grid = FutureLightPixelGrid.Calculate(FutureLightLayout.Width(scale), FutureLightLayout.Height(scale), 2, 2, 0, 0);
@@ -183,13 +180,13 @@ private async Task RunValidationAsync(string output)
                 SaveBuild84Sheet(sheet, output + ".same-phase-mac-" + scale + ".png");
             }
         }
-        var mixed = FutureLightSample.Preset(FutureLightMode.Mixed) with { Phase = 4.95, Amp = 1.339, Logo = 0 };
-        byte[] neutral = Copy(renderer.Render(mixed, 2, 0, 0));
-        byte[] violet = Copy(renderer.Render(mixed with { VioletCyan = .96 }, 2, 0, 0));
-        byte[] red = Copy(renderer.Render(mixed with { RedBlue = .92 }, 2, 0, 0));
+        var mixed = FutureLightSample.Preset(FutureLightMode.Listening) with { Phase = 4.95, Amp = 1.339, Logo = 0 };
+        byte[] neutral = Pixels(renderer.Render(mixed, 2, 0, 0));
+        byte[] violet = Pixels(renderer.Render(mixed with { VioletCyan = .96 }, 2, 0, 0));
+        byte[] red = Pixels(renderer.Render(mixed with { RedBlue = .92 }, 2, 0, 0));
         // All three palette renders at the same phase must differ pairwise byte for byte.
         Check(!neutral.SequenceEqual(violet) && !neutral.SequenceEqual(red) && !violet.SequenceEqual(red), "three_distinct_same_phase_palettes");
-        byte[] variation = Copy(renderer.Render(mixed with { Weave = .4, PeakA = .5, PeakB = -.5 }, 2, 0, 0));
+        byte[] variation = Pixels(renderer.Render(mixed with { Weave = .4, PeakA = .5, PeakB = -.5 }, 2, 0, 0));
         // Changing only weave and peaks must change the pixels, showing that those inputs affect
         // the rendered output.
         Check(!variation.SequenceEqual(neutral), "frozen_variation_uniforms_reach_actual_shader");
@@ -197,7 +194,7 @@ private async Task RunValidationAsync(string output)
 
     _overlay.BeginConnection("build86-current");
     _overlay.State(OverlayState.Waiting);
-    _overlay.NewSubtitle(new CaptionEvent("build86-current", "first", "第一条原生模拟字幕立即显示"));
+    _overlay.NewSubtitle(new CaptionEvent("build86-current", "first", "第一条原生模拟字幕立即显示", false));
     // The very first caption after connecting must already produce visible lines and a visible
     // bubble.
     Check(_overlay.Display.VisibleLines.Count > 0 && _overlay.Display.Bubble.Visibility == System.Windows.Visibility.Visible, "first_receipt_bubble_fix_retained");
@@ -209,9 +206,9 @@ private async Task RunValidationAsync(string output)
         // the 180 ms wait.
         Check(future.Motion.Sample.Phase >= previousPhase && !future.RenderingUnavailable && future.HasFrame, "native_smooth_state_" + state);
         previousPhase = future.Motion.Sample.Phase;
-        // Only Live and SilencePaused may carry palette shifts. Every other state must show both
-        // at zero.
-        if (state is not (OverlayState.Live or OverlayState.SilencePaused)) Check(future.Motion.Sample.VioletCyan == 0 && future.Motion.Sample.RedBlue == 0, "business_palette_zero_" + state);
+        // Only Waiting and Live (both shown as the listening light) may carry palette shifts. Every
+        // other state must show both at zero.
+        if (state is not (OverlayState.Waiting or OverlayState.Live)) Check(future.Motion.Sample.VioletCyan == 0 && future.Motion.Sample.RedBlue == 0, "business_palette_zero_" + state);
     }
     _overlay.State(OverlayState.Waiting);
     var runtime = Stopwatch.StartNew(); int lineNumber = 1;
@@ -219,7 +216,7 @@ private async Task RunValidationAsync(string output)
     {
         // The post-increment gives the id the old number and the text the new one, so the first
         // event is "live-1" with text ending in 2.
-        _overlay.NewSubtitle(new CaptionEvent("build86-current", "live-" + lineNumber++, $"连续离线模拟字幕 {lineNumber}"));
+        _overlay.NewSubtitle(new CaptionEvent("build86-current", "live-" + lineNumber++, $"连续离线模拟字幕 {lineNumber}", false));
         await Task.Delay(100);
     }
     // At one caption per 100 ms, about 100 arrive in ten seconds, so requiring more than 50 allows

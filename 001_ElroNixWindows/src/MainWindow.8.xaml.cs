@@ -20,8 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using ElroNix.Platform.Windows;
-using Runtime = ElroNix.Audio.Windows;
-using Configuration = ElroNix.Audio.Windows.Configuration;
 using System.Security.Cryptography;
 using System.Media;
 using DispatcherTimer = System.Windows.Threading.DispatcherTimer;

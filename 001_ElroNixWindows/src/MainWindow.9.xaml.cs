@@ -14,18 +14,9 @@ using System.Threading.Tasks;
 using ElroNix.Audio.Windows;
 using ElroNix.Core.Accounts;
 using ElroNix.Core.Audio;
-using ElroNix.Core.History;
-using ElroNix.Core.Licensing;
-using ElroNix.Core.OperatorGate;
-using ElroNix.Core.Payments;
-using ElroNix.Core.Public;
 using ElroNix.Core.Translation;
 using ElroNix.Platform.Windows;
-using ElroNix.Windows.Accounts;
-using ElroNix.Windows.Account;
-using ElroNix.Windows.History;
 using ElroNix.Windows.Overlay;
-using ElroNix.Windows.Settings;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using System.Windows;
@@ -122,10 +113,10 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    // Only an Active or Paused session is stopped; for example, UsedMs 12345 shows
+                    // Only a Streaming or Paused session is stopped; for example, UsedMs 12345 shows
                     // as 12.3 seconds. An Error state with no earlier failure awaits Completion to
                     // show its exception, except while closing.
-                    if (session.State is SessionState.Active or SessionState.Paused)
+                    if (session.State is SessionState.Streaming or SessionState.Paused)
                     {
                         var stopped = await session.StopAsync(_lifetime.Token);
                         if (!failed)
@@ -188,7 +179,7 @@ public partial class MainWindow : Window
                 _stopping = false;
                 if (_paused)
                     TranslationStatus.Text = "已暂停，采集和后台会话均已停止；恢复时建立新会话。";
-                SetOverlayState(failed ? OverlayState.Error : (_paused ? OverlayState.Paused : OverlayState.Stopped));
+                SetOverlayState(failed ? OverlayState.Failed : (_paused ? OverlayState.Paused : OverlayState.Stopped));
                 await FinishHistoryAsync(_paused, failed);
                 UpdateControls();
             }

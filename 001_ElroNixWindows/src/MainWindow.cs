@@ -394,14 +394,14 @@ public partial class MainWindow : System.Windows.Window
         CaptionCountLabel.Text = _captionEvents.ToString();
         HealthLabel.Text = snapshot.Health switch
         {
-            StreamHealth.Silent => snapshot.State == LiveStreamState.Paused
+            StreamHealth.WaitingSound => snapshot.State == LiveStreamState.Paused
                 ? "静音已暂停连接，有声音自动继续" : "等待播放声音",
             StreamHealth.Connecting => "正在建立字幕连接",
             StreamHealth.Recovering => "连接中断，正在有限次数恢复",
-            StreamHealth.RelayLagging => "后台转发进度延迟",
-            StreamHealth.SourceOnly => "有声音，但字幕事件尚未更新",
-            StreamHealth.Ready => "音频与字幕正在通信",
-            StreamHealth.Live => RemoteMode ? "音频正在发送，等待字幕" :
+            StreamHealth.RelayDelayed => "后台转发进度延迟",
+            StreamHealth.CaptionDelayed => "有声音，但字幕事件尚未更新",
+            StreamHealth.Receiving => "音频与字幕正在通信",
+            StreamHealth.WaitingCaption => RemoteMode ? "音频正在发送，等待字幕" :
                 "音频正在发送，等待模拟字幕",
             StreamHealth.Failed => "通信已停止",
             _ => "已停止"
@@ -419,32 +419,32 @@ public partial class MainWindow : System.Windows.Window
         // While stopping, the counters still update, but the status text and the overlay state are
         // left as they are.
         if (_stopping) return;
-        // In the Connecting and Recovering states the status text stays as it was. The health
-        // label above already describes these states.
-        if (snapshot.State is not (LiveStreamState.Connecting or LiveStreamState.Recovering))
+        // A stopped or failed stream leaves the status text as it was; the text of the stop or
+        // failure is set by the run that ended.
+        if (snapshot.State is not (LiveStreamState.Stopped or LiveStreamState.Failed))
         {
             TranslationStatus.Text = snapshot.State switch
             {
                 LiveStreamState.Paused => "字幕连接已结束，本地继续监听；有声音时自动建立新连接。",
-                LiveStreamState.Standby => "正在等待恢复连接；等待期间的音频会被丢弃。",
-                LiveStreamState.Warmup => "正在建立新连接，随后只发送当前声音。",
-                LiveStreamState.Running => RemoteMode
+                LiveStreamState.Recovering => "正在等待恢复连接；等待期间的音频会被丢弃。",
+                LiveStreamState.Connecting => "正在建立新连接，随后只发送当前声音。",
+                LiveStreamState.Streaming => RemoteMode
                     ? "正在发送播放声音并接收真实字幕。"
                     : "本地监听与字幕连接进行中；字幕仍为模拟结果。",
                 _ => "本地监听中；等待播放声音。"
             };
         }
-        // Silence maps to ConnectionEnded only when the stream is Paused. StreamHealth.Live and
-        // any unlisted value fall to Waiting.
+        // Silence maps to SilencePaused only when the stream is Paused. StreamHealth.WaitingCaption
+        // and any unlisted value fall to Waiting.
         SetOverlayState(snapshot.Health switch
         {
-            StreamHealth.Silent => snapshot.State == LiveStreamState.Paused
-                ? OverlayState.ConnectionEnded : OverlayState.WaitingForAudio,
+            StreamHealth.WaitingSound => snapshot.State == LiveStreamState.Paused
+                ? OverlayState.SilencePaused : OverlayState.WaitingSound,
             StreamHealth.Connecting => OverlayState.Connecting,
             StreamHealth.Recovering => OverlayState.Recovering,
-            StreamHealth.RelayLagging or StreamHealth.SourceOnly
+            StreamHealth.RelayDelayed or StreamHealth.CaptionDelayed
                 => OverlayState.Warning,
-            StreamHealth.Ready => OverlayState.Live,
+            StreamHealth.Receiving => OverlayState.Live,
             StreamHealth.Failed => OverlayState.Failed,
             StreamHealth.Stopped => OverlayState.Stopped,
             _ => OverlayState.Waiting
@@ -491,9 +491,9 @@ public partial class MainWindow : System.Windows.Window
             }
         }
 
-        // While sound is true, each 100 ms tick publishes 3200 zero bytes at 16 kHz mono PCM16:
-        // 1600 samples, or 100 ms of audio. producers and stoppedProducers count each start and
-        // each exit of this loop.
+        // Each 200 ms tick offers one 6400-byte frame of 16 kHz mono PCM16: 3200 samples, or 200 ms
+        // of audio. While sound is true every sample is 1500, otherwise the frame is silent.
+        // producers and stoppedProducers count each start and each exit of this loop.
         _validationLiveSource = async (live, token) =>
         {
             producers++;
@@ -501,8 +501,12 @@ public partial class MainWindow : System.Windows.Window
             {
                 while (!token.IsCancellationRequested)
                 {
-                    if (sound) await live.PublishPcmAsync(new byte[3_200], 16_000, 1, token);
-                    await Task.Delay(100, token);
+                    var frame = new byte[6_400];
+                    if (sound)
+                        for (var i = 0; i < frame.Length; i += 2)
+                            System.Buffers.Binary.BinaryPrimitives.WriteInt16LittleEndian(frame.AsSpan(i), 1500);
+                    live.Offer(frame);
+                    await Task.Delay(200, token);
                 }
             }
             finally
@@ -524,7 +528,7 @@ public partial class MainWindow : System.Windows.Window
                 PauseButton.IsEnabled,
                 "quiet_start_no_connection_manual_pause_available");
             check(_overlay.Visible && _overlay.Control.IsVisible &&
-                _overlay.Control.Future.Motion.Mode == FutureLightMode.Breathe,
+                _overlay.Control.Future.Motion.Mode == FutureLightMode.Paused,
                 "quiet_listening_has_visible_neutral_marker_not_idle_logo");
             // Turning sound on must open exactly one connection and send at least 400 ms, about
             // four buffers.
@@ -540,7 +544,7 @@ public partial class MainWindow : System.Windows.Window
             // The check at 6 s of silence and the following 4.5 s wait for Paused bracket the
             // 8-second threshold recorded in the report.
             await Task.Delay(6_000);
-            check(_live.Snapshot.State == LiveStreamState.Running,
+            check(_live.Snapshot.State == LiveStreamState.Streaming,
                 "silence_not_paused_before_eight_seconds");
             await WaitUntilAsync(() => _live.Snapshot.State == LiveStreamState.Paused, 4_500);
             // Records quota use and sent audio, waits 450 ms, then requires both unchanged while
@@ -589,7 +593,7 @@ public partial class MainWindow : System.Windows.Window
             // await completes and the second producer both starts and exits.
             var resumed = TogglePauseAsync();
             await WaitUntilAsync(() => !_paused && _live?.Snapshot.Health ==
-                StreamHealth.Ready, 5_000);
+                StreamHealth.Receiving, 5_000);
             StartClick(this, new System.Windows.RoutedEventArgs());
             await resumed;
             check(producers == 2 && stoppedProducers == 2 && !_paused &&

@@ -13,17 +13,11 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using ElroNix.AudioCapture;
-using ElroNix.AudioCapture.Diagnostics;
 using ElroNix.Core.Accounts;
-using ElroNix.Core.Configuration;
 using ElroNix.Core.Connectivity;
 using ElroNix.Core.Development;
-using ElroNix.Core.Diagnostics;
-using ElroNix.Core.Platform;
 using ElroNix.Core.Presentation;
 using ElroNix.Core.Protocol;
-using ElroNix.Core.Realtime;
 using ElroNix.Platform.Windows;
 using ElroNix.Windows.Overlay;
 using Microsoft.Win32;
@@ -117,7 +111,7 @@ public partial class MainWindow : Window
         await LoginAsync();
         AudioSourceBox.SelectedIndex = 0; // CI framework selection, not human capture permission.
         // The run task is kept in _run so the wait below can tell whether it ended early.
-        _run = RunCommunicationAsync(validate: false);
+        _run = RunCommunicationAsync(false);
         UpdateControls();
         var watch = System.Diagnostics.Stopwatch.StartNew();
         // Polls every 25 ms for at most 5 s, stopping early once the overlay shows a line or the
@@ -557,7 +551,7 @@ public partial class MainWindow : Window
             // their connection's profile or a fixed fallback name, and the mock uses its own fixed
             // name.
             var credentialProfile = _publicMode
-                ? _publicConnection?.CredentialProfile ?? "public-disconnected"
+                ? _publicConnection?.Endpoint.PublicCredentialProfile ?? "public-disconnected"
                 : _privateMode
                     ? _privateConnection?.CredentialProfile ?? "validation-private"
                     : "local-mock-v1";
