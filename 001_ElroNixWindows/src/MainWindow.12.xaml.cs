@@ -9,6 +9,7 @@ using System.Windows.Threading;
 
 using ElroNix.Core.Accounts;
 using ElroNix.Core.Audio;
+using ElroNix.Core.Connectivity;
 using ElroNix.Core.Development;
 using ElroNix.Core.Presentation;
 using ElroNix.Core.Protocol;
@@ -34,7 +35,7 @@ public partial class MainWindow : Window
     private bool _privateMode;
     private bool _backendModeReady;
     private bool _publicMode;
-    private PublicTranslationConnection _publicConnection;
+    private PublicBackendConnection _publicConnection;
     private AccountClient _mockAccount;
     private PrivateTranslationConnection _privateConnection;
     private CancellationTokenSource _privateConnectCancellation;
@@ -298,143 +299,5 @@ private async Task BubbleMaterialValidationAsync(string output)
         var bitmap = new RenderTargetBitmap(540, 75 * images.Count, 96, 96, PixelFormats.Pbgra32);
         bitmap.Render(sheet);
         SaveBitmap(bitmap, path);
-    }
-
-    private void LiveEvent(LiveStreamEvent item)
-    {
-        if (_live is null || _closing || item.Generation != _live.Snapshot.Generation)
-        {
-            return;
-        }
-
-        var acceptance = ((App)Application.Current).OperatorAcceptance;
-        if (acceptance is not null)
-        {
-            if (item.Event is ReadyEvent)
-            {
-                acceptance.Report.ReadySessions++;
-            }
-
-            if (item.Event is CaptionEvent reported)
-            {
-                acceptance.Report.CaptionEvents++;
-                if (reported.Text.Any(c => c >= '\u4e00' && c <= '\u9fff'))
-                {
-                    acceptance.Report.ChineseCaptionEvents++;
-                }
-
-                if (reported.IsFinal)
-                {
-                    acceptance.Report.FinalCaptionEvents++;
-                }
-
-                if (reported.SentenceId.StartsWith("mock-", StringComparison.Ordinal))
-                {
-                    acceptance.Report.MockDetected = true;
-                }
-            }
-        }
-
-        if (item.Event is ReadyEvent ready)
-        {
-            _liveGeneration = item.Generation;
-            _captions.BeginSession(ready.SessionId, true);
-            _overlay?.BeginConnection(ready.SessionId);
-            _overlay?.Captions(_captions.Captions);
-            SetOverlayState(OverlayState.Waiting);
-            CaptionPreview.Text = RemoteMode ? "等待新的字幕" : "等待新的模拟字幕";
-            CaptionKind.Text = "新连接";
-            return;
-        }
-
-        if (item.Generation != _liveGeneration)
-        {
-            return;
-        }
-
-        if (item.Event is CaptionEvent caption && _captions.Accept(caption))
-        {
-            CaptionPreview.Text = caption.Text;
-            CaptionKind.Text = CaptionLabel(caption.IsFinal);
-            _overlay?.Captions(_captions.Captions);
-            SetOverlayState(OverlayState.Live);
-            _overlay?.NewSubtitle(caption);
-            _historyLibrary?.Accept(caption, null);
-        }
-    }
-
-    private void UpdateLiveHealth(LiveTranslationController live, long baseSent, long baseRelay, int baseCaptions)
-    {
-        static string Age(double? seconds)
-        {
-            if (seconds is not { } value)
-            {
-                return "尚无";
-            }
-
-            return $"{value:0.0} 秒前";
-        }
-
-        if (!ReferenceEquals(_live, live) || _closing)
-        {
-            return;
-        }
-
-        var snapshot = live.Snapshot;
-        _lastSentAudioMs = baseSent + snapshot.SentMs;
-        _captionEvents = baseCaptions + snapshot.CaptionEvents;
-        SentLabel.Text = $"{_lastSentAudioMs / 1000d:0.0} 秒";
-        RelayLabel.Text = $"{(baseRelay + snapshot.ForwardedMs) / 1000d:0.0} 秒";
-        CaptionCountLabel.Text = _captionEvents.ToString();
-        HealthLabel.Text = snapshot.Health switch
-        {
-            StreamHealth.WaitingForAudio => snapshot.State == LiveStreamState.Idle
-                ? "静音已暂停连接，有声音自动继续"
-                : "等待播放声音",
-            StreamHealth.Connecting => "正在建立字幕连接",
-            StreamHealth.Recovering => "连接中断，正在有限次数恢复",
-            StreamHealth.RelayDelayed => "后台转发进度延迟",
-            StreamHealth.CaptionsStalled => "有声音，但字幕事件尚未更新",
-            StreamHealth.Healthy => "音频与字幕正在通信",
-            StreamHealth.AwaitingCaptions => RemoteMode ? "音频正在发送，等待字幕" : "音频正在发送，等待模拟字幕",
-            StreamHealth.Failed => "通信已停止",
-            _ => "已停止"
-        };
-        HealthDetail.Text =
-            $"最近音频 RMS {snapshot.Rms:0.000} · 音频包 {Age(snapshot.CaptureAgeSeconds)} · " +
-            $"转发进展 {Age(snapshot.RelayAgeSeconds)} · 字幕事件 {Age(snapshot.CaptionAgeSeconds)}\n" +
-            $"连接 {snapshot.Connections} 次 · 自动恢复 {snapshot.Recoveries} 次 · 丢弃旧音频 {snapshot.DroppedMs / 1000d:0.0} 秒；音量判断不等于人声识别。";
-        if (_stopping)
-        {
-            return;
-        }
-
-        if (snapshot.State is not (LiveStreamState.Stopped or LiveStreamState.Failed))
-        {
-            TranslationStatus.Text = snapshot.State switch
-            {
-                LiveStreamState.Idle => "字幕连接已结束，本地继续监听；有声音时自动建立新连接。",
-                LiveStreamState.Recovering => "正在等待恢复连接；等待期间的音频会被丢弃。",
-                LiveStreamState.Connecting => "正在建立新连接，随后只发送当前声音。",
-                LiveStreamState.Streaming => RemoteMode
-                    ? "正在发送播放声音并接收真实字幕。"
-                    : "本地监听与字幕连接进行中；字幕仍为模拟结果。",
-                _ => "本地监听中；等待播放声音。"
-            };
-        }
-
-        SetOverlayState(snapshot.Health switch
-        {
-            StreamHealth.WaitingForAudio => snapshot.State == LiveStreamState.Idle
-                ? OverlayState.Dormant
-                : OverlayState.Listening,
-            StreamHealth.Connecting => OverlayState.Connecting,
-            StreamHealth.Recovering => OverlayState.Recovering,
-            StreamHealth.RelayDelayed or StreamHealth.CaptionsStalled => OverlayState.Warning,
-            StreamHealth.Healthy => OverlayState.Live,
-            StreamHealth.Failed => OverlayState.Failed,
-            StreamHealth.Stopped => OverlayState.Stopped,
-            _ => OverlayState.Waiting
-        });
     }
 }
