@@ -31,6 +31,25 @@ public partial class MainWindow
     private async Task RunOperatorAcceptanceAsync(OperatorAcceptance operation)
     {
         var report = operation.Report;
+        // A passed check goes into the report; the first failed one throws with its name.
+        void Check(bool condition, string name)
+        {
+            if (!condition) throw new InvalidOperationException(name);
+            report.Checks.Add(name);
+        }
+        // Polls every 30 ms until the condition holds or the timeout passes, then checks it once
+        // more. With watchRun set, a finished run ends the wait early. The delays use the window's
+        // lifetime token, so closing the window ends the wait by throwing, not by failing a check.
+        async Task Until(Func<bool> condition, string name, int timeoutSeconds, bool watchRun)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(timeoutSeconds))
+            {
+                if (watchRun && _run is { IsCompleted: true }) break;
+                await Task.Delay(30, _lifetime.Token);
+            }
+            Check(condition(), name);
+        }
         WasapiOut? player = null;
         WaveFileReader? input = null;
         try

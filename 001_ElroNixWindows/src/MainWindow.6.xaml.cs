@@ -77,6 +77,55 @@ public partial class MainWindow : Window
             SaveBitmap(frame, output + $".icon-{frame.PixelWidth}.png");
 
         var nativeIcons = new List<object>();
+        // Reads the window's own small and large icons through WM_GETICON (sizes 0 and 1), saves
+        // each one and records it; a missing handle or an icon without the brand's dark and
+        // accent ink fails.
+        void VerifyWindowIcon(Window window, string name)
+        {
+            // Layout is updated first so the window has a handle and icons before they are queried.
+            window.UpdateLayout();
+            var hwnd = new WindowInteropHelper(window).Handle;
+            foreach (var size in new[] { 0, 1 })
+            {
+                var hIcon = NativeWindows.SendMessage(hwnd, 0x007f, size, 0);
+                Check(hIcon != 0, name + "_native_" + (size == 0 ? "title_small" : "taskbar_alt_tab_large"));
+                var native = Imaging.CreateBitmapSourceFromHIcon(hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                // Bgra32 bytes: blue, green, red, alpha. Dark ink is opaque with every channel
+                // below 90; accent ink is opaque with blue > red > green, each by more than 15.
+                var pixels = Pixels(new FormatConvertedBitmap(native, PixelFormats.Bgra32, null, 0));
+                var blueInk = 0;
+                var accentInk = 0;
+                for (var i = 0; i < pixels.Length; i += 4)
+                {
+                    if (pixels[i + 3] > 200 && pixels[i] < 90 && pixels[i + 1] < 90 && pixels[i + 2] < 90) blueInk++;
+                    if (pixels[i + 3] > 200 && pixels[i] > pixels[i + 2] + 15 && pixels[i + 2] > pixels[i + 1] + 15) accentInk++;
+                }
+                Check(blueInk > 5 && accentInk > 0, name + "_native_brand_pixels_" + size);
+                SaveBitmap(native, output + $".{name}-native-icon-{size}.png");
+                nativeIcons.Add(new { window = name, size, width = native.PixelWidth, height = native.PixelHeight, blueInk, accentInk });
+            }
+        }
+        // Polls every 25 ms for up to `seconds`. On timeout with an overlay, the failure carries a
+        // JSON snapshot of the light's state; otherwise Check fails with the plain name.
+        async Task FrameAsync(Func<bool> condition, string name, double seconds)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed.TotalSeconds < seconds)
+                await Task.Delay(25);
+            if (!condition() && _overlay is { } overlay)
+                throw new InvalidOperationException(name + " fixture flags: " + JsonSerializer.Serialize(new
+                {
+                    visible = overlay.Control.IsVisible,
+                    chip = FutureLightBox.IsChecked,
+                    frame = overlay.Control.Future.HasFrame,
+                    unavailable = overlay.Control.Future.RenderingUnavailable,
+                    clock = overlay.Control.Future.ClockRunning,
+                    submitted = overlay.Control.Future.SubmittedFrames,
+                    grid = overlay.Control.Future.LastGrid,
+                    mode = overlay.Control.Future.Motion.Mode.ToString()
+                }));
+            Check(condition(), name);
+        }
 
         // The same icon check runs on the main, login, history and private-account windows. The
         // main window is checked again after a hide and show, to prove the icon survives
