@@ -85,6 +85,131 @@ public sealed class LiveTranslationController
 
     public void Abort() { lock (_sync) _session?.Abort(); }
 
+    /// <summary>
+    /// Runs the stream until cancelled. It takes the offered frames; opens a session when there is sound (at once
+    /// without PauseOnSilence) and sends the frames captured after it is ready; closes it gracefully after
+    /// SilenceAfter of quiet (Paused, still listening) and opens a new one when sound returns; recovers from the
+    /// failures <see cref="Recoverable"/> names, at most MaximumRecoveries times within RecoveryWindow, after
+    /// RetryDelay (Recovering). Cancellation stops the session gracefully (Stopped); any other failure ends the
+    /// run in Failed and is thrown ("recovery_exhausted" once recoveries are used up).
+    /// </summary>
+    public async Task RunAsync(CancellationToken cancellation)
+    {
+        if (Interlocked.Exchange(ref _started, 1) != 0) throw new InvalidOperationException("A live stream runs once.");
+        SetState(LiveStreamState.Streaming);
+        try
+        {
+            var reported = _time.GetTimestamp();
+            while (true)
+            {
+                try { await StepAsync(cancellation).ConfigureAwait(false); }
+                catch (BackendException failure) when (Recoverable(failure.Code))
+                { await RecoverAsync(cancellation).ConfigureAwait(false); }
+                if (_time.GetElapsedTime(reported) >= _options.TickInterval)
+                {
+                    reported = _time.GetTimestamp();
+                    _progress?.Invoke(Snapshot);
+                }
+            }
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+            Volatile.Write(ref _accepting, 0);
+            DiscardQueued();
+            try { await CloseSessionAsync(graceful: true).ConfigureAwait(false); }
+            catch { SetState(LiveStreamState.Failed); throw; }
+            SetState(LiveStreamState.Stopped);
+        }
+        catch
+        {
+            Volatile.Write(ref _accepting, 0);
+            try { await CloseSessionAsync(graceful: false).ConfigureAwait(false); } catch { } // the run's failure is what counts
+            DiscardQueued();
+            SetState(LiveStreamState.Failed);
+            throw;
+        }
+    }
+
+    private async Task StepAsync(CancellationToken cancellation)
+    {
+        cancellation.ThrowIfCancellationRequested();
+        TranslationSession? session; LiveStreamState state; bool sound;
+        var now = _time.GetTimestamp();
+        lock (_sync) { session = _session; state = _state; sound = RecentSound(now); }
+        if (state == LiveStreamState.Recovering)
+        {
+            DiscardQueued();
+            if (now < _retryAt) { await WaitAsync(null, cancellation).ConfigureAwait(false); return; }
+        }
+        if (session is null)
+        {
+            if (state == LiveStreamState.Recovering || sound || !_options.PauseOnSilence)
+            {
+                await OpenSessionAsync(cancellation).ConfigureAwait(false);
+                lock (_sync) _quietBoundary = _notBefore;
+                return;
+            }
+            while (_frames.Reader.TryRead(out _)) { } // listening: quiet audio is not sent
+            await WaitAsync(null, cancellation).ConfigureAwait(false);
+            return;
+        }
+        EnsureConnectionUsable();
+        if (session.Completion.IsCompleted)
+            throw session.Completion.Exception?.InnerException as BackendException ?? new BackendException("connection_closed");
+        while (_frames.Reader.TryRead(out var frame))
+        {
+            if (frame.At < _notBefore) { Interlocked.Add(ref _dropped, frame.Pcm.Length / 32); continue; }
+            // Not cancelled mid-write: a cancelled WebSocket write would drop the connection before the graceful stop.
+            await session.SendAudioAsync(frame.Pcm, CancellationToken.None).ConfigureAwait(false);
+            lock (_sync) _firstSentAt ??= _time.GetTimestamp();
+        }
+        now = _time.GetTimestamp();
+        bool stalled, quiet;
+        lock (_sync)
+        {
+            if (_soundAt > _quietBoundary) _quietBoundary = _soundAt.Value;
+            stalled = session.SentAudioMs > session.ForwardedAudioMs &&
+                Age(_relayAt ?? _firstSentAt, now) >= _options.RelayFailureAfter.TotalSeconds;
+            quiet = _options.PauseOnSilence && _time.GetElapsedTime(_quietBoundary, now) >= _options.SilenceAfter;
+        }
+        if (stalled) throw new BackendException("relay_stalled");
+        if (quiet)
+        {
+            await CloseSessionAsync(graceful: true).ConfigureAwait(false);
+            SetState(LiveStreamState.Paused);
+            return;
+        }
+        await WaitAsync(session, cancellation).ConfigureAwait(false);
+    }
+
+    /// <summary>Waits for a frame, the end of the session or one tick.</summary>
+    private async Task WaitAsync(TranslationSession? session, CancellationToken cancellation)
+    {
+        using var wake = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        var tick = Task.Delay(_options.TickInterval, _time, wake.Token);
+        var frame = _frames.Reader.WaitToReadAsync(wake.Token).AsTask();
+        await Task.WhenAny(tick, frame, session?.Completion ?? tick).ConfigureAwait(false);
+        wake.Cancel();
+        cancellation.ThrowIfCancellationRequested();
+    }
+
+    private async Task RecoverAsync(CancellationToken cancellation)
+    {
+        await CloseSessionAsync(graceful: false).ConfigureAwait(false);
+        DiscardQueued();
+        cancellation.ThrowIfCancellationRequested();
+        var now = _time.GetTimestamp();
+        lock (_sync)
+        {
+            while (_retries.TryPeek(out var at) && _time.GetElapsedTime(at, now) >= _options.RecoveryWindow) _retries.Dequeue();
+            if (_retries.Count >= _options.MaximumRecoveries) throw new BackendException("recovery_exhausted");
+            _retries.Enqueue(now);
+            _recoveries++;
+            _retryAt = now + (long)(_options.RetryDelay.TotalSeconds * _time.TimestampFrequency);
+        }
+        SetState(LiveStreamState.Recovering);
+    }
+
     private async Task OpenSessionAsync(CancellationToken cancellationToken)
     {
         SetState(LiveStreamState.Connecting);

@@ -1,7 +1,10 @@
 namespace ElroNix.Core.Translation;
 
-/// <summary>State of one <see cref="TranslationSession"/>.</summary>
-public enum SessionState { Created, Connecting, Streaming, Stopping, Paused, Stopped, Error }
+/// <summary>
+/// State of one <see cref="TranslationSession"/>: Paused is the end after a confirmed stop (audio settled; a resume
+/// opens a new session), Error any other end.
+/// </summary>
+public enum SessionState { Created, Connecting, Streaming, Stopping, Paused, Error }
 
 /// <summary>State of the live controller; Paused is the silence pause (connection closed, still listening).</summary>
 public enum LiveStreamState { Stopped, Connecting, Streaming, Paused, Recovering, Failed }
