@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Threading;
+using ElroNix.Audio.Windows;
 using ElroNix.Core;
 
 namespace ElroNix.Windows;
@@ -81,6 +82,15 @@ internal sealed class OperatorAcceptance
             if (Interlocked.CompareExchange(ref _admittedFrames, current + 1, current)
                 == current) return true;
         }
+    }
+
+    // the capture's input format, as the device delivers it before the
+    // conversion to 16 kHz mono PCM16.
+    internal void RecordCapture(CaptureStatistics statistics)
+    {
+        Report.InputSampleRate = statistics.InputSampleRate;
+        Report.InputChannels = statistics.InputChannels;
+        Report.InputBits = statistics.InputBits;
     }
 
     internal void Write(string status, string stage)

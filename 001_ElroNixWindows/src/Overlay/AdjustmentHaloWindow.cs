@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using ElroNix.Windows.Interop;
 
 namespace ElroNix.Windows.Overlay;
 

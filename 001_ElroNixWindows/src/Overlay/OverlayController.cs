@@ -110,6 +110,7 @@ internal sealed class OverlayController : IDisposable
         Display.SetCaptions(_displayTimeline.Captions);
     }
     internal void PreviewCaptions(IReadOnlyList<CaptionEvent> captions) => Display.SetCaptions(captions);
+    internal void PreviewCaptions(CaptionEvent caption) => PreviewCaptions([caption]);
     private void RefreshExpiredCaptions()
     {
         if (_displayTimeline.Expire()) Display.ExpireCaptions();
@@ -117,7 +118,7 @@ internal sealed class OverlayController : IDisposable
     }
     internal void Preferences(SubtitlePreferences preferences)
     {
-        _preferences = preferences.Bounded(); Display.Preferences(_preferences);
+        _preferences = preferences.Bounded(); Display.Preferences(_preferences); Control.PreferencesValue = _preferences;
         Control.DoubleClickAdjust = preferences.DoubleClickAdjust;
         Control.SetFuture(preferences.FutureLightEnabled, preferences.FutureLightSizePercent);
         PositionControl();
@@ -126,6 +127,7 @@ internal sealed class OverlayController : IDisposable
     private void CommitPlacement()
     {
         _preferences = _preferences with { Left = Display.Left, Top = Display.Top, Width = Display.ActualWidth, Height = Display.ActualHeight, WidthAutomatic = _preferences.WidthAutomatic && Math.Abs(Display.ActualWidth - _preferences.Width) < .5 };
+        Control.PreferencesValue = _preferences;
         PreferencesCommitted?.Invoke(_preferences);
     }
     internal void BeginConnection(string connection)
@@ -154,8 +156,8 @@ internal sealed class OverlayController : IDisposable
         _accepting = state is OverlayState.Waiting or OverlayState.Live && !string.IsNullOrEmpty(_connection);
         var text = state switch { OverlayState.Connecting => "连接中", OverlayState.Waiting => privateBackend ? "等待字幕" : "等待模拟字幕", OverlayState.Live => privateBackend ? "字幕更新" : "模拟字幕更新", OverlayState.Paused => "已暂停，采集与会话均已停止", OverlayState.WaitingSound => "等待声音，有声音自动继续", OverlayState.Recovering => "正在恢复字幕连接", OverlayState.Warning => "通信或字幕有延迟，请查看主界面", OverlayState.Stopping => "正在停止", OverlayState.Failed => "出现错误，请查看主界面", _ => "已停止" };
         Display.SetStatus(text, privateBackend);
-        var activity = state switch { OverlayState.Failed => SubtitleActivityState.Failed, OverlayState.Connecting or OverlayState.WaitingSound or OverlayState.Recovering => SubtitleActivityState.Connecting, OverlayState.Paused or OverlayState.SilencePaused => SubtitleActivityState.Paused, OverlayState.Warning or OverlayState.Restricted => SubtitleActivityState.Warning, OverlayState.Stalled => SubtitleActivityState.Stalled, OverlayState.Waiting => SubtitleActivityState.Waiting, OverlayState.Live => SubtitleActivityState.Active, _ => SubtitleActivityState.Stopped };
-        var feature = activity switch { SubtitleActivityState.Stopped => FutureLightMode.Off, SubtitleActivityState.Failed => FutureLightMode.Error, SubtitleActivityState.Paused => FutureLightMode.Paused, SubtitleActivityState.Warning => FutureLightMode.Warning, SubtitleActivityState.Stalled => FutureLightMode.Stalled, SubtitleActivityState.Connecting => FutureLightMode.Idle, _ => string.IsNullOrEmpty(_connection) ? FutureLightMode.Idle : FutureLightMode.Listening };
+        var activity = state switch { OverlayState.Failed => SubtitleActivityState.Failed, OverlayState.Connecting or OverlayState.WaitingSound or OverlayState.Recovering => SubtitleActivityState.Connecting, OverlayState.Paused or OverlayState.SilencePaused => SubtitleActivityState.Paused, OverlayState.Warning or OverlayState.Restricted => SubtitleActivityState.Restricted, OverlayState.Stalled => SubtitleActivityState.Stalled, OverlayState.Waiting => SubtitleActivityState.Waiting, OverlayState.Live => SubtitleActivityState.Receiving, _ => SubtitleActivityState.Idle };
+        var feature = activity switch { SubtitleActivityState.Idle => FutureLightMode.Off, SubtitleActivityState.Failed => FutureLightMode.Error, SubtitleActivityState.Paused => FutureLightMode.Paused, SubtitleActivityState.Restricted => FutureLightMode.Warning, SubtitleActivityState.Stalled => FutureLightMode.Stalled, SubtitleActivityState.Connecting => FutureLightMode.Idle, _ => string.IsNullOrEmpty(_connection) ? FutureLightMode.Idle : FutureLightMode.Listening };
         if (state == OverlayState.WaitingSound) feature = FutureLightMode.Paused;
         Control.SetState(activity, feature);
     }

@@ -208,7 +208,7 @@ internal static class OverlayValidation
                 foreach (var sample in new[] { "甲乙丙丁戊，己庚辛壬癸。", "甲乙丙丁（戊己庚辛壬）。", "甲乙丙丁“戊己庚辛”。", "甲乙👩\u200D💻é，丙丁。" })
                 {
                     var lineWidth = SubtitleTypography.Measure("甲乙丙丁戊", font, dpi).WidthIncludingTrailingWhitespace + 0.1;
-                    var punctuated = SubtitleLineLayout.Build([new CaptionEvent("punctuation", "fixed", sample, true)], lineWidth, font, dpi, maxLines: 6);
+                    var punctuated = SubtitleLineLayout.Build([new CaptionEvent("punctuation", "fixed", sample, true)], lineWidth, font, dpi, rows: 6);
                     Check("punctuation_not_orphaned_" + dpi + "_" + font + "_" + sample.Length,
                         string.Concat(punctuated.Select(line => line.Text)) == sample
                         && punctuated.All(line =>
@@ -268,10 +268,10 @@ internal static class OverlayValidation
         NativeWindows.Place(display.Handle, baseline);
         display.UpdateLayout();
         var unicodeLines = SubtitleLineLayout.Build([new CaptionEvent("script", "emoji",
-            string.Concat(Enumerable.Repeat("中文👩\u200D💻é ", 25)), true)], 180, 28, 1, maxLines: 3);
+            string.Concat(Enumerable.Repeat("中文👩\u200D💻é ", 25)), true)], 180, 28, 1, rows: 3);
         Check("wrapping_three_lines_preserves_unicode_clusters", unicodeLines.Count == 3 &&
             unicodeLines.All(line => !line.Text.EnumerateRunes().Any(r => r.Value == 0xFFFD)));
-        var largeLines = SubtitleLineLayout.Build([new CaptionEvent("script", "long", "a" + new string('́', 5000), true)], 180, 28, 1, maxLines: 3);
+        var largeLines = SubtitleLineLayout.Build([new CaptionEvent("script", "long", "a" + new string('́', 5000), true)], 180, 28, 1, rows: 3);
         Check("abnormal_combining_cluster_is_bounded", largeLines.Count <= 3 &&
             largeLines.Sum(line => line.Text.Length) <= 4097);
 
@@ -315,7 +315,7 @@ internal static class OverlayValidation
         foreach (var dpi in new[] { 1D, 1.25, 1.5, 2D })
         {
             var words = SubtitleTypography.Measure("alpha beta", 20, dpi).WidthIncludingTrailingWhitespace + 0.1;
-            var latin = SubtitleLineLayout.Build([new CaptionEvent("synthetic", "words", "alpha beta gamma delta", true)], words, 20, dpi, maxLines: 6);
+            var latin = SubtitleLineLayout.Build([new CaptionEvent("synthetic", "words", "alpha beta gamma delta", true)], words, 20, dpi, rows: 6);
             Check("latin_word_boundary_at_dpi_" + dpi, latin.All(line => line.Text.Split(' ').All(word => new[] { "alpha", "beta", "gamma", "delta" }.Contains(word))));
             Check("same_font_metrics_and_rendering_at_dpi_" + dpi, latin.All(line => SubtitleTypography.Measure(line.Text, 20, dpi).WidthIncludingTrailingWhitespace <= words));
         }

@@ -32,6 +32,25 @@ sealed class StatusControlWindow:Window
  internal nint Handle=>new WindowInteropHelper(this).Handle;
  internal event Action? EditRequested,StartRequested,StopRequested,MainRequested,ExitRequested,MenuOpening;
  internal bool DoubleClickAdjust{get;set;}
+ /// <summary>The overlay preferences last applied or committed by the controller.</summary>
+ internal SubtitlePreferences PreferencesValue{get;set;}=new();
+ internal StatusControlWindow()
+ {
+  WindowStyle=WindowStyle.None;AllowsTransparency=true;ResizeMode=ResizeMode.NoResize;ShowInTaskbar=false;ShowActivated=false;Topmost=true;
+  // Nearly transparent rather than transparent: a layered window passes clicks through pixels of alpha 0.
+  Background=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(1,0,0,0));
+  Width=Height=24;Title="ElroNix 字幕状态";Icon=ProductBrand.WindowIcon;
+  _ring=new SubtitleRingVisual();Future=new FutureLightVisual{Visibility=Visibility.Collapsed};
+  var host=new Grid();host.Children.Add(_ring);host.Children.Add(Future);Content=host;
+  StartItem.Header="开始字幕";StopItem.Header="停止字幕";ExitItem.Header="退出 ElroNix";
+  var editItem=new MenuItem{Header="调整字幕位置"};var mainItem=new MenuItem{Header="打开主界面"};
+  StartItem.Click+=HandleStartClick;StopItem.Click+=HandleStopClick;editItem.Click+=HandleEditClick;mainItem.Click+=HandleMainClick;ExitItem.Click+=HandleExitClick;
+  TransportMenu=new ContextMenu{PlacementTarget=this,Placement=System.Windows.Controls.Primitives.PlacementMode.MousePoint};
+  foreach(var item in new Control[]{StartItem,StopItem,new Separator(),editItem,mainItem,new Separator(),ExitItem})TransportMenu.Items.Add(item);
+  _visibilityPoll=new DispatcherTimer(DispatcherPriority.Background){Interval=TimeSpan.FromMilliseconds(500)};_visibilityPoll.Tick+=HandlePollTick;
+  SourceInitialized+=HandleSourceInitialized;StateChanged+=HandleStateChanged;IsVisibleChanged+=HandleVisibleChanged;
+  MouseRightButtonUp+=HandleRightButtonUp;ContextMenuOpening+=HandleMenuOpening;
+ }
  internal void SetState(SubtitleActivityState state,FutureLightMode mode){_ring.State(state);Future.Configure(mode);AutomationProperties.SetName(this,"ElroNix："+state);}
  internal void SetTransport(bool canStart,bool canStop)=>(StartItem.IsEnabled,StopItem.IsEnabled)=(canStart,canStop);
  internal void SetFuture(bool enabled,int percent=100)

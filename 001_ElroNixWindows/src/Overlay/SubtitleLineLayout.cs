@@ -65,7 +65,7 @@ internal static class SubtitleLineLayout
                     }
                     var rawText = string.Concat(elements[cursor..end]);
                     var text2 = rawText.TrimEnd();
-                    if (text2.Length > 0) lines.Add(new SubtitleVisualLine(text2, caption.IsFinal));
+                    if (text2.Length > 0) lines.Add(new SubtitleVisualLine(text2, caption.IsFinal) { CaptureWidth = SubtitleTypography.Measure(text2, fontSize, pixelsPerDip).WidthIncludingTrailingWhitespace });
                     cursor = end;
                 }
             }

@@ -9,7 +9,7 @@ internal sealed class SubtitleRingVisual:FrameworkElement,IDisposable{
     readonly SubtitleRingMotion _motion;
     readonly System.Windows.Threading.DispatcherTimer _timer;
     double _last,_changed;
-    internal SubtitleRingVisual(){_motion=new(SubtitleActivityState.Starting);_last=FutureLightVisual.Now;Width=Height=24;IsHitTestVisible=false;
+    internal SubtitleRingVisual(){_motion=new(SubtitleActivityState.Idle);_last=FutureLightVisual.Now;Width=Height=24;IsHitTestVisible=false;
         _timer=new(System.Windows.Threading.DispatcherPriority.Render){Interval=TimeSpan.FromSeconds(1.0/30.0)};
         _timer.Tick+=(_,_)=>{Advance();InvalidateVisual();if(_motion.Sample.Omega<.001&&FutureLightVisual.Now-_changed>.6)_timer.Stop();};
         IsVisibleChanged+=(_,_)=>Lifetime();
