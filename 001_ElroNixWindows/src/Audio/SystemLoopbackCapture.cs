@@ -25,8 +25,9 @@ public sealed class SystemLoopbackCapture
         try
         {
             using var enumerator = new MMDeviceEnumerator();
-            var defaultId = enumerator.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)
-                ? enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).ID : null;
+            string? defaultId = null;
+            if (enumerator.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
+                using (var preferred = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)) defaultId = preferred.ID;
             var devices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)
                 .Select(device => new OutputDevice(device)).OrderBy(device => device.Id != defaultId).ToArray();
             return devices.Length > 0 ? devices : throw AudioCaptureException.NoOutputDevice();

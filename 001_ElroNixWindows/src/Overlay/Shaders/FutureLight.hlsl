@@ -54,7 +54,8 @@ float4 futureLightFragment(float4 position : SV_Position) : SV_Target
     colour = lerp(colour, float3(0.80, 0.83, 0.88), neutral);
 
     // Connecting: a bright band that sweeps along the capsule.
-    float band = connect * exp(-pow((frac(uv.x - phase * 0.5) - 0.5) * 6.0, 2.0)) * core;
+    float sweep = (frac(uv.x - phase * 0.5) - 0.5) * 6.0;
+    float band = connect * exp(-sweep * sweep) * core;
     float light = saturate((glow + spark) * bright * gain + band);
     float3 rgb = saturate(colour * light + band * 0.4);
     float alpha = shape * saturate(max(light, max(rgb.r, max(rgb.g, rgb.b))) + shell * 0.35);
