@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             await ReleasePrivateConnectionAsync();
             _account = null!;
             _privateConnection = await PrivateTranslationConnection.ConnectAsync(
-                ((App)Application.Current).PrivateAccountDirectory, IsValidation, cancellation.Token);
+                ((App)Application.Current).PrivateAccountDirectory, IsValidation, profile => new CredentialTokenStore(profile), cancellation.Token);
             _account = _privateConnection.Account;
             EmailBox.Text = _account.Snapshot.User?.Email ?? "";
             // Polls every 250 ms at background priority. It does nothing while the connection is

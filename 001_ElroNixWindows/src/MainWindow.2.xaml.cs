@@ -179,7 +179,10 @@ public partial class MainWindow
             }
             else
             {
-                _publicConnection = await PublicBackendConnection.ConnectAsync(PublicAddressBox.Text.Trim(), IsValidation, cancellation.Token);
+                // A validation run stops here, before any credential or network use.
+                if (IsValidation) throw new BackendException("private_validation_blocked");
+                _publicConnection = await PublicBackendConnection.ConnectAsync(BackendEndpoint.PublicHttps(new Uri(PublicAddressBox.Text.Trim())),
+                    profile => new CredentialTokenStore(profile), cancellation.Token);
                 _account = _publicConnection.Account;
             }
             // Prefills the email box from the user of a restored session.

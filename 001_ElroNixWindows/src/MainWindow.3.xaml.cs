@@ -173,7 +173,7 @@ public partial class MainWindow : Window
             NativeWindows.Move(_overlay.Display.Handle, x, y);
             // Records both the committed position and the clamped one, so any difference shows
             // where keepVisible moved the overlay.
-            placements.Add(new { committed.X, committed.Y, finalX = x, finalY = y });
+            placements.Add(new { committed.Left, committed.Top, finalX = x, finalY = y });
             File.WriteAllText(output + ".json", JsonSerializer.Serialize(new { startBounds = new { start.X, start.Y, start.Width, start.Height }, placements },
                 new JsonSerializerOptions { WriteIndented = true }));
         }

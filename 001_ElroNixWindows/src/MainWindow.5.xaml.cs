@@ -132,6 +132,7 @@ public partial class MainWindow : Window
 
     private sealed class PrivateFixtureCodeHandler : DelegatingHandler
     {
+        internal PrivateFixtureCodeHandler(Uri allowedUri) : base(ElroNix.Core.Protocol.BackendTransport.CreateHandler()) => AllowedUri = allowedUri;
         /// <summary>
         /// Must be set before the first send, since the guard below dereferences it.
         /// </summary>
