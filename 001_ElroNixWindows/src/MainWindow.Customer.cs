@@ -8,7 +8,6 @@
 using System.Windows.Threading;
 using ElroNix.Core.Connectivity;
 using ElroNix.Core.Protocol;
-using ElroNix.Platform.Windows;
 
 namespace ElroNix.Windows;
 
