@@ -22,7 +22,10 @@ public partial class MainWindow
     /// </summary>
     private async Task StartBackendAsync(string executable)
     {
-        _backend = await LocalMockBackend.StartAsync(executable, _lifetime.Token);
+        // The service keeps this profile's mock accounts beside its other data, so a saved login
+        // survives the next start.
+        _backend = await LocalMockBackend.StartAsync(executable,
+            Path.Combine(((App)Application.Current).ProfileDirectory, "mock-backend-state.json"), _lifetime.Token);
         _tokenStore = new CredentialTokenStore(((App)Application.Current).Profile + "/local-mock-v1");
         _mockAccount = new AccountClient(_backend.Endpoint, _http, _tokenStore);
         var saved = await _tokenStore.LoadAsync(_lifetime.Token);

@@ -164,12 +164,24 @@ public sealed class AccountTests(MockService mock) : IClassFixture<MockService>
     }
 
     [Fact]
-    public async Task MockServiceProcessEndsOnDisposeAndAFailedStartIsReported()
+    public async Task MockServiceKeepsASavedLoginAcrossARestartEndsOnDisposeAndReportsAFailedStart()
     {
-        var backend = await LocalMockBackend.StartAsync(MockService.StubPath);
+        var state = Path.Combine(Path.GetTempPath(), "livesubd-" + Guid.NewGuid().ToString("N"), "state.json");
+        var store = new MemoryTokenStore();
+        var backend = await LocalMockBackend.StartAsync(MockService.StubPath, state);
+        var account = new AccountClient(backend.Endpoint, mock.Http, store);
+        await account.VerifyAsync("kept@example.test", (await account.RequestCodeAsync("kept@example.test")).DevCode!);
         using var process = Process.GetProcessById(backend.ProcessId);
         await backend.DisposeAsync();
         Assert.True(process.HasExited);
+
+        await using (var restarted = await LocalMockBackend.StartAsync(MockService.StubPath, state))
+        {
+            var restored = new AccountClient(restarted.Endpoint, mock.Http, store);
+            await restored.RestoreAsync();
+            Assert.Equal("kept@example.test", restored.Snapshot.User!.Email);
+        }
+        Directory.Delete(Path.GetDirectoryName(state)!, true);
 
         var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => LocalMockBackend.StartAsync(typeof(AccountClient).Assembly.Location));
         Assert.Contains("未能启动", failure.Message);

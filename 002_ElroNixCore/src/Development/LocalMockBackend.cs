@@ -30,9 +30,10 @@ public sealed class LocalMockBackend : IAsyncDisposable
 
     /// <summary>
     /// Starts the service at <paramref name="path"/> (its executable, or its .dll run by dotnet) and
-    /// returns once it answers on the port it reports on its first output line.
+    /// returns once it answers on the port it reports on its first output line. With
+    /// <paramref name="stateFile"/>, the service keeps its accounts and logins there across restarts.
     /// </summary>
-    public static async Task<LocalMockBackend> StartAsync(string path, CancellationToken cancellation = default)
+    public static async Task<LocalMockBackend> StartAsync(string path, string? stateFile = null, CancellationToken cancellation = default)
     {
         path = Path.GetFullPath(path);
         if (!File.Exists(path)) throw new FileNotFoundException("本地模拟后台不存在。", path);
@@ -46,6 +47,7 @@ public sealed class LocalMockBackend : IAsyncDisposable
         if (dll) start.ArgumentList.Add(path);
         start.ArgumentList.Add("--port");
         start.ArgumentList.Add("0");
+        if (stateFile is not null) { start.ArgumentList.Add("--state"); start.ArgumentList.Add(Path.GetFullPath(stateFile)); }
 
         var job = OwnedProcessJob.Create();
         Process? process = null;
