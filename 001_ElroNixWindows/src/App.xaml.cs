@@ -63,11 +63,15 @@ public partial class App : Application
         main.Activate();
     }
 
-    /// <summary>Stops listening for second launches and gives up the instance, so a new launch can start.</summary>
+    /// <summary>
+    /// Stops listening for second launches and gives up the instance, so a new launch can start. It
+    /// always yields to the dispatcher, so the main window's second Close never runs inside its
+    /// own Closing event.
+    /// </summary>
     internal async Task ReleaseInstanceAsync()
     {
         _released.Set();
-        await _activations;
+        await _activations.ConfigureAwait(ConfigureAwaitOptions.ContinueOnCapturedContext | ConfigureAwaitOptions.ForceYielding);
         _instance?.Dispose();
         _instance = null;
     }
