@@ -68,7 +68,12 @@ public partial class MainWindow
             if (acceptance is not null && !acceptance.AdmitCaptureFrame()) cancellation.Cancel();
             else live.OfferCaptured(data, elapsed);
             return Task.CompletedTask;
-        }, statistics => { _audioStarted?.TrySetResult(); ((App)WpfApplication.Current).OperatorAcceptance?.RecordCapture(statistics); }, cancellation.Token);
+        }, statistics =>
+        {
+            _audioStarted?.TrySetResult(); ((App)WpfApplication.Current).OperatorAcceptance?.RecordCapture(statistics);
+            // The capture thread hands the device format to the health panel through the dispatcher.
+            Dispatcher.InvokeAsync(() => { if (ReferenceEquals(_live, live) && !_closing) AudioStats.Text = $"设备输入：{statistics.InputSampleRate} Hz · {statistics.InputChannels} 声道 · {statistics.InputBits} 位；输出：16 kHz 单声道 PCM16"; });
+        }, cancellation.Token);
         var failed = false;
         Exception? captureFailure = null; Exception? translationFailure = null;
         try

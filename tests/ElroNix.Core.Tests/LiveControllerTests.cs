@@ -27,7 +27,7 @@ public sealed class LiveControllerTests(MockService mock) : IClassFixture<MockSe
         var feed = FeedAsync(live, () => sound, stop.Token);
 
         await Task.Delay(600);
-        Assert.Equal((0, StreamHealth.WaitingSound), (live.Snapshot.Connections, live.Snapshot.Health));
+        Assert.Equal((0, LiveStreamState.Listening, StreamHealth.WaitingSound), (live.Snapshot.Connections, live.Snapshot.State, live.Snapshot.Health));
         sound = true;
         await Until(() => live.Snapshot is { Connections: 1, State: LiveStreamState.Streaming, CaptionEvents: > 0 });
         sound = false;

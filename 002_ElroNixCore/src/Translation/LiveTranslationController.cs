@@ -86,8 +86,8 @@ public sealed class LiveTranslationController
     public void Abort() { lock (_sync) _session?.Abort(); }
 
     /// <summary>
-    /// Runs the stream until cancelled. It takes the offered frames; opens a session when there is sound (at once
-    /// without PauseOnSilence) and sends the frames captured after it is ready; closes it gracefully after
+    /// Runs the stream until cancelled. It takes the offered frames; listens until there is sound, then opens a
+    /// session (at once without PauseOnSilence) and sends the frames captured after it is ready; closes it gracefully after
     /// SilenceAfter of quiet (Paused, still listening) and opens a new one when sound returns; recovers from the
     /// failures <see cref="Recoverable"/> names, at most MaximumRecoveries times within RecoveryWindow, after
     /// RetryDelay (Recovering). Cancellation stops the session gracefully (Stopped); any other failure ends the
@@ -96,7 +96,7 @@ public sealed class LiveTranslationController
     public async Task RunAsync(CancellationToken cancellation)
     {
         if (Interlocked.Exchange(ref _started, 1) != 0) throw new InvalidOperationException("A live stream runs once.");
-        SetState(LiveStreamState.Streaming);
+        SetState(LiveStreamState.Listening);
         try
         {
             var reported = _time.GetTimestamp();

@@ -6,8 +6,11 @@ namespace ElroNix.Core.Translation;
 /// </summary>
 public enum SessionState { Created, Connecting, Streaming, Stopping, Paused, Error }
 
-/// <summary>State of the live controller; Paused is the silence pause (connection closed, still listening).</summary>
-public enum LiveStreamState { Stopped, Connecting, Streaming, Paused, Recovering, Failed }
+/// <summary>
+/// State of the live controller; Listening is a run that has opened no connection yet (waiting for sound),
+/// Paused the silence pause (connection closed, still listening).
+/// </summary>
+public enum LiveStreamState { Stopped, Listening, Connecting, Streaming, Paused, Recovering, Failed }
 
 /// <summary>What the health panel shows for a live stream.</summary>
 public enum StreamHealth
