@@ -39,7 +39,7 @@ public sealed class SystemLoopbackCapture
     /// Captures the device (the default playback device when <paramref name="deviceId"/> is null)
     /// until <paramref name="cancellation"/> is cancelled, handing each frame and its capture
     /// timestamp to <paramref name="onAudio"/>; <paramref name="onStatistics"/> gets the input
-    /// format once sound first arrives.
+    /// format once capture has started (a silent device delivers no frames at all).
     /// </summary>
     public async Task FeedTimestampedAsync(string? deviceId, Func<ReadOnlyMemory<byte>, long, Task> onAudio,
         Action<CaptureStatistics> onStatistics, CancellationToken cancellation)
@@ -65,12 +65,9 @@ public sealed class SystemLoopbackCapture
             capture.RecordingStopped += (_, e) => frames.Writer.TryComplete(cancellation.IsCancellationRequested ? null : AudioCaptureException.DeviceUnavailable(e.Exception));
             try { capture.StartRecording(); }
             catch (COMException error) { throw AudioCaptureException.DeviceUnavailable(error); }
-            var reported = false;
+            onStatistics(new CaptureStatistics(format.SampleRate, format.Channels, format.BitsPerSample));
             await foreach (var (frame, capturedAt) in frames.Reader.ReadAllAsync(cancellation).ConfigureAwait(false))
-            {
-                if (!reported) { reported = true; onStatistics(new CaptureStatistics(format.SampleRate, format.Channels, format.BitsPerSample)); }
                 await onAudio(frame, capturedAt).ConfigureAwait(false);
-            }
             cancellation.ThrowIfCancellationRequested();
         }
         finally
