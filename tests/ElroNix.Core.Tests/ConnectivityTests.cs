@@ -104,8 +104,8 @@ public sealed class ConnectivityTests : IDisposable
         var blocked = await Assert.ThrowsAsync<BackendException>(() => PrivateTranslationConnection.ConnectAsync(_directory, true, Store));
         Assert.Equal("private_validation_blocked", blocked.Code);
         File.Delete(Path.Combine(_directory, "connection.json"));
-        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => PrivateTranslationConnection.ConnectAsync(_directory, false, Store));
-        Assert.Contains("私有账号设置", missing.Message);
+        var missing = await Assert.ThrowsAsync<BackendException>(() => PrivateTranslationConnection.ConnectAsync(_directory, false, Store));
+        Assert.Equal("private_configuration_required", missing.Code);
         Assert.Equal(0, stores);
     }
 }

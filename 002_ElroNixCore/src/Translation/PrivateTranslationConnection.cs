@@ -36,7 +36,7 @@ public sealed class PrivateTranslationConnection : IAsyncDisposable
     {
         if (validation) throw new BackendException("private_validation_blocked");
         var settings = new PrivateConnectionFile(Path.Combine(accountDirectory, "connection.json")).Load()
-            ?? throw new InvalidOperationException("请先在私有账号设置中配置 SSH 密钥和专用主机记录。");
+            ?? throw new BackendException("private_configuration_required");
         var tunnel = await OwnedSshTunnel.StartAsync(settings, cancellation);
         PrivateTranslationConnection? connection = null;
         try
