@@ -79,6 +79,30 @@ public sealed class LiveControllerTests(MockService mock) : IClassFixture<MockSe
     }
 
     [Fact]
+    public async Task AGapInTheOfferedAudioIsNoRelayStall()
+    {
+        var account = await mock.SignInAsync("live-gap@example.test");
+        var live = new LiveTranslationController(mock.Backend.Endpoint, account.GetAccessTokenAsync, _ => Task.CompletedTask,
+            options: new LiveStreamOptions
+            {
+                PauseOnSilence = false, TickInterval = TimeSpan.FromMilliseconds(50),
+                RelayWarningAfter = TimeSpan.FromMilliseconds(300), RelayFailureAfter = TimeSpan.FromMilliseconds(600)
+            });
+        using var stop = new CancellationTokenSource();
+        var run = live.RunAsync(stop.Token);
+        await Until(() => live.Snapshot.Connections == 1);
+        for (var i = 0; i < 6; i++)
+        {
+            if (i == 3) await Task.Delay(1000); // a loopback device that plays nothing delivers no frames
+            live.Offer(Frame(true));
+            await Task.Delay(200);
+        }
+        Assert.Equal((1, 0, 1200L), (live.Snapshot.Connections, live.Snapshot.Recoveries, live.Snapshot.SentMs));
+        stop.Cancel();
+        await run.WaitAsync(Limit);
+    }
+
+    [Fact]
     public async Task RefusedTokenFailsTheRunWithoutRecovery()
     {
         var live = new LiveTranslationController(mock.Backend.Endpoint, _ => Task.FromResult("acc-refused"),

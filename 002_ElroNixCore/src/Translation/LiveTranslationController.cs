@@ -159,6 +159,9 @@ public sealed class LiveTranslationController
         while (_frames.Reader.TryRead(out var frame))
         {
             if (frame.At < _notBefore) { Interlocked.Add(ref _dropped, frame.Pcm.Length / 32); continue; }
+            // With everything sent already forwarded the relay was idle, not late (a device that plays nothing
+            // delivers no frames): its progress clock starts again with this frame.
+            lock (_sync) if (session.SentAudioMs == session.ForwardedAudioMs) _relayAt = _time.GetTimestamp();
             // Not cancelled mid-write: a cancelled WebSocket write would drop the connection before the graceful stop.
             await session.SendAudioAsync(frame.Pcm, CancellationToken.None).ConfigureAwait(false);
             lock (_sync) _firstSentAt ??= _time.GetTimestamp();
