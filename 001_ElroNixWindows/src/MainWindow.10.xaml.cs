@@ -71,7 +71,7 @@ public partial class MainWindow
         }, statistics =>
         {
             _audioStarted?.TrySetResult(); ((App)WpfApplication.Current).OperatorAcceptance?.RecordCapture(statistics);
-            // The capture thread hands the device format to the health panel through the dispatcher.
+            // Reported from a worker thread: the device format reaches the health panel through the dispatcher.
             Dispatcher.InvokeAsync(() => { if (ReferenceEquals(_live, live) && !_closing) AudioStats.Text = $"设备输入：{statistics.InputSampleRate} Hz · {statistics.InputChannels} 声道 · {statistics.InputBits} 位；输出：16 kHz 单声道 PCM16"; });
         }, cancellation.Token);
         var failed = false;
