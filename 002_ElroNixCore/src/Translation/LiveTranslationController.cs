@@ -86,8 +86,8 @@ public sealed class LiveTranslationController
     public void Abort() { lock (_sync) _session?.Abort(); }
 
     /// <summary>
-    /// Runs the stream until cancelled. It takes the offered frames; opens a session when there is sound (at once
-    /// without PauseOnSilence) and sends the frames captured after it is ready; closes it gracefully after
+    /// Runs the stream until cancelled. It takes the offered frames; listens until there is sound, then opens a
+    /// session (at once without PauseOnSilence) and sends the frames captured after it is ready; closes it gracefully after
     /// SilenceAfter of quiet (Paused, still listening) and opens a new one when sound returns; recovers from the
     /// failures <see cref="Recoverable"/> names, at most MaximumRecoveries times within RecoveryWindow, after
     /// RetryDelay (Recovering). Cancellation stops the session gracefully (Stopped); any other failure ends the
@@ -96,7 +96,7 @@ public sealed class LiveTranslationController
     public async Task RunAsync(CancellationToken cancellation)
     {
         if (Interlocked.Exchange(ref _started, 1) != 0) throw new InvalidOperationException("A live stream runs once.");
-        SetState(LiveStreamState.Streaming);
+        SetState(LiveStreamState.Listening);
         try
         {
             var reported = _time.GetTimestamp();
@@ -159,6 +159,9 @@ public sealed class LiveTranslationController
         while (_frames.Reader.TryRead(out var frame))
         {
             if (frame.At < _notBefore) { Interlocked.Add(ref _dropped, frame.Pcm.Length / 32); continue; }
+            // With everything sent already forwarded the relay was idle, not late (a device that plays nothing
+            // delivers no frames): its progress clock starts again with this frame.
+            lock (_sync) if (session.SentAudioMs == session.ForwardedAudioMs) _relayAt = _time.GetTimestamp();
             // Not cancelled mid-write: a cancelled WebSocket write would drop the connection before the graceful stop.
             await session.SendAudioAsync(frame.Pcm, CancellationToken.None).ConfigureAwait(false);
             lock (_sync) _firstSentAt ??= _time.GetTimestamp();
