@@ -300,7 +300,6 @@ public partial class MainWindow : Window
         AudioSourceBox.Items.Add("固定英文样本");
         AudioSourceBox.Items.Add("系统播放声音");
         AudioSourceBox.SelectionChanged += AudioSourceChanged;
-        AudioSourceBox.SelectedIndex = 1;
         DeviceBox = new ComboBox();
         RefreshDevicesButton = new Button { Content = "刷新", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(8, 2, 8, 2) };
         RefreshDevicesButton.Click += RefreshDevicesClick;
@@ -314,6 +313,8 @@ public partial class MainWindow : Window
         DevicePanel.Children.Add(DeviceBox);
         DevicePanel.Children.Add(RefreshDevicesButton);
         AudioHint = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Gray };
+        // Selected once the device panel and the hint exist, so AudioSourceChanged fills them.
+        AudioSourceBox.SelectedIndex = 1;
         AutoSilenceBox = new CheckBox { Content = "无声时自动暂停", IsChecked = true, Margin = new Thickness(0, 4, 0, 4) };
         GeneralSettings = new StackPanel();
         GeneralSettings.Children.Add(StartupWithWindowsBox);

@@ -36,7 +36,7 @@ float4 futureLightFragment(float4 position : SV_Position) : SV_Target
     float edge = 1.5 / radius;
     float shape = 1.0 - smoothstep(1.0 - edge, 1.0, d);
 
-    float pulse = max(peakA, peakB);
+    float pulse = max(abs(peakA), abs(peakB)); // PeakB bumps are negative
     float activity = saturate(amp * 0.55 + weave * 0.25 + pulse * 0.6);
     float t = phase * 6.2831853;
     float flow = 0.5 + 0.5 * sin(uv.x * 9.0 - t + sin(uv.y * 6.2831853 + t * 0.5) * (0.4 + amp));
