@@ -257,7 +257,7 @@ public partial class MainWindow : Window
         OverlayEditButton.Click += OverlayEditClick;
         OverlayToggleButton = new Button { Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(8, 2, 8, 2) };
         OverlayToggleButton.Click += OverlayToggleClick;
-        DoubleClickAdjustBox = new CheckBox { Content = "双击字幕窗进入调整", Margin = new Thickness(0, 4, 0, 4) };
+        DoubleClickAdjustBox = new CheckBox { Content = "双击状态图标调整字幕", Margin = new Thickness(0, 4, 0, 4) };
         DoubleClickAdjustBox.Click += DoubleClickAdjustChanged;
         FutureLightBox = new CheckBox { Content = "显示状态光", Margin = new Thickness(0, 4, 0, 4) };
         FutureLightBox.Click += SubtitlePreferenceChanged;
@@ -266,7 +266,7 @@ public partial class MainWindow : Window
         FutureLightSizeBox.Items.Add("125%");
         FutureLightSizeBox.Items.Add("150%");
         FutureLightSizeBox.SelectionChanged += FutureLightSizeChanged;
-        ShowSourceBox = new CheckBox { Content = "同时显示原文", Margin = new Thickness(0, 4, 0, 4) };
+        ShowSourceBox = new CheckBox { Content = "显示原文", Margin = new Thickness(0, 4, 0, 4) };
         ShowSourceBox.Click += SubtitlePreferenceChanged;
         RestoreRecommendedButton = new Button { Content = "恢复推荐设置", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 0), Padding = new Thickness(8, 2, 8, 2) };
         RestoreRecommendedButton.Click += RestoreRecommendedClick;
