@@ -257,7 +257,7 @@ public partial class MainWindow : Window
         OverlayEditButton.Click += OverlayEditClick;
         OverlayToggleButton = new Button { Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(8, 2, 8, 2) };
         OverlayToggleButton.Click += OverlayToggleClick;
-        DoubleClickAdjustBox = new CheckBox { Content = "双击字幕窗进入调整", Margin = new Thickness(0, 4, 0, 4) };
+        DoubleClickAdjustBox = new CheckBox { Content = "双击状态图标调整字幕", Margin = new Thickness(0, 4, 0, 4) };
         DoubleClickAdjustBox.Click += DoubleClickAdjustChanged;
         FutureLightBox = new CheckBox { Content = "显示状态光", Margin = new Thickness(0, 4, 0, 4) };
         FutureLightBox.Click += SubtitlePreferenceChanged;
@@ -266,7 +266,7 @@ public partial class MainWindow : Window
         FutureLightSizeBox.Items.Add("125%");
         FutureLightSizeBox.Items.Add("150%");
         FutureLightSizeBox.SelectionChanged += FutureLightSizeChanged;
-        ShowSourceBox = new CheckBox { Content = "同时显示原文", Margin = new Thickness(0, 4, 0, 4) };
+        ShowSourceBox = new CheckBox { Content = "显示原文", Margin = new Thickness(0, 4, 0, 4) };
         ShowSourceBox.Click += SubtitlePreferenceChanged;
         RestoreRecommendedButton = new Button { Content = "恢复推荐设置", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 0), Padding = new Thickness(8, 2, 8, 2) };
         RestoreRecommendedButton.Click += RestoreRecommendedClick;
@@ -300,7 +300,6 @@ public partial class MainWindow : Window
         AudioSourceBox.Items.Add("固定英文样本");
         AudioSourceBox.Items.Add("系统播放声音");
         AudioSourceBox.SelectionChanged += AudioSourceChanged;
-        AudioSourceBox.SelectedIndex = 1;
         DeviceBox = new ComboBox();
         RefreshDevicesButton = new Button { Content = "刷新", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(8, 2, 8, 2) };
         RefreshDevicesButton.Click += RefreshDevicesClick;
@@ -314,6 +313,8 @@ public partial class MainWindow : Window
         DevicePanel.Children.Add(DeviceBox);
         DevicePanel.Children.Add(RefreshDevicesButton);
         AudioHint = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Gray };
+        // Selected once the device panel and the hint exist, so AudioSourceChanged fills them.
+        AudioSourceBox.SelectedIndex = 1;
         AutoSilenceBox = new CheckBox { Content = "无声时自动暂停", IsChecked = true, Margin = new Thickness(0, 4, 0, 4) };
         GeneralSettings = new StackPanel();
         GeneralSettings.Children.Add(StartupWithWindowsBox);
