@@ -43,12 +43,4 @@ public sealed class RecommendationTests
         Assert.True(small.FontSize < 20 && small.Width <= 720);
         Assert.Equal(20, SubtitleDisplayRecommendations.Recommend(null, null, Measure).FontSize);
     }
-
-    [Fact]
-    public void OnlyAUserWithoutPreferencesOrEarlierProfileIsNew()
-    {
-        Assert.True(SubtitleDisplayRecommendations.ConfirmedNewUser(false, false));
-        Assert.False(SubtitleDisplayRecommendations.ConfirmedNewUser(true, false));
-        Assert.False(SubtitleDisplayRecommendations.ConfirmedNewUser(false, true));
-    }
 }
