@@ -97,6 +97,7 @@ public sealed class LiveControllerTests(MockService mock) : IClassFixture<MockSe
             live.Offer(Frame(true));
             await Task.Delay(200);
         }
+        await Until(() => live.Snapshot.SentMs >= 1200 || live.Snapshot.Recoveries > 0);
         Assert.Equal((1, 0, 1200L), (live.Snapshot.Connections, live.Snapshot.Recoveries, live.Snapshot.SentMs));
         stop.Cancel();
         await run.WaitAsync(Limit);
