@@ -59,7 +59,7 @@ public static class CaptionStream
         private readonly string _id = "mock-" + Guid.NewGuid().ToString("N")[..12];
         private long _receivedMs, _limitMs;
         private int _utterances, _speechFrames, _quietFrames;
-        private long _speechMs, _samples;
+        private long _samples;
         private double _energy;
         private bool _settled;
 
@@ -127,9 +127,9 @@ public static class CaptionStream
             var samples = pcm.Length / 2;
             if (Dbfs(sum / samples) >= SpeechDbfs)
             {
-                if (_speechFrames == 0) { _utterances++; _speechMs = _samples = 0; _energy = 0; }
+                if (_speechFrames == 0) { _utterances++; _samples = 0; _energy = 0; }
                 _speechFrames++; _quietFrames = 0;
-                _speechMs += samples / 16; _samples += samples; _energy += sum;
+                _samples += samples; _energy += sum;
                 await CaptionAsync(false, aborted);
             }
             else if (_speechFrames > 0 && ++_quietFrames >= EndingFrames) await FinishUtteranceAsync(aborted);
@@ -144,7 +144,7 @@ public static class CaptionStream
 
         private Task CaptionAsync(bool final, CancellationToken aborted)
         {
-            var seconds = (_speechMs / 1000d).ToString("0.0", CultureInfo.InvariantCulture);
+            var seconds = (_samples / 16000d).ToString("0.0", CultureInfo.InvariantCulture);
             var level = Dbfs(_energy / _samples).ToString("0", CultureInfo.InvariantCulture);
             return SendAsync(new
             {
