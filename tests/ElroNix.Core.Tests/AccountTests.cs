@@ -168,7 +168,7 @@ public sealed class AccountTests(MockService mock) : IClassFixture<MockService>
     {
         var state = Path.Combine(Path.GetTempPath(), "livesubd-" + Guid.NewGuid().ToString("N"), "state.json");
         var store = new MemoryTokenStore();
-        var backend = await LocalMockBackend.StartAsync(MockService.StubPath, state);
+        await using var backend = await LocalMockBackend.StartAsync(MockService.StubPath, state); // disposed below; again only if a check fails first
         var account = new AccountClient(backend.Endpoint, mock.Http, store);
         await account.VerifyAsync("kept@example.test", (await account.RequestCodeAsync("kept@example.test")).DevCode!);
         using var process = Process.GetProcessById(backend.ProcessId);
