@@ -114,11 +114,15 @@ public sealed class LiveControllerTests(MockService mock) : IClassFixture<MockSe
             (live.Snapshot.State, live.Snapshot.Health, live.Snapshot.Connections, live.Snapshot.Recoveries));
     }
 
-    /// <summary>Offers a 200 ms frame every 200 ms, a 440 Hz tone while <paramref name="sound"/> says so, else silence.</summary>
+    /// <summary>
+    /// Offers a 200 ms frame every 200 ms, a 440 Hz tone while <paramref name="sound"/> says so, else silence. It runs
+    /// on the thread pool as the capture does, not on the test framework's few test threads, where other tests' work
+    /// could hold a frame back long enough to count as silence.
+    /// </summary>
     private static async Task FeedAsync(LiveTranslationController live, Func<bool> sound, CancellationToken stop)
     {
         using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(200));
-        try { while (await timer.WaitForNextTickAsync(stop)) live.Offer(Frame(sound())); }
+        try { while (await timer.WaitForNextTickAsync(stop).ConfigureAwait(false)) live.Offer(Frame(sound())); }
         catch (OperationCanceledException) { }
     }
 
