@@ -6,22 +6,22 @@
  */
 namespace ElroNix.Windows;
 
-public sealed class AccountLoginWindow : Window
+internal sealed class AccountLoginWindow : Window
 {
     private bool _exiting;
-    public TextBox EmailBox { get; } = new() { Margin = new Thickness(0, 4, 0, 8) };
-    public TextBox CodeBox { get; } = new() { Margin = new Thickness(0, 4, 0, 8) };
-    public TextBlock LoginStatus { get; } = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0) };
-    public Button RequestCodeButton { get; } = new() { Content = "获取验证码", IsDefault = true, Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Left };
-    public Button LoginButton { get; } = new() { Content = "登录", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
-    public Button ChangeEmailButton { get; } = new() { Content = "更换邮箱", Padding = new Thickness(12, 4, 12, 4) };
-    public Button CancelButton { get; } = new() { Content = "取消", Padding = new Thickness(12, 4, 12, 4) };
-    public Button RetryButton { get; } = new() { Content = "重试", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
-    public FrameworkElement CodePanel { get; }
+    internal TextBox EmailBox { get; } = new() { Margin = new Thickness(0, 4, 0, 8) };
+    internal TextBox CodeBox { get; } = new() { Margin = new Thickness(0, 4, 0, 8) };
+    internal TextBlock LoginStatus { get; } = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0) };
+    internal Button RequestCodeButton { get; } = new() { Content = "获取验证码", IsDefault = true, Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Left };
+    internal Button LoginButton { get; } = new() { Content = "登录", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
+    internal Button ChangeEmailButton { get; } = new() { Content = "更换邮箱", Padding = new Thickness(12, 4, 12, 4) };
+    internal Button CancelButton { get; } = new() { Content = "取消", Padding = new Thickness(12, 4, 12, 4) };
+    internal Button RetryButton { get; } = new() { Content = "重试", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
+    internal FrameworkElement CodePanel { get; }
     /// <summary>Raised when the user closes the window without finishing, so a pending request is cancelled.</summary>
-    public event Action? Dismissed;
+    internal event Action? Dismissed;
 
-    public AccountLoginWindow()
+    internal AccountLoginWindow()
     {
         Title = "登录 · ElroNix";
         Icon = ProductBrand.WindowIcon; Width = 360; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
@@ -44,7 +44,7 @@ public sealed class AccountLoginWindow : Window
     }
 
     /// <summary>Switches between the e-mail step and the code step.</summary>
-    public void SetCodeSent(bool sent)
+    internal void SetCodeSent(bool sent)
     {
         CodePanel.Visibility = sent ? Visibility.Visible : Visibility.Collapsed;
         RequestCodeButton.Content = sent ? "重新发送验证码" : "获取验证码";
@@ -53,7 +53,7 @@ public sealed class AccountLoginWindow : Window
     }
 
     /// <summary>Closes the window for good when the program exits.</summary>
-    public void CloseForExit()
+    internal void CloseForExit()
     {
         _exiting = true;
         Close();

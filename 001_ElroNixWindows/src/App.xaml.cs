@@ -29,7 +29,13 @@ public partial class App : Application
         base.OnStartup(e);
         StartupLaunch = Environment.GetCommandLineArgs().Contains("--start-in-tray", StringComparer.Ordinal);
         MainReadyReport = ElroNix.Windows.MainWindow.Argument("--private-entry-output");
-        OperatorAcceptance = OperatorAcceptance.Parse();
+        try { OperatorAcceptance = OperatorAcceptance.Parse(); }
+        catch (InvalidOperationException refused)
+        {
+            MessageBox.Show(refused.Message, "ElroNix", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown(1);
+            return;
+        }
         Profile = ElroNix.Windows.MainWindow.Argument("--validation-profile") is { } validation
             ? "validation-" + Guid.ParseExact(validation, "N").ToString("N")
             : OperatorAcceptance is { } acceptance ? "operator-" + acceptance.ProfileId : "default";

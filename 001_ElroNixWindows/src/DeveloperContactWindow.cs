@@ -5,19 +5,19 @@
  */
 namespace ElroNix.Windows;
 
-public sealed class DeveloperContactWindow : Window
+internal sealed class DeveloperContactWindow : Window
 {
     private const string WeChatId = "example_contact_id";
     private readonly Action<string> _copy;
-    public Image QrImage { get; } = new() { Width = 320, Stretch = System.Windows.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 12) };
-    public ScrollViewer ContactScroll { get; } = new() { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-    public Button CopyWeChatButton { get; } = new() { Content = "复制微信号", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(8, 0, 0, 0) };
-    public TextBox WeChatIdBox { get; } = new() { Text = WeChatId, IsReadOnly = true, MinWidth = 180, VerticalContentAlignment = VerticalAlignment.Center };
-    public TextBlock CopyStatus { get; } = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+    internal Image QrImage { get; } = new() { Width = 320, Stretch = System.Windows.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 12) };
+    internal ScrollViewer ContactScroll { get; } = new() { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+    internal Button CopyWeChatButton { get; } = new() { Content = "复制微信号", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(8, 0, 0, 0) };
+    internal TextBox WeChatIdBox { get; } = new() { Text = WeChatId, IsReadOnly = true, MinWidth = 180, VerticalContentAlignment = VerticalAlignment.Center };
+    internal TextBlock CopyStatus { get; } = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
 
-    public DeveloperContactWindow() : this(Clipboard.SetText) { }
+    internal DeveloperContactWindow() : this(Clipboard.SetText) { }
 
-    public DeveloperContactWindow(Action<string> copy)
+    internal DeveloperContactWindow(Action<string> copy)
     {
         _copy = copy;
         Title = "联系开发者";
@@ -25,6 +25,7 @@ public sealed class DeveloperContactWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = (System.Windows.Media.Brush)Application.Current.Resources["WindowSurface"];
 
+        QrImage.Source = System.Windows.Media.Imaging.BitmapFrame.Create(new Uri("pack://application:,,,/ElroNix.Windows;component/Assets/DeveloperContactQr.png"));
         var id = new DockPanel { HorizontalAlignment = HorizontalAlignment.Center };
         DockPanel.SetDock(CopyWeChatButton, Dock.Right);
         id.Children.Add(CopyWeChatButton); id.Children.Add(WeChatIdBox);

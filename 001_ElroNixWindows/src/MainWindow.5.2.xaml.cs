@@ -226,11 +226,11 @@ public partial class MainWindow : Window
         SettingsPage = new Grid { Visibility = Visibility.Collapsed };
         SettingsPage.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         SettingsPage.ColumnDefinitions.Add(new ColumnDefinition());
-        GeneralCategory = new RadioButton { Content = "常规", IsChecked = true, Margin = new Thickness(0, 0, 16, 8) };
+        GeneralCategory = new RadioButton { Name = "GeneralCategory", Content = "常规", IsChecked = true, Margin = new Thickness(0, 0, 16, 8) };
         GeneralCategory.Click += SettingsCategoryClick;
-        SubtitleCategory = new RadioButton { Content = "字幕", Margin = new Thickness(0, 0, 16, 8) };
+        SubtitleCategory = new RadioButton { Name = "SubtitleCategory", Content = "字幕", Margin = new Thickness(0, 0, 16, 8) };
         SubtitleCategory.Click += SettingsCategoryClick;
-        AccountCategory = new RadioButton { Content = "账户", Margin = new Thickness(0, 0, 16, 8) };
+        AccountCategory = new RadioButton { Name = "AccountCategory", Content = "账户", Margin = new Thickness(0, 0, 16, 8) };
         AccountCategory.Click += SettingsCategoryClick;
         var categories = new StackPanel();
         categories.Children.Add(GeneralCategory);

@@ -138,4 +138,11 @@ public partial class MainWindow : Window
         }
     }
 
+    private static async Task CancelFeedOnSessionEndAsync(
+        TranslationSession session, CancellationTokenSource feed)
+    {
+        await session.Completion;
+        if (!feed.IsCancellationRequested) feed.Cancel();
+    }
+
 }

@@ -9,7 +9,7 @@ using ElroNix.Core.Connectivity;
 
 namespace ElroNix.Windows;
 
-public sealed class PrivateAccountWindow : Window
+internal sealed class PrivateAccountWindow : Window
 {
     private readonly string _directory = ((App)Application.Current).PrivateAccountDirectory;
     private readonly PrivateConnectionFile _file;
@@ -22,12 +22,12 @@ public sealed class PrivateAccountWindow : Window
     private Task _connecting = Task.CompletedTask;
 
     /// <summary>True while this window holds a test tunnel.</summary>
-    public bool HasConnection => _tunnel is not null;
-    public string ConfigurationFeedback => _feedback.Text;
-    public PrivateTunnelSettings CurrentSettings => new(_identity.Text.Trim(), _knownHosts.Text.Trim(), _fingerprint.Text.Trim());
+    internal bool HasConnection => _tunnel is not null;
+    internal string ConfigurationFeedback => _feedback.Text;
+    internal PrivateTunnelSettings CurrentSettings => new(_identity.Text.Trim(), _knownHosts.Text.Trim(), _fingerprint.Text.Trim());
     private string Step => _tunnel is not null ? "Connected" : _operation is not null ? "Connecting" : _verified ? "ConfigurationReady" : "ConfigurationRequired";
 
-    public PrivateAccountWindow()
+    internal PrivateAccountWindow()
     {
         _file = new PrivateConnectionFile(Path.Combine(_directory, "connection.json"));
         Title = "私有后台账号设置";
@@ -88,14 +88,14 @@ public sealed class PrivateAccountWindow : Window
     }
 
     /// <summary>Shows the given settings; they count as unverified until checked again.</summary>
-    public void SetConfiguration(PrivateTunnelSettings settings)
+    internal void SetConfiguration(PrivateTunnelSettings settings)
     {
         _identity.Text = settings.IdentityFile; _knownHosts.Text = settings.KnownHostsFile; _fingerprint.Text = settings.HostFingerprint;
         _verified = false; Refresh();
     }
 
     /// <summary>Checks offline that the files exist and the fingerprint matches the single host record.</summary>
-    public async Task CheckConfigurationAsync()
+    internal async Task CheckConfigurationAsync()
     {
         var settings = CurrentSettings;
         _verified = false;
@@ -111,7 +111,7 @@ public sealed class PrivateAccountWindow : Window
     }
 
     /// <summary>Prepares (or reuses) the local SSH key pair under identity-v1 and selects its private key.</summary>
-    public async Task PrepareIdentityAsync()
+    internal async Task PrepareIdentityAsync()
     {
         var identity = new ProtectedSshIdentity(Path.Combine(_directory, "identity-v1"));
         try
@@ -126,7 +126,7 @@ public sealed class PrivateAccountWindow : Window
     }
 
     /// <summary>Runs the connection test with a cancellation already requested: it must stop before any network use and leave nothing behind.</summary>
-    public Task ValidateCancelBeforeNetworkAsync()
+    internal Task ValidateCancelBeforeNetworkAsync()
     {
         var operation = new CancellationTokenSource();
         operation.Cancel();
@@ -134,7 +134,7 @@ public sealed class PrivateAccountWindow : Window
     }
 
     /// <summary>Saves the paths and fingerprint to connection.json (the file validates them again).</summary>
-    public async Task SaveConfigurationAsync()
+    internal async Task SaveConfigurationAsync()
     {
         var settings = CurrentSettings;
         try
@@ -146,7 +146,7 @@ public sealed class PrivateAccountWindow : Window
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { _feedback.Text = "连接配置未保存，请检查文件权限。"; }
     }
 
-    public string DiagnosticJson() => JsonSerializer.Serialize(new
+    internal string DiagnosticJson() => JsonSerializer.Serialize(new
     {
         configuration_verified = _verified,
         connection_step = Step,
@@ -154,7 +154,7 @@ public sealed class PrivateAccountWindow : Window
     });
 
     /// <summary>Cancels a pending connection test and closes the test tunnel.</summary>
-    public async Task CloseOwnedAsync()
+    internal async Task CloseOwnedAsync()
     {
         _operation?.Cancel();
         await _connecting;
@@ -167,7 +167,7 @@ public sealed class PrivateAccountWindow : Window
         base.OnClosing(e);
         if (e.Cancel || _tunnel is null && _operation is null) return;
         e.Cancel = true;
-        await CloseOwnedAsync();
+        await CloseOwnedAsync().ConfigureAwait(ConfigureAwaitOptions.ContinueOnCapturedContext | ConfigureAwaitOptions.ForceYielding);
         Close();
     }
 

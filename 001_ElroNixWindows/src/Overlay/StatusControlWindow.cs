@@ -42,8 +42,8 @@ sealed class StatusControlWindow:Window
   Width=Height=24;Title="ElroNix 字幕状态";Icon=ProductBrand.WindowIcon;
   _ring=new SubtitleRingVisual();Future=new FutureLightVisual{Visibility=Visibility.Collapsed};
   var host=new Grid();host.Children.Add(_ring);host.Children.Add(Future);Content=host;
-  StartItem.Header="开始字幕";StopItem.Header="停止字幕";ExitItem.Header="退出 ElroNix";
-  var editItem=new MenuItem{Header="调整字幕位置"};var mainItem=new MenuItem{Header="打开主界面"};
+  StartItem.Header="开始翻译";StopItem.Header="停止翻译";ExitItem.Header="退出软件";
+  var editItem=new MenuItem{Header="调整字幕"};var mainItem=new MenuItem{Header="显示主界面"};
   StartItem.Click+=HandleStartClick;StopItem.Click+=HandleStopClick;editItem.Click+=HandleEditClick;mainItem.Click+=HandleMainClick;ExitItem.Click+=HandleExitClick;
   TransportMenu=new ContextMenu{PlacementTarget=this,Placement=System.Windows.Controls.Primitives.PlacementMode.MousePoint};
   foreach(var item in new Control[]{StartItem,StopItem,new Separator(),editItem,mainItem,new Separator(),ExitItem})TransportMenu.Items.Add(item);
