@@ -30,7 +30,7 @@ public sealed class AccountBook(long quotaMs, string? stateFile = null)
     private readonly ConcurrentDictionary<string, (MockAccount Account, DateTimeOffset Expires)> _access = new();
     private readonly ConcurrentDictionary<string, MockAccount> _refresh = new();
 
-    public TimeSpan AccessLifetime { get; init; } = TimeSpan.FromMinutes(15);
+    public TimeSpan AccessLifetime { get; } = TimeSpan.FromMinutes(15);
 
     public MockAccount AccountFor(string email) =>
         _byEmail.GetOrAdd(email, e => new MockAccount("u-" + Token(6), e, quotaMs));

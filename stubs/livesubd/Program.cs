@@ -4,25 +4,23 @@
 // ElroNix.Core's AccountClient and TranslationSession speak. It cannot recognise speech: its
 // captions are computed from the audio it receives.
 //
-//   livesubd [--port N] [--quota-ms N] [--state FILE]
+//   livesubd [--port N] [--state FILE]
 // With --state, accounts and refresh tokens are kept in FILE across restarts.
 // Prints "LISTENING http://127.0.0.1:PORT/" on its first output line once it answers.
 using LiveSubd;
 
 var port = 0;
-long quota = 7_200_000;
 string? state = null;
 for (var i = 0; i + 1 < args.Length; i++)
 {
     if (args[i] == "--port") port = int.Parse(args[++i]);
-    else if (args[i] == "--quota-ms") quota = long.Parse(args[++i]);
     else if (args[i] == "--state") state = args[++i];
 }
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-var book = new AccountBook(quota, state);
+var book = new AccountBook(7_200_000, state);
 book.Load();
 builder.Services.AddSingleton(book);
 var app = builder.Build();

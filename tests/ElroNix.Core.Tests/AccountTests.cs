@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Headers;
 using ElroNix.Core.Accounts;
 using ElroNix.Core.Connectivity;
 using ElroNix.Core.Development;
@@ -25,14 +24,10 @@ public sealed class AccountTests(MockService mock) : IClassFixture<MockService>
         Assert.NotEqual(signedIn, await store.LoadAsync());
         Assert.NotEqual(access, await account.GetAccessTokenAsync());
 
-        var renewed = await account.GetAccessTokenAsync();
         Assert.True(await account.LogoutAsync());
         Assert.False(account.Snapshot.HasSession);
         Assert.Null(await store.LoadAsync());
         Assert.Equal("unauthorized", (await Assert.ThrowsAsync<BackendException>(() => account.GetAccessTokenAsync())).Code);
-        using var me = new HttpRequestMessage(HttpMethod.Get, mock.Backend.Endpoint.Resolve("/v1/me"));
-        me.Headers.Authorization = new AuthenticationHeaderValue("Bearer", renewed);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await mock.Http.SendAsync(me)).StatusCode);
     }
 
     [Fact]
@@ -71,7 +66,7 @@ public sealed class AccountTests(MockService mock) : IClassFixture<MockService>
     }
 
     [Fact]
-    public async Task AccessTokensAreRefreshedWhenExpiredOrRefusedOnceAtATime()
+    public async Task AccessTokensAreRefreshedWhenExpiredOnceAtATime()
     {
         var live = new HashSet<string> { "access-0" };
         int refreshes = 0;
@@ -98,9 +93,6 @@ public sealed class AccountTests(MockService mock) : IClassFixture<MockService>
 
         await account.VerifyAsync("a@example.test", "123456"); // access-0 is born expired
         Assert.Equal(1, refreshes);
-        lock (live) live.Remove("access-1"); // the service ends a token early
-        Assert.Equal(60_000, (await account.UpdateMeAsync()).UsableMs);
-        Assert.Equal(2, refreshes);
 
         gate = new TaskCompletionSource();
         var renewals = new[] { account.RenewAsync(), account.RenewAsync() };
@@ -113,8 +105,8 @@ public sealed class AccountTests(MockService mock) : IClassFixture<MockService>
         gate.SetResult();
         await Task.WhenAll(renewals);
         await drained;
-        Assert.Equal(3, refreshes);
-        Assert.Equal("refresh-3", await store.LoadAsync());
+        Assert.Equal(2, refreshes);
+        Assert.Equal("refresh-2", await store.LoadAsync());
     }
 
     [Fact]

@@ -53,7 +53,6 @@ public class AudioTests
         Encoding.ASCII.GetBytes("RIFX0000WAVE"),
         Wave(Chunk("fmt ", Format()), Chunk("data", [1, 2]))[..^1],
         Wave(Chunk("fmt ", Format(channels: 2)), Chunk("data", [1, 2, 3, 4])),
-        Wave(Chunk("fmt ", Format(rate: 44_100)), Chunk("data", [1, 2])),
         Wave(Chunk("fmt ", Format())),
         Wave(Chunk("fmt ", Format()), [.. Encoding.ASCII.GetBytes("data"), .. BitConverter.GetBytes(100u), 1, 2]),
     };

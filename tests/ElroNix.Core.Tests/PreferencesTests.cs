@@ -34,7 +34,6 @@ public sealed class PreferencesTests : IDisposable
         var loaded = new SubtitlePreferenceFile(PathName).Load();
         Assert.Equal((32.0, 0.0, 1, 360.0, 1600.0, 125, "standard"),
             (loaded.FontSize, loaded.Opacity, loaded.Rows, loaded.Width, loaded.Height, loaded.FutureLightSizePercent, loaded.TranslationModel));
-        Assert.Equal(JsonValueKind.Undefined, loaded.TranslationModelValue.ValueKind);
         var bounded = new SubtitlePreferences { FontSize = double.NaN, Left = double.PositiveInfinity, Width = double.NaN }.Bounded();
         Assert.Equal((20.0, (double?)null, 720.0), (bounded.FontSize, bounded.Left, bounded.Width));
     }

@@ -110,7 +110,6 @@ internal sealed class OverlayController : IDisposable
         Display.SetCaptions(_displayTimeline.Captions);
     }
     internal void PreviewCaptions(IReadOnlyList<CaptionEvent> captions) => Display.SetCaptions(captions);
-    internal void PreviewCaptions(CaptionEvent caption) => PreviewCaptions([caption]);
     private void RefreshExpiredCaptions()
     {
         if (_displayTimeline.Expire()) Display.ExpireCaptions();

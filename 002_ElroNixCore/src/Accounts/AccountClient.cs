@@ -73,17 +73,7 @@ public sealed class AccountClient(BackendEndpoint endpoint, HttpClient http, ITo
         int generation;
         lock (_sync) generation = _generation;
         var access = await GetAccessTokenAsync(cancellation);
-        MeReply me;
-        try { me = await SendAsync<MeReply>(HttpMethod.Get, "/v1/me", null, access, cancellation); }
-        catch (BackendException ex) when (ex.Code == "unauthorized")
-        {
-            // The service may end an access token early: refresh once and ask again.
-            Session? session;
-            lock (_sync) session = _session;
-            if (session is null) throw;
-            if (session.Access == access) session = await RefreshAsync(session.Refresh, cancellation);
-            me = await SendAsync<MeReply>(HttpMethod.Get, "/v1/me", null, session.Access, cancellation);
-        }
+        var me = await SendAsync<MeReply>(HttpMethod.Get, "/v1/me", null, access, cancellation);
         var balance = new AccountBalance(me.Quota.ChargedMs, me.Quota.AvailableMs, me.Quota.RemainingMs);
         lock (_sync)
             if (_session is not null && _generation == generation)

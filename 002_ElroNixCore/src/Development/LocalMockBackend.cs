@@ -67,8 +67,7 @@ public sealed class LocalMockBackend : IAsyncDisposable
                 throw new InvalidOperationException("本地模拟后台未能启动" + (detail.Length > 0 ? "：" + detail : "。"));
             }
             if (!line.StartsWith("LISTENING ", StringComparison.Ordinal) ||
-                !Uri.TryCreate(line["LISTENING ".Length..].Trim(), UriKind.Absolute, out var address) ||
-                !IPAddress.TryParse(address.Host, out var host) || !IPAddress.IsLoopback(host))
+                !Uri.TryCreate(line["LISTENING ".Length..].Trim(), UriKind.Absolute, out var address))
                 throw new InvalidOperationException("本地模拟后台的启动输出无法识别。");
             var output = Task.WhenAll(errors, process.StandardOutput.ReadToEndAsync(CancellationToken.None));
             backend = new LocalMockBackend(process, job, BackendEndpoint.Loopback(address.Port), output);

@@ -75,9 +75,7 @@ public sealed record SubtitlePreferences
         Left = Left is double left && double.IsFinite(left) ? left : null,
         Top = Top is double top && double.IsFinite(top) ? top : null,
         Width = double.IsFinite(Width) ? Math.Clamp(Width, 360, 2400) : 720,
-        Height = double.IsFinite(Height) ? Math.Clamp(Height, 190, 1600) : 200,
-        TranslationModelValue = TranslationModelValue.ValueKind == JsonValueKind.String &&
-            TranslationModelValue.GetString() is "standard" or "advanced" ? TranslationModelValue : default };
+        Height = double.IsFinite(Height) ? Math.Clamp(Height, 190, 1600) : 200 };
 }
 public sealed class SubtitleMotionTrack
 {

@@ -47,6 +47,4 @@ public sealed class BackendEndpoint
         var builder = new UriBuilder(Resolve(path)) { Scheme = IsPublic ? "wss" : "ws" };
         return builder.Uri;
     }
-
-    public override string ToString() => BaseUri.GetLeftPart(UriPartial.Authority);
 }

@@ -2,13 +2,13 @@ namespace ElroNix.Core.Translation;
 
 /// <summary>
 /// The overlay's captions: the session rules of <see cref="SubtitleTimeline"/>, plus expiry.
-/// Once no shown caption has changed for the lifetime (5 s by default), the shown captions leave
+/// Once no shown caption has changed for 5 s, the shown captions leave
 /// together; an expired sentence comes back only with a new revision.
 /// </summary>
-public sealed class CaptionDisplayTimeline(TimeProvider? time = null, TimeSpan? lifetime = null)
+public sealed class CaptionDisplayTimeline(TimeProvider? time = null)
 {
     private readonly TimeProvider _time = time ?? TimeProvider.System;
-    private readonly TimeSpan _lifetime = lifetime ?? TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan Lifetime = TimeSpan.FromSeconds(5);
     private readonly SubtitleTimeline _timeline = new();
     private readonly HashSet<(string SessionId, string SentenceId)> _shown = [];
     private long _changed;
@@ -32,7 +32,7 @@ public sealed class CaptionDisplayTimeline(TimeProvider? time = null, TimeSpan? 
     /// <summary>Hides the shown captions once the newest change is older than the lifetime; true when it did.</summary>
     public bool Expire()
     {
-        if (_shown.Count == 0 || _time.GetElapsedTime(_changed) < _lifetime) return false;
+        if (_shown.Count == 0 || _time.GetElapsedTime(_changed) < Lifetime) return false;
         _shown.Clear();
         return true;
     }
