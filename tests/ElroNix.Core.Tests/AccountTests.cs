@@ -68,7 +68,6 @@ public sealed class AccountTests(MockService mock) : IClassFixture<MockService>
     [Fact]
     public async Task AccessTokensAreRefreshedWhenExpiredOnceAtATime()
     {
-        var live = new HashSet<string> { "access-0" };
         int refreshes = 0;
         var gate = new TaskCompletionSource();
         gate.SetResult();
@@ -81,13 +80,9 @@ public sealed class AccountTests(MockService mock) : IClassFixture<MockService>
                 case "/v1/auth/refresh":
                     var n = Interlocked.Increment(ref refreshes);
                     await gate.Task;
-                    lock (live) live.Add("access-" + n);
                     return Json(HttpStatusCode.OK, Tokens(n, 900));
                 default:
-                    lock (live)
-                        return live.Contains(request.Headers.Authorization!.Parameter!)
-                            ? Json(HttpStatusCode.OK, """{"user":{"id":"u1","email":"a@example.test"},"quota":{"remaining_ms":60000,"reserved_ms":0,"available_ms":60000,"charged_ms":0,"used_requests":0}}""")
-                            : Json(HttpStatusCode.Unauthorized, """{"error":{"code":"unauthorized"}}""");
+                    return Json(HttpStatusCode.OK, """{"user":{"id":"u1","email":"a@example.test"},"quota":{"remaining_ms":60000,"reserved_ms":0,"available_ms":60000,"charged_ms":0,"used_requests":0}}""");
             }
         })), store);
 

@@ -9,8 +9,9 @@ public class AudioTests
     static byte[] Chunk(string id, byte[] body) =>
         [.. Encoding.ASCII.GetBytes(id), .. BitConverter.GetBytes((uint)body.Length), .. body, .. body.Length % 2 == 1 ? new byte[1] : []];
 
-    static byte[] Format(ushort channels = 1, uint rate = 16_000)
+    static byte[] Format(ushort channels = 1)
     {
+        const uint rate = 16_000;
         var b = new byte[16];
         BinaryPrimitives.WriteUInt16LittleEndian(b, 1); BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(2), channels);
         BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(4), rate); BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(8), rate * 2 * channels);
