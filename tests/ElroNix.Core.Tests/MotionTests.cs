@@ -28,6 +28,10 @@ public class MotionTests
         ring.Advance(1);
         Assert.Equal((SubtitleRingMotion.Circumference, 0.0, phase), (ring.Sample.Length, ring.Sample.Omega, ring.Phase));
         Assert.Equal(new System.Numerics.Vector3(1, 0x7A / 255f, 0x88 / 255f), ring.Sample.Rgb);
+        ring.SetReduced(false);
+        ring.Retarget(SubtitleActivityState.Restricted);
+        for (var i = 0; i < 30; i++) ring.Advance(1.0 / 30);
+        Assert.Equal(360 / 4.2, ring.Sample.Omega, 2);
     }
 
     [Fact]

@@ -44,7 +44,7 @@ public sealed class SubtitleRingMotion
         _ when Orbit(s) => 62,
         _ => Circumference
     };
-    static double Speed(SubtitleActivityState s) => Orbit(s) ? 360 / (s switch { SubtitleActivityState.Restricted => 4.2, SubtitleActivityState.Paused => 5.8, _ => 3.2 }) : 0;
+    static double Speed(SubtitleActivityState s) => Orbit(s) || s is SubtitleActivityState.Restricted or SubtitleActivityState.Paused ? 360 / (s switch { SubtitleActivityState.Restricted => 4.2, SubtitleActivityState.Paused => 5.8, _ => 3.2 }) : 0;
     static double[] Rgb(SubtitleActivityState s)
     {
         var c = s switch
