@@ -91,7 +91,8 @@ public partial class MainWindow : Window
                         return;
                     }
                 }
-                await Task.Delay(100, cancellation);
+                try { await Task.Delay(100, cancellation); }
+                catch (OperationCanceledException) { break; }
             }
             stoppedProducers++;
         };

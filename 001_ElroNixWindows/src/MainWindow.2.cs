@@ -466,7 +466,7 @@ public partial class MainWindow : Window
             context.DrawRectangle(new VisualBrush(content)
             {
                 ViewboxUnits = BrushMappingMode.Absolute,
-                Viewbox = new MediaRect(content.Margin.Left, content.Margin.Top, content.ActualWidth, content.ActualHeight),
+                Viewbox = new MediaRect(0, 0, content.ActualWidth, content.ActualHeight),
                 Stretch = Stretch.Fill
             }, null, new MediaRect(content.Margin.Left, content.Margin.Top, content.ActualWidth, content.ActualHeight));
         }

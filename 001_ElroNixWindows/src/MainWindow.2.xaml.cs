@@ -414,7 +414,7 @@ public partial class MainWindow
                     visibleLines = _overlay.Display.VisibleLines.Count
                 });
                 nextSample += 30;
-                await File.WriteAllTextAsync(output + ".progress.json", JsonSerializer.Serialize(new { complete = true, receipts, samples }));
+                await File.WriteAllTextAsync(output + ".progress.json", JsonSerializer.Serialize(new { complete = false, receipts, samples }));
             }
             int visibleLines = _overlay.Display.VisibleLines.Count;
             // Throughout the soak, between one and three caption rows must be visible.

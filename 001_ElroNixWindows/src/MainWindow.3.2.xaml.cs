@@ -439,7 +439,7 @@ public partial class MainWindow : Window
             drawing.DrawRectangle(new VisualBrush(root)
             {
                 ViewboxUnits = BrushMappingMode.Absolute,
-                Viewbox = new Rect(root.Margin.Left, root.Margin.Top, root.ActualWidth, root.ActualHeight),
+                Viewbox = new Rect(0, 0, root.ActualWidth, root.ActualHeight),
                 Stretch = Stretch.Fill
             }, null, new Rect(root.Margin.Left, root.Margin.Top, root.ActualWidth, root.ActualHeight));
         }

@@ -18,7 +18,8 @@ public partial class MainWindow : Window
         _accountCancellation?.Cancel();
         if (_accountLoop is not null) await _accountLoop.ConfigureAwait(false);
         Stop.ThrowIfCancellationRequested();
-        var load = _account.LoadAsync(_accountCancellation!.Token);
+        _accountCancellation = new CancellationTokenSource();
+        var load = _account.LoadAsync(_accountCancellation.Token);
         var loaded = await Task.WhenAny(load, Task.Delay(TimeSpan.FromSeconds(7), Stop)).ConfigureAwait(false);
         if (loaded == load) await load.ConfigureAwait(false);
         _statusRefreshes.Clear();

@@ -257,9 +257,9 @@ public partial class MainWindow : Window
                 }
             }
 
-            // The timeline is a JSON array indexed by frame number. It is disposed by hand after
-            // both comparison loops.
-            var statePack = JsonDocument.Parse(File.ReadAllText(Path.Combine(
+            // The timeline is a JSON array indexed by frame number. It is disposed when this
+            // block ends.
+            using var statePack = JsonDocument.Parse(File.ReadAllText(Path.Combine(
                 reference, "material", "approved-final-v3", "source",
                 "reference-timeline-60fps.json")));
             // The first CSV column is a frame index into the timeline; the header row is skipped.
@@ -301,7 +301,6 @@ public partial class MainWindow : Window
                 highGateDifferences += reference312.Where((value, i) => value != actual312[i]).Count();
             }
             Check(highGateDifferences > 0, "native_high_gate_uses_distinct_final_white_flow");
-            statePack.Dispose();
             // The expected 69 × 38 pixels cover the logical 55 × 1.25 = 68.75 by 25 × 1.5 = 37.5.
             // The expected DPI of 120 and 144 are 96 × 1.25 and 96 × 1.5, so the two axes scale
             // independently.
@@ -391,8 +390,9 @@ public partial class MainWindow : Window
         await future.DrainRendererAsync();
         Check(!future.ClockRunning && !_overlay.Control.VisibilityPolling
             && FutureLightRenderer.ActiveDevices == 0, "minimized_native_host_stops_clock_releases_gpu");
+        var minimizedFrames = future.SubmittedFrames;
         _overlay.Control.WindowState = WindowState.Normal;
-        await FrameAsync(() => future.SubmittedFrames > 0, "restored_host_rebuilds_one_frame", 5);
+        await FrameAsync(() => future.SubmittedFrames > minimizedFrames, "restored_host_rebuilds_one_frame", 5);
 
         // The cover is borderless, black, topmost and not activated, so the overlay keeps focus.
         var occluder = new Window

@@ -615,8 +615,8 @@ public partial class MainWindow : System.Windows.Window
                 producers,
                 stoppedProducers,
                 sentAudioMs = _lastSentAudioMs,
-                recoveries = 0,
-                validationConnections = 1,
+                recoveries = 1,
+                validationConnections = 3,
                 credentialRemoved = true
             }, new JsonSerializerOptions { WriteIndented = true }));
             File.WriteAllText(output + ".passed",

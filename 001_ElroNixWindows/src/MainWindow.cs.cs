@@ -168,7 +168,7 @@ public partial class MainWindow
                     }
                 }
             }
-            var timeline = JsonDocument.Parse(File.ReadAllText(Path.Combine(reference, "material", "approved-final-v3", "source", "reference-timeline-60fps.json")));
+            using var timeline = JsonDocument.Parse(File.ReadAllText(Path.Combine(reference, "material", "approved-final-v3", "source", "reference-timeline-60fps.json")));
             foreach (var line in File.ReadLines(Path.Combine(reference, "material", "approved-final-v3", "qa", "frozen-low-312-frames.csv")).Skip(1))
             {
                 var frame = timeline.RootElement[int.Parse(line.Split(',')[0], CultureInfo.InvariantCulture)];
@@ -188,7 +188,6 @@ public partial class MainWindow
                 highMismatches += expected.Where((value, i) => value != actual[i]).Count();
             }
             Check(highMismatches > 0, "native_high_gate_uses_distinct_final_white_flow");
-            timeline.Dispose();
             var dpiGrid = FutureLightPixelGrid.Calculate(55, 25, 1.25, 1.5, .25, .375);
             var dpiBitmap = renderer.Render(states[2].Sample, dpiGrid);
             Check(dpiBitmap.PixelWidth == 69 && dpiBitmap.PixelHeight == 38 && dpiBitmap.DpiX == 120 && dpiBitmap.DpiY == 144,

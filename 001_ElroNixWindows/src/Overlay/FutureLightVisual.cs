@@ -18,6 +18,7 @@ internal sealed class FutureLightVisual : FrameworkElement, IDisposable {
     private BitmapSource? _image;
     private bool _enabled;
     private bool _working;
+    private bool _redraw;
     private bool _disposed;
 
     private Core.Presentation.FutureLightSample _drawn = new();
@@ -135,7 +136,8 @@ internal sealed class FutureLightVisual : FrameworkElement, IDisposable {
     }
 
     private async void DrawFrame() {
-        if (_working || !_enabled || !IsVisible || !_hostAvailable || _disposed || RenderingUnavailable) return;
+        if (_working) { _redraw = true; return; }
+        if (!_enabled || !IsVisible || !_hostAvailable || _disposed || RenderingUnavailable) return;
         _working = true;
         var generation = _generation;
         var grid = CurrentGrid();
@@ -165,9 +167,10 @@ internal sealed class FutureLightVisual : FrameworkElement, IDisposable {
         } finally {
             _gpuGate.Release();
             _working = false;
-            // A geometry update requested mid-frame must redraw as soon as the
-            // current frame completes, without re-entering the timer.
-            if (generation != _generation && !_disposed && _enabled && IsVisible && _hostAvailable && !_timer.IsEnabled) _ = Dispatcher.InvokeAsync(DrawFrame);
+            // A geometry update or a draw requested mid-frame must redraw as soon
+            // as the current frame completes, without re-entering the timer.
+            var redraw = _redraw; _redraw = false;
+            if ((redraw || generation != _generation) && !_disposed && _enabled && IsVisible && _hostAvailable && !_timer.IsEnabled) _ = Dispatcher.InvokeAsync(DrawFrame);
         }
     }
 
