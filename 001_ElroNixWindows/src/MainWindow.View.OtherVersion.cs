@@ -1,5 +1,5 @@
 /*
- * Members of other versions of this product that were inside MainWindow.5.2.xaml.cs: the foreign
+ * Members of other versions of this product that were inside MainWindow.View.cs: the foreign
  * SmokeAsync and methods lifted from lambdas/local functions that nothing calls. Moved here unchanged
  * and kept out of the build (see ElroNix.Windows.csproj).
  */
