@@ -33,12 +33,12 @@ public sealed class PcmActivityDetector
             _softSeconds = 0;
             return false;
         }
-        if (rms >= 0.008 || (streamActive && rms >= 0.0005))
+        if (rms >= AudioActivity.StrongThreshold || (streamActive && rms >= AudioActivity.KeepAliveThreshold))
         {
             _softSeconds = 0;
             return true;
         }
-        if (rms < 0.001)
+        if (rms < AudioActivity.WakeThreshold)
         {
             _softSeconds = 0;
             return false;

@@ -28,7 +28,7 @@ public sealed class OwnedSshTunnel : IAsyncDisposable
 	}
 
 	public bool IsUsable => Volatile.Read(ref _disposed) == 0
-		&& !_process.HasExited && ListenerOwnedBy(_process.Id, 8791);
+		&& !_process.HasExited && ListenerOwnedBy(_process.Id, PrivateTunnelSettings.LocalPort);
 
 	public static async Task<OwnedSshTunnel> StartAsync(
 		PrivateTunnelSettings settings, CancellationToken cancellation = default)
@@ -40,7 +40,7 @@ public sealed class OwnedSshTunnel : IAsyncDisposable
 		if (!File.Exists(ssh))
 			throw new InvalidOperationException("请先启用 Windows OpenSSH 客户端。");
 		{ using var preflight = new System.Net.Sockets.TcpListener(
-			System.Net.IPAddress.Loopback, 8791); // Releases before ownership verification.
+			System.Net.IPAddress.Loopback, PrivateTunnelSettings.LocalPort); // Releases before ownership verification.
 			try { preflight.Start(); }
 			catch (System.Net.Sockets.SocketException)
 			{ throw new InvalidOperationException(

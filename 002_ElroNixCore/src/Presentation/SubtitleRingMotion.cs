@@ -64,12 +64,12 @@ public sealed class SubtitleRingMotion
     {
         if (state == State) return;
         State = state;
-        var reset = state == SubtitleActivityState.Receiving ? 25.0 : 29;
-        _length.Aim(Length(state), reset);
-        _omega.Aim(Speed(state), reset);
-        _secondary.Aim(state == SubtitleActivityState.Restricted ? 20 : 0, reset);
-        _secondaryOpacity.Aim(state == SubtitleActivityState.Restricted ? 1 : 0, reset);
-        _width.Aim(state == SubtitleActivityState.Restricted ? 7 : 7.3, reset);
+        var rate = state == SubtitleActivityState.Receiving ? 25.0 : 29;
+        _length.Aim(Length(state), rate);
+        _omega.Aim(Speed(state), rate);
+        _secondary.Aim(state == SubtitleActivityState.Restricted ? 20 : 0, rate);
+        _secondaryOpacity.Aim(state == SubtitleActivityState.Restricted ? 1 : 0, rate);
+        _width.Aim(state == SubtitleActivityState.Restricted ? 7 : 7.3, rate);
         var color = Rgb(state);
         for (var i = 0; i < 3; i++) _colors[i].Aim(color[i], state == SubtitleActivityState.Failed ? 80 : 43);
         if (Reduced) Snap();
