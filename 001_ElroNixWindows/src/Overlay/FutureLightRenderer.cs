@@ -27,7 +27,7 @@ internal sealed class FutureLightRenderer : IDisposable {
     private static extern int D3DCompile(byte[] source, nuint size, string name, nint defines, nint include, string entry, string target, uint flags1, uint flags2, out nint code, out nint errors);
 
     private static readonly Lazy<Programs> Compiled = new(() => CompilePrograms(false));
-    private static readonly Lazy<Programs> SelectedFixture = new(() => CompilePrograms(true));
+    private static readonly Lazy<Programs> WithoutHighGate = new(() => CompilePrograms(true));
     internal bool SoftwareDevice { get; private set; }
     private nint _device;
     private nint _context;
@@ -47,15 +47,15 @@ internal sealed class FutureLightRenderer : IDisposable {
 
     internal long Submitted { get; private set; }
 
-    internal FutureLightRenderer(bool validationSelectedOnly = false) {
+    internal FutureLightRenderer(bool withoutHighGate = false) {
         try {
             const uint D3D11_SDK_VERSION = 7;
             const uint DRIVER_HARDWARE = 1;
             const uint DRIVER_WARP = 5;
             const uint BGRA = 0x20;
             if (D3D11CreateDevice(0, DRIVER_HARDWARE, 0, BGRA, 0, 0, D3D11_SDK_VERSION, out _device, out _, out _context) < 0) { Release(ref _context); Release(ref _device); SoftwareDevice = true; Check(D3D11CreateDevice(0, DRIVER_WARP, 0, BGRA, 0, 0, D3D11_SDK_VERSION, out _device, out _, out _context)); }
-            if (validationSelectedOnly && (System.Windows.Application.Current is not App app || !app.Profile.StartsWith("validation-", StringComparison.Ordinal))) throw new InvalidOperationException("Reference branch is restricted to isolated validation.");
-            var programs = validationSelectedOnly ? SelectedFixture.Value : Compiled.Value;
+            if (withoutHighGate && (System.Windows.Application.Current is not App app || !app.Profile.StartsWith("validation-", StringComparison.Ordinal))) throw new InvalidOperationException("Reference branch is restricted to isolated validation.");
+            var programs = withoutHighGate ? WithoutHighGate.Value : Compiled.Value;
             CreateProgram(programs.Vertex, 12, out _vertex);
             CreateProgram(programs.Pixel, 15, out _pixel);
             var b = new BufferDescription { Bytes = 112, Bind = 0b100 };
@@ -74,13 +74,13 @@ internal sealed class FutureLightRenderer : IDisposable {
 
     private sealed record Programs(byte[] Vertex, byte[] Pixel);
 
-    private static Programs CompilePrograms(bool selectedOnly) {
+    private static Programs CompilePrograms(bool withoutHighGate) {
         using var s = typeof(FutureLightRenderer).Assembly.GetManifestResourceStream("ElroNix.Windows.Overlay.Shaders.FutureLight.hlsl")!;
         using var r = new StreamReader(s);
         var source = r.ReadToEnd();
-        if (selectedOnly) {
-            // Isolated pre-Apply proof uses the already-selected unconditional
-            // chain.
+        if (withoutHighGate) {
+            // For validation only: the shader with its high-activity gate held at
+            // zero, to compare against the normal one.
             if (!source.Contains("float highGate=smoothstep(.18,.62,activity);", StringComparison.Ordinal)) throw new InvalidOperationException("Reference gate absent.");
             source = source.Replace("float highGate=smoothstep(.18,.62,activity);", "float highGate=0.;", StringComparison.Ordinal);
         }
@@ -92,7 +92,7 @@ internal sealed class FutureLightRenderer : IDisposable {
         nint code = 0, errors = 0;
         try {
             const uint D3DCOMPILE_OPTIMIZATION_LEVEL3 = 1 << 15, D3DCOMPILE_ENABLE_STRICTNESS = 1 << 11;
-            if (D3DCompile(text, (nuint)text.Length, "ElroNix-build86.hlsl", 0, 0, entry, profile, D3DCOMPILE_OPTIMIZATION_LEVEL3 | D3DCOMPILE_ENABLE_STRICTNESS, 0, out code, out errors) < 0)
+            if (D3DCompile(text, (nuint)text.Length, "FutureLight.hlsl", 0, 0, entry, profile, D3DCOMPILE_OPTIMIZATION_LEVEL3 | D3DCOMPILE_ENABLE_STRICTNESS, 0, out code, out errors) < 0)
                 throw new InvalidOperationException(errors == 0 ? "HLSL compilation failed." : Marshal.PtrToStringAnsi(Method<BlobPointer>(errors, 3)(errors))); // ID3DBlob::GetBufferPointer
             var size = checked((int)Method<BlobSize>(code, 4)(code)); // ID3DBlob::GetBufferSize
             var result = new byte[size];

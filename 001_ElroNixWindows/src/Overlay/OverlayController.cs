@@ -156,9 +156,9 @@ internal sealed class OverlayController : IDisposable
         var text = state switch { OverlayState.Connecting => "连接中", OverlayState.Waiting => privateBackend ? "等待字幕" : "等待模拟字幕", OverlayState.Live => privateBackend ? "字幕更新" : "模拟字幕更新", OverlayState.Paused => "已暂停，采集与会话均已停止", OverlayState.SilencePaused => "静音已暂停连接，有声音自动继续", OverlayState.WaitingSound => "等待声音，有声音自动继续", OverlayState.Recovering => "正在恢复字幕连接", OverlayState.Warning or OverlayState.Restricted or OverlayState.Stalled => "通信或字幕有延迟，请查看主界面", OverlayState.Stopping => "正在停止", OverlayState.Failed => "出现错误，请查看主界面", _ => "已停止" };
         Display.SetStatus(text, privateBackend);
         var activity = state switch { OverlayState.Failed => SubtitleActivityState.Failed, OverlayState.Connecting or OverlayState.WaitingSound or OverlayState.Recovering => SubtitleActivityState.Connecting, OverlayState.Paused or OverlayState.SilencePaused => SubtitleActivityState.Paused, OverlayState.Warning or OverlayState.Restricted => SubtitleActivityState.Restricted, OverlayState.Stalled => SubtitleActivityState.Stalled, OverlayState.Waiting => SubtitleActivityState.Waiting, OverlayState.Live => SubtitleActivityState.Receiving, _ => SubtitleActivityState.Idle };
-        var feature = activity switch { SubtitleActivityState.Idle => FutureLightMode.Off, SubtitleActivityState.Failed => FutureLightMode.Error, SubtitleActivityState.Paused => FutureLightMode.Paused, SubtitleActivityState.Restricted => FutureLightMode.Warning, SubtitleActivityState.Stalled => FutureLightMode.Stalled, SubtitleActivityState.Connecting => FutureLightMode.Idle, _ => string.IsNullOrEmpty(_connection) ? FutureLightMode.Idle : FutureLightMode.Listening };
-        if (state == OverlayState.WaitingSound) feature = FutureLightMode.Paused;
-        Control.SetState(activity, feature);
+        var lightMode = activity switch { SubtitleActivityState.Idle => FutureLightMode.Off, SubtitleActivityState.Failed => FutureLightMode.Error, SubtitleActivityState.Paused => FutureLightMode.Paused, SubtitleActivityState.Restricted => FutureLightMode.Warning, SubtitleActivityState.Stalled => FutureLightMode.Stalled, SubtitleActivityState.Connecting => FutureLightMode.Idle, _ => string.IsNullOrEmpty(_connection) ? FutureLightMode.Idle : FutureLightMode.Listening };
+        if (state == OverlayState.WaitingSound) lightMode = FutureLightMode.Paused;
+        Control.SetState(activity, lightMode);
     }
     private void PositionControl()
     {

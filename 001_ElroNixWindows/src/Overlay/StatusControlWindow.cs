@@ -107,9 +107,9 @@ sealed class StatusControlWindow:Window
   if(message==WmMouseActivate){handled=true;return MaNoActivate;}
   if(message==WmLButtonDown||message==WmLButtonDblClk)
   {
-   var point=ScreenPoint(lParam);var real=message==WmLButtonDblClk||SecondPress(point);
-   if(real)_clickPending=false;
-   if(real&&DoubleClickAdjust)EditRequested?.Invoke();
+   var point=ScreenPoint(lParam);var doubleClick=message==WmLButtonDblClk||SecondPress(point);
+   if(doubleClick)_clickPending=false;
+   if(doubleClick&&DoubleClickAdjust)EditRequested?.Invoke();
    BeginDrag(point);handled=true;return 0;
   }
   if(message==WmLButtonUp&&_clickPending)_clickReleased=true;

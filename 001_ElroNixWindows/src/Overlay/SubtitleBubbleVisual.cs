@@ -115,8 +115,7 @@ public sealed class SubtitleBubbleVisual:FrameworkElement,IDisposable
    var sum=values.Sum();
    for(int i=0;i<values.Length;i++)values[i]/=sum;return values;
   }
-  const double padding=ContrastPadding;
-  var size=new Size(Math.Max(1,widths.DefaultIfEmpty(1).Max()+padding)+68,
+  var size=new Size(Math.Max(1,widths.DefaultIfEmpty(1).Max()+ContrastPadding)+68,
    Math.Max(1,widths.Length*lineHeight+10)+68);
   var field=new ContrastField(widths,lineHeight)
   {Width=size.Width,Height=size.Height};

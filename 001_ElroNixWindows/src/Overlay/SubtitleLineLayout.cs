@@ -55,17 +55,16 @@ internal static class SubtitleLineLayout
                             for (var candidate = end - 1; candidate > cursor; candidate--)
                                 if (string.IsNullOrWhiteSpace(elements[candidate]) && LegalBreak(elements, candidate)) { end = candidate; break; }
                         }
-                        var foreground = end;
+                        var fitted = end;
                         while (end > cursor && !LegalBreak(elements, end)) end--;
                         if (end == cursor)
                         {
-                            end = foreground;
+                            end = fitted;
                             while (end < elements.Length && !LegalBreak(elements, end)) end++;
                         }
                     }
-                    var rawText = string.Concat(elements[cursor..end]);
-                    var text2 = rawText.TrimEnd();
-                    if (text2.Length > 0) lines.Add(new SubtitleVisualLine(text2, caption.IsFinal) { CaptureWidth = SubtitleTypography.Measure(text2, fontSize, pixelsPerDip).WidthIncludingTrailingWhitespace });
+                    var lineText = string.Concat(elements[cursor..end]).TrimEnd();
+                    if (lineText.Length > 0) lines.Add(new SubtitleVisualLine(lineText, caption.IsFinal) { CaptureWidth = SubtitleTypography.Measure(lineText, fontSize, pixelsPerDip).WidthIncludingTrailingWhitespace });
                     cursor = end;
                 }
             }

@@ -1,5 +1,5 @@
 using System.Windows;
-using NativeControls = System.Windows.Interop;
+using System.Windows.Interop;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
@@ -12,7 +12,7 @@ namespace ElroNix.Windows.Overlay;
 
 public partial class SubtitleOverlayWindow
 {
-    private NativeControls.HwndSource? _source;
+    private HwndSource? _source;
     private bool _shutdown;
     public bool IsEditing { get; private set; }
     private IReadOnlyList<CaptionEvent> _captions = Array.Empty<CaptionEvent>();
@@ -28,7 +28,7 @@ public partial class SubtitleOverlayWindow
         nameof(SubtitleLineHeight), typeof(double), typeof(SubtitleOverlayWindow), new FrameworkPropertyMetadata(26.0));
     public double SubtitleFontSize => (double)GetValue(SubtitleFontSizeProperty);
     public double SubtitleLineHeight => (double)GetValue(SubtitleLineHeightProperty);
-    internal IntPtr Handle => new NativeControls.WindowInteropHelper(this).Handle;
+    internal IntPtr Handle => new WindowInteropHelper(this).Handle;
     internal IReadOnlyList<SubtitleVisualLine> VisibleLines => LinesControl.Items.Cast<SubtitleVisualLine>().ToArray();
     public event Action? PlacementChanged;
     public event Action<bool>? EditingChanged;
@@ -42,7 +42,7 @@ public partial class SubtitleOverlayWindow
     }
     private void OnSourceInitialized(object? sender, EventArgs e)
     {
-        _source = NativeControls.HwndSource.FromHwnd(Handle);
+        _source = HwndSource.FromHwnd(Handle);
         _source.AddHook(Hook);
         NativeWindows.InputMode(Handle, true);
     }
