@@ -252,7 +252,7 @@ private async Task BubbleMaterialValidationAsync(string output)
         }
     }
 
-    private static void SaveBuild84Sheet(List<(string Label, BitmapSource Image)> images, string path)
+    private static void SaveBackgroundSheet(List<(string Label, BitmapSource Image)> images, string path)
     {
         var sheet = new DrawingVisual();
         using (var drawing = sheet.RenderOpen())

@@ -92,11 +92,11 @@ public partial class MainWindow
                 if(Argument("--smoke-mode")=="startup")await StartupValidationAsync(Argument("--smoke-output")!);
                 else if(Argument("--smoke-mode")=="status-drag-ui")await StatusDragUiAsync(Argument("--smoke-output")!);
                 else if(Argument("--smoke-mode")=="bubble-material")await BubbleMaterialValidationAsync(Argument("--smoke-output")!);
-                else if(Argument("--smoke-mode")=="build86")await Build86ValidationAsync(Argument("--smoke-output")!);
-                else if(Argument("--smoke-mode")=="build84")await Build84ValidationAsync(Argument("--smoke-output")!);
+                else if(Argument("--smoke-mode")=="build86")await SubtitleSettingsValidationAsync(Argument("--smoke-output")!);
+                else if(Argument("--smoke-mode")=="build84")await StatusLightValidationAsync(Argument("--smoke-output")!);
                 else if(Argument("--smoke-mode")=="maintenance-exit")await MaintenanceValidationAsync(Argument("--smoke-output")!);
                 else if(Argument("--smoke-mode")=="private-backend")await PrivateBackendValidationAsync(Argument("--smoke-output")!);
-                else if(Argument("--smoke-mode")=="build83")await Build83ValidationAsync(Argument("--smoke-output")!);
+                else if(Argument("--smoke-mode")=="build83")await CaptionHistoryValidationAsync(Argument("--smoke-output")!);
                 else if(Argument("--smoke-mode")=="live-health")await LiveHealthValidationAsync(Argument("--smoke-output")!);
                 else if(Argument("--smoke-mode")=="release-paths")await ReleasePathsValidationAsync(Argument("--smoke-output")!);
                 else if(Argument("--smoke-mode")=="ui-layout")await UiLayoutValidationAsync(Argument("--smoke-output")!);

@@ -31,7 +31,6 @@ using ElroNix.Platform.Windows;
 using ElroNix.Windows.Overlay;
 using MediaColor = System.Windows.Media.Color;
 using MediaColorConverter = System.Windows.Media.ColorConverter;
-using Padding = System.Windows.Thickness;
 
 namespace ElroNix.Windows;
 
@@ -234,7 +233,7 @@ public partial class MainWindow
         // The renderer diagnostic runs only when --white-core-diagnostic is exactly "yes".
         if (Argument("--white-core-diagnostic") == "yes")
         {
-            // Build-84 isolated validation instruments the real native
+            // Isolated validation instruments the real native
             // application-owned final draw surface. It does not alter or call the
             // installed 0.9.5 Demo, capture the screen, or change display DPI.
             var diagnostics = new List<object>();
@@ -275,7 +274,7 @@ public partial class MainWindow
                             SaveBitmap(frame, output + $".core-{target}-{dpi}-{index:D2}-raw.png");
                             rendered.Add(($"frame {index} phase {phase:F2}", frame));
                         }
-                        SaveBuild84Sheet(rendered, output + $".core-{target}-{dpi}-sheet.png");
+                        SaveBackgroundSheet(rendered, output + $".core-{target}-{dpi}-sheet.png");
                     }
                 string diagnosticPath = output + ".core-diagnostic.json";
                 string diagnosticJson = JsonSerializer.Serialize(

@@ -1,5 +1,5 @@
 /*
- * The build83 self-check (`--smoke-mode build83`): in an isolated validation profile it signs in
+ * The caption-history check (`--smoke-mode build83`): in an isolated validation profile it signs in
  * to the mock service, plays the fixed sample through one run to its end, and checks that the
  * caption history kept that run as one finished session with its captions. Passed checks go into
  * `output + ".build83.json"`; the first failed one throws, and OnLoaded then writes `.failed`.
@@ -11,7 +11,7 @@ namespace ElroNix.Windows;
 
 public partial class MainWindow
 {
-    private async Task Build83ValidationAsync(string output)
+    private async Task CaptionHistoryValidationAsync(string output)
     {
         var checks = new List<string>();
         void Check(bool value, string name)

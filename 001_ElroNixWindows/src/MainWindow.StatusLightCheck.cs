@@ -34,7 +34,7 @@ namespace ElroNix.Windows;
 
 public partial class MainWindow : Window
 {
-    private async Task Build84ValidationAsync(string output)
+    private async Task StatusLightValidationAsync(string output)
     {
         // Names of passed checks in order; they go into the report. The first failed check throws,
         // so nothing after it runs and neither the report nor the marker is written.
@@ -107,7 +107,7 @@ public partial class MainWindow : Window
         }
         // Polls every 25 ms for up to `seconds`. On timeout with an overlay, the failure carries a
         // JSON snapshot of the light's state; otherwise Check fails with the plain name.
-        async Task FrameAsync(Func<bool> condition, string name, double seconds)
+        async Task WaitUntilAsync(Func<bool> condition, string name, double seconds)
         {
             var watch = Stopwatch.StartNew();
             while (!condition() && watch.Elapsed.TotalSeconds < seconds)
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
         // Both renderers are disposed at the end of this block, which the device-count check after
         // it relies on.
         using (var direct = new FutureLightRenderer(false))
-        using (var antialiased = new FutureLightRenderer(true))
+        using (var ungated = new FutureLightRenderer(true))
         {
             // Twelve size and scale pairs, each with ten timed state renders, give 120 samples for
             // the frame-time figures in the report.
@@ -221,7 +221,7 @@ public partial class MainWindow : Window
                     SaveBitmap(image, output + $".{percent}-{scale}-{state.Name}-raw.png");
                 }
                 // The sheet name carries scale × 96; for example, scale 1.25 gives "dpi120".
-                SaveBuild84Sheet(rendered, output + $".size{percent}-dpi{scale * 96:0}.png");
+                SaveBackgroundSheet(rendered, output + $".size{percent}-dpi{scale * 96:0}.png");
                 // Sixteen offset pairs times four samples per size and scale add up to 768 grid
                 // cases in total.
                 foreach (var xOffset in new[] { 0.0, .125, .25, .375 })
@@ -276,10 +276,10 @@ public partial class MainWindow : Window
                     Phase = state.GetProperty("phase").GetDouble(),
                     Amp = state.GetProperty("amp").GetDouble()
                 };
-                var reference312 = Pixels(direct.Render(sample, 2, 0, 0));
-                var actual312 = Pixels(antialiased.Render(sample, 2, 0, 0));
+                var directPixels = Pixels(direct.Render(sample, 2, 0, 0));
+                var ungatedPixels = Pixels(ungated.Render(sample, 2, 0, 0));
                 // This counts differing bytes, not differing pixels.
-                motionDifferences += reference312.Where((value, i) => value != actual312[i]).Count();
+                motionDifferences += directPixels.Where((value, i) => value != ungatedPixels[i]).Count();
                 motionFrames++;
             }
             // There must be exactly 312 rows, and both renderers must produce identical bytes for
@@ -296,16 +296,16 @@ public partial class MainWindow : Window
                     Phase = state.GetProperty("phase").GetDouble(),
                     Amp = state.GetProperty("amp").GetDouble()
                 };
-                var reference312 = Pixels(direct.Render(sample, 2, 0, 0));
-                var actual312 = Pixels(antialiased.Render(sample, 2, 0, 0));
-                highGateDifferences += reference312.Where((value, i) => value != actual312[i]).Count();
+                var directPixels = Pixels(direct.Render(sample, 2, 0, 0));
+                var ungatedPixels = Pixels(ungated.Render(sample, 2, 0, 0));
+                highGateDifferences += directPixels.Where((value, i) => value != ungatedPixels[i]).Count();
             }
             Check(highGateDifferences > 0, "native_high_gate_uses_distinct_final_white_flow");
             // The expected 69 × 38 pixels cover the logical 55 × 1.25 = 68.75 by 25 × 1.5 = 37.5.
             // The expected DPI of 120 and 144 are 96 × 1.25 and 96 × 1.5, so the two axes scale
             // independently.
-            var actualGridRenderer = FutureLightPixelGrid.Calculate(55, 25, 1.25, 1.5, .25, .375);
-            var actualGrid = direct.Render(states[2].Sample, actualGridRenderer);
+            var independentGrid = FutureLightPixelGrid.Calculate(55, 25, 1.25, 1.5, .25, .375);
+            var actualGrid = direct.Render(states[2].Sample, independentGrid);
             Check(actualGrid.PixelWidth == 69 && actualGrid.PixelHeight == 38 && actualGrid.DpiX == 120
                 && actualGrid.DpiY == 144, "actual_gpu_independent_xy_dpi");
         }
@@ -339,7 +339,7 @@ public partial class MainWindow : Window
             var scale = VisualTreeHelper.GetDpi(future).DpiScaleX;
             // Waits until the native window width equals the logical width times the DPI scale,
             // within one pixel.
-            await FrameAsync(() => Math.Abs(NativeWindows.Bounds(_overlay.Control.Handle).Width
+            await WaitUntilAsync(() => Math.Abs(NativeWindows.Bounds(_overlay.Control.Handle).Width
                     - FutureLightLayout.Width(percent) * scale) <= 1,
                 "actual_selected_size_frame_" + percent, 5);
             var bounds = NativeWindows.Bounds(_overlay.Control.Handle);
@@ -392,7 +392,7 @@ public partial class MainWindow : Window
             && FutureLightRenderer.ActiveDevices == 0, "minimized_native_host_stops_clock_releases_gpu");
         var minimizedFrames = future.SubmittedFrames;
         _overlay.Control.WindowState = WindowState.Normal;
-        await FrameAsync(() => future.SubmittedFrames > minimizedFrames, "restored_host_rebuilds_one_frame", 5);
+        await WaitUntilAsync(() => future.SubmittedFrames > minimizedFrames, "restored_host_rebuilds_one_frame", 5);
 
         // The cover is borderless, black, topmost and not activated, so the overlay keeps focus.
         var occluder = new Window
@@ -409,7 +409,7 @@ public partial class MainWindow : Window
             // it.
             NativeWindows.Place(new WindowInteropHelper(operatorScope.Window).Handle,
                 new PixelBounds(bounds.X - 10, bounds.Y - 10, bounds.Width + 20, bounds.Height + 20));
-            await FrameAsync(() => !future.ClockRunning, "actual_opaque_cover_stops_render_clock_and_releases_gpu", 5);
+            await WaitUntilAsync(() => !future.ClockRunning, "actual_opaque_cover_stops_render_clock_and_releases_gpu", 5);
             var occludedPhase = session.Sample.Phase;
             await Task.Delay(250);
             // While covered, the phase stays frozen but visibility polling keeps running, so
@@ -419,9 +419,9 @@ public partial class MainWindow : Window
         }
 
         // Disposing the scope closes the cover, and the clock must start again.
-        await FrameAsync(() => future.ClockRunning, "uncovered_host_reuses_phase_and_renderer", 5);
+        await WaitUntilAsync(() => future.ClockRunning, "uncovered_host_reuses_phase_and_renderer", 5);
         _overlay.State(OverlayState.Stopped, false, false);
-        await FrameAsync(() => !future.ClockRunning && !_overlay.Control.VisibilityPolling,
+        await WaitUntilAsync(() => !future.ClockRunning && !_overlay.Control.VisibilityPolling,
             "settled_idle_wordmark_stops_clock", 8);
         foreach (var percent in new[] { 100, 125, 150 })
         {
@@ -429,7 +429,7 @@ public partial class MainWindow : Window
             UpdateLayout();
             // When idle, the clock stays stopped and only the window width follows the chosen
             // size. The loop ends with 150 selected, which the final checks rely on.
-            await FrameAsync(() => !future.ClockRunning && _overlay.Control.Width == FutureLightLayout.Width(percent),
+            await WaitUntilAsync(() => !future.ClockRunning && _overlay.Control.Width == FutureLightLayout.Width(percent),
                 "native_vector_wordmark_size_" + percent, 5);
             OverlayValidation.Save(_overlay.Display, output + $".native-wordmark-{percent}.png",
                 _overlay.Control);
@@ -454,7 +454,7 @@ public partial class MainWindow : Window
             // in the low 16. For example, x 102 and y 202 give 202 × 65536 + 102.
             nint position = ((editBounds.Y + corner.Item2) << 16)
                 | ((editBounds.X + corner.Item1) & 0xFFFF);
-            Check(NativeWindows.SendMessage(_overlay.Display.Handle, 0x0084, 0, position)
+            Check(NativeWindows.SendMessage(_overlay.Display.Handle, NativeWindows.WM_NCHITTEST, 0, position)
                 == corner.Item3, "native_corner_resize_hit_" + corner.Item3);
         }
         // Sends WM_EXITSIZEMOVE. The halo phase must advance again without an undo.
@@ -472,7 +472,7 @@ public partial class MainWindow : Window
         // with its clock stopped.
         Check(!_overlay.Display.IsEditing && !_overlay.Halo.IsVisible
             && !_overlay.Halo.ClockRunning && (NativeWindows.Styles(_overlay.Display.Handle)
-            & 0x20L) != 0, "actual_done_restores_passthrough_and_releases_halo");
+            & NativeWindows.WS_EX_TRANSPARENT) != 0, "actual_done_restores_passthrough_and_releases_halo");
         _overlay.Hide();
         // Hiding must leave no clock, no polling and no device once the renderer is drained.
         await future.DrainRendererAsync();

@@ -31,7 +31,7 @@ namespace ElroNix.Windows;
 
 public partial class MainWindow : Window
 {
-private async Task Build86ValidationAsync(string output)
+private async Task SubtitleSettingsValidationAsync(string output)
 {
     List<string> checks = new();
     List<double> frames = new();
@@ -42,7 +42,7 @@ private async Task Build86ValidationAsync(string output)
     // Enumerable.Range(14, 17) yields 14 through 30, so the font box must hold exactly those
     // seventeen values as doubles, in order. The slider must read .45 while the stored opacity
     // checked above is .55.
-    Check(Math.Abs(SubtitleOpacitySlider.Value - .45) < .00001 && SubtitleFontBox.Items.Count == 17 && Enumerable.Range(14, 17).Cast<int>().Select(v => (double)v).SequenceEqual(SubtitleFontBox.Items.Cast<double>()), "seventeen_typed_font_choices_and_transparency_semantics");
+    Check(Math.Abs(SubtitleOpacitySlider.Value - .45) < .00001 && SubtitleFontBox.Items.Count == 17 && Enumerable.Range(14, 17).Select(v => (double)v).SequenceEqual(SubtitleFontBox.Items.Cast<double>()), "seventeen_typed_font_choices_and_transparency_semantics");
     string asset = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "ElroNixWordmark.png");
     // The bundled wordmark file must exist next to the executable, and the lowercase hex SHA-256
     // of its bytes must equal the fixed digest.
@@ -153,7 +153,7 @@ private async Task Build86ValidationAsync(string output)
                 }
                 // dpi times 96 is formatted without decimals, so 1.25 names the file dpi120 and 2
                 // names it dpi192.
-                SaveBuild84Sheet(sheet, output + $".palettes-{scale}-dpi{dpi * 96:0}.png");
+                SaveBackgroundSheet(sheet, output + $".palettes-{scale}-dpi{dpi * 96:0}.png");
             }
         }
         using (var reference = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("ElroNix.Windows.build86-palette-reference.json")!)
@@ -166,10 +166,10 @@ private async Task Build86ValidationAsync(string output)
                 // and frame, because GetProperty throws when a name is absent.
                 foreach (var entry in document.RootElement.GetProperty("samples").EnumerateArray())
                 {
-                    var reference86 = FutureLightSample.Preset(FutureLightMode.Listening) with { Logo = 0,
+                    var sample = FutureLightSample.Preset(FutureLightMode.Listening) with { Logo = 0,
                     Phase = entry.GetProperty("phase").GetDouble(), Amp = entry.GetProperty("amp").GetDouble(), Weave = entry.GetProperty("uWeave").GetDouble(),
                     PeakA = entry.GetProperty("uPeakA").GetDouble(), PeakB = entry.GetProperty("uPeakB").GetDouble(), VioletCyan = entry.GetProperty("uVioletCyan").GetDouble(),
-                    RedBlue = entry.GetProperty("uRedBlue").GetDouble() }; var sample = reference86; int frame = entry.GetProperty("frame").GetInt32();
+                    RedBlue = entry.GetProperty("uRedBlue").GetDouble() }; int frame = entry.GetProperty("frame").GetInt32();
                     // These reference frames only check that their dimensions match the grid.
                     // Their images go to the sheets for visual comparison.
                     var grid = FutureLightPixelGrid.Calculate(FutureLightLayout.Width(scale), FutureLightLayout.Height(scale), 2, 2, 0, 0);
@@ -177,7 +177,7 @@ private async Task Build86ValidationAsync(string output)
                     exactMac.Add(new { scale, frame, phase = sample.Phase, amp = sample.Amp, violet = sample.VioletCyan, red = sample.RedBlue });
                     Check(image.PixelWidth == grid.Width && image.PixelHeight == grid.Height, $"exact_mac_frozen_input_{scale}_{frame}");
                 }
-                SaveBuild84Sheet(sheet, output + ".same-phase-mac-" + scale + ".png");
+                SaveBackgroundSheet(sheet, output + ".same-phase-mac-" + scale + ".png");
             }
         }
         var mixed = FutureLightSample.Preset(FutureLightMode.Listening) with { Phase = 4.95, Amp = 1.339, Logo = 0 };
