@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         // Linking to the lifetime token means closing the window also cancels the feed;
         // CancelFeedOnSessionEndAsync cancels this source when the session ends.
         _feedCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-        var session = new TranslationSession(ActiveEndpoint, (TranslationSessionOptions)null, (HttpMessageHandler)null);
+        var session = new TranslationSession(ActiveEndpoint, null, null);
         _session = session;
         _pauseRequested = false;
         _stopping = false;

@@ -92,8 +92,7 @@ public partial class MainWindow
             }
             // The balance is taken before any capture, so the final delta covers both runs.
             long quotaBefore = _account!.Snapshot.Balance.RemainingMs;
-            const int source = 1;
-            SourceLanguageBox.SelectedIndex = source;
+            SourceLanguageBox.SelectedIndex = 1;
             TargetLanguageBox.SelectedIndex = 0;
             ModelBox.SelectedIndex = 0;
             AudioSourceBox.SelectedIndex = 1;
@@ -108,7 +107,7 @@ public partial class MainWindow
             using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             // Capture picks the default render endpoint the sample plays to; First throws if it is
             // not listed, which ends the run with the generic error code.
-            DeviceBox.SelectedItem = ((ItemsControl)DeviceBox).ItemsSource.Cast<OutputDevice>().First(item => item.Id == device.ID);
+            DeviceBox.SelectedItem = DeviceBox.ItemsSource.Cast<OutputDevice>().First(item => item.Id == device.ID);
             input = new WaveFileReader(_fixture);
             // The 19 s cap limits playback to 19,000 ms, below the 20,000 ms bound checked at the
             // end.

@@ -76,11 +76,11 @@ public partial class MainWindow : Window
             if (!_paused || _live != null || _lastLive?.State != LiveStreamState.Stopped || connections < 1) throw new InvalidOperationException("System pause did not release capture and session.");
             // If sent audio or billed usage moves during the 250 ms wait and account refresh,
             // audio kept flowing while paused.
-            var soundedMs = _lastSentAudioMs;
+            var pausedSentMs = _lastSentAudioMs;
             var usedMs = _account!.Snapshot.Balance!.UsedMs;
             await Task.Delay(250);
             await _account.UpdateMeAsync(_lifetime.Token);
-            if (_lastSentAudioMs != soundedMs || _account.Snapshot.Balance.UsedMs != usedMs) throw new InvalidOperationException("Paused system audio continued to be billed.");
+            if (_lastSentAudioMs != pausedSentMs || _account.Snapshot.Balance.UsedMs != usedMs) throw new InvalidOperationException("Paused system audio continued to be billed.");
             _audioStarted = new(TaskCreationOptions.RunContinuationsAsynchronously);
             // Not awaited here; the tone plays on the resumed run, StartClick is invoked, and only
             // then is resume awaited.
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             await resume;
             // Exactly one connection on the last stream shows that resume built a new stream.
             if (_lastLive?.Connections != 1 || _lastLive.State != LiveStreamState.Stopped) throw new InvalidOperationException("System resume did not use a fresh live run.");
-            File.WriteAllText(output + ".pause.json", JsonSerializer.Serialize(new { system_loopback = true, audio_source = "system_loopback", paused_ms = soundedMs, paused_send_stopped = true, resumed_ms = _lastSentAudioMs, resume_advanced = true, replayed_pause_silence_ms = 0 }));
+            File.WriteAllText(output + ".pause.json", JsonSerializer.Serialize(new { system_loopback = true, audio_source = "system_loopback", paused_ms = pausedSentMs, paused_send_stopped = true, resumed_ms = _lastSentAudioMs, resume_advanced = true, replayed_pause_silence_ms = 0 }));
         }
         else
         {
@@ -112,15 +112,15 @@ public partial class MainWindow : Window
             // The old session is kept because pausing sets _session to null; its state must be
             // Paused.
             if (!_paused || _session != null || oldSession?.State != SessionState.Paused) throw new InvalidOperationException("Pause did not release the session.");
-            var soundedMs = _lastSentAudioMs;
+            var pausedSentMs = _lastSentAudioMs;
             var usedMs = _account!.Snapshot.Balance!.UsedMs;
             await Task.Delay(250);
             await _account.UpdateMeAsync(_lifetime.Token);
-            if (_lastSentAudioMs != soundedMs || _account.Snapshot.Balance.UsedMs != usedMs) throw new InvalidOperationException("Paused audio continued to be sent or billed.");
+            if (_lastSentAudioMs != pausedSentMs || _account.Snapshot.Balance.UsedMs != usedMs) throw new InvalidOperationException("Paused audio continued to be sent or billed.");
             await TogglePauseAsync();
             // Exactly 10,000 ms sent after resume means no audio was replayed or lost.
             if (_paused || _lastSentAudioMs != 10_000) throw new InvalidOperationException("Resume replayed or lost fixed audio.");
-            File.WriteAllText(output + ".pause.json", JsonSerializer.Serialize(new { paused_send_stopped = true, hotkey_registered = registeredHotkey, paused_ms = soundedMs, resume_advanced = true, resumed_ms = _lastSentAudioMs, replayed_pause_silence_ms = 0, hotkey_unavailable = _hotkeys?.Unavailable }));
+            File.WriteAllText(output + ".pause.json", JsonSerializer.Serialize(new { paused_send_stopped = true, hotkey_registered = registeredHotkey, paused_ms = pausedSentMs, resume_advanced = true, resumed_ms = _lastSentAudioMs, replayed_pause_silence_ms = 0, hotkey_unavailable = _hotkeys?.Unavailable }));
         }
         await _run!;
         UpdateControls();

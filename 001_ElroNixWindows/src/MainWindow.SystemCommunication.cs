@@ -53,7 +53,7 @@ public partial class MainWindow
         TranslationStatus.Text = RemoteMode ? "正在监听所选播放设备，等待声音后发送至真实后台。" : "本地监听已启动；等待声音，字幕仍为模拟结果。";
         // Every 250 ms the health display is refreshed on the dispatcher until the timer is
         // stopped after the run.
-        var translationLoop = new DispatcherTimer(TimeSpan.FromMilliseconds(250), DispatcherPriority.Background, (_, _) => UpdateLiveHealth(live, baseSent, baseRelay, baseCaptions), Dispatcher); translationLoop.Start();
+        var healthTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(250), DispatcherPriority.Background, (_, _) => UpdateLiveHealth(live, baseSent, baseRelay, baseCaptions), Dispatcher); healthTimer.Start();
         UpdateControls(); var translation = live.RunAsync(cancellation.Token); long lastUpdate = 0;
         // A validation source, when set, replaces real loopback capture and receives the same
         // controller and token.
@@ -75,19 +75,19 @@ public partial class MainWindow
             Dispatcher.InvokeAsync(() => { if (ReferenceEquals(_live, live) && !_closing) AudioStats.Text = $"设备输入：{statistics.InputSampleRate} Hz · {statistics.InputChannels} 声道 · {statistics.InputBits} 位；输出：16 kHz 单声道 PCM16"; });
         }, cancellation.Token);
         var failed = false;
-        Exception? captureFailure = null; Exception? translationFailure = null;
+        Exception? runFailure = null; Exception? deferredFailure = null;
         try
         {
             // Whichever task ends first triggers cancellation so the other one stops. Both are
             // then awaited. Cancellations are ignored, and the first real failure, checked from
             // capture before translation, is rethrown to the handler below.
-            try { await Task.WhenAny(translation, capture); cancellation.Cancel(); try { await capture; } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { } catch (Exception e) { captureFailure = e; } try { await translation; } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { } catch (Exception e) { captureFailure ??= e; } if (captureFailure is not null) throw captureFailure; }
+            try { await Task.WhenAny(translation, capture); cancellation.Cancel(); try { await capture; } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { } catch (Exception e) { runFailure = e; } try { await translation; } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { } catch (Exception e) { runFailure ??= e; } if (runFailure is not null) throw runFailure; }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
             catch (Exception ex) { failed = true; TranslationStatus.Text = Friendly(ex); ((App)WpfApplication.Current).OperatorAcceptance?.Report.ErrorCode = OperatorAcceptance.FixedError(ex is BackendException backend ? backend.Code : ex is Audio.Windows.AudioCaptureException audio ? audio.Code : "operator_check_failed"); }
         }
-        catch (Exception captureOrCleanupFailure) { translationFailure = captureOrCleanupFailure; }
+        catch (Exception captureOrCleanupFailure) { deferredFailure = captureOrCleanupFailure; }
         // One final update after stopping the timer makes the labels show the finished totals.
-        translationLoop.Stop(); UpdateLiveHealth(live, baseSent, baseRelay, baseCaptions);
+        healthTimer.Stop(); UpdateLiveHealth(live, baseSent, baseRelay, baseCaptions);
         _lastLive = live.Snapshot; _live = null; cancellation.Dispose(); _feedCancellation = null;
         // The forwarded total adds this run to the earlier ones, for example 5000 + 3000 = 8000.
         // The session counts as paused only when a pause was requested, nothing failed and the
@@ -104,6 +104,6 @@ public partial class MainWindow
         SetOverlayState(failed ? OverlayState.Failed : _paused ? OverlayState.Paused : OverlayState.Stopped);
         await FinishHistoryAsync(_paused, failed); UpdateControls();
         // Rethrowing after the UI and history are settled keeps the original stack trace.
-        if (translationFailure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(translationFailure).Throw();
+        if (deferredFailure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(deferredFailure).Throw();
     }
 }

@@ -458,7 +458,7 @@ public partial class MainWindow : System.Windows.Window
     /// </summary>
     private async Task LiveHealthValidationAsync(string output)
     {
-        var profile = Argument("--validation-profile") ??
+        _ = Argument("--validation-profile") ??
             throw new InvalidOperationException("An isolated validation profile is required.");
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output))!);
         await RequestCodeAsync();
