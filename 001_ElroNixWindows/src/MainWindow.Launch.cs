@@ -43,7 +43,7 @@ public partial class MainWindow
             if(_hotkeys.Unavailable.Count>0)HotkeyStatus.Text=$"快捷键已被占用：{string.Join("、",_hotkeys.Unavailable)}。请使用界面按钮。";
             // --backend and --fixture override the default paths under the application's base
             // directory; the fixture path is kept in _fixture for later use.
-            var fake=Argument("--backend")??Path.Combine(AppContext.BaseDirectory,"mock-backend","livesubd.exe"); _fixture=Argument("--fixture")??Path.Combine(AppContext.BaseDirectory,"Fixtures","english-16k.wav");
+            var mockBackend=Argument("--backend")??Path.Combine(AppContext.BaseDirectory,"mock-backend","livesubd.exe"); _fixture=Argument("--fixture")??Path.Combine(AppContext.BaseDirectory,"Fixtures","english-16k.wav");
             if(PublicDefault){
                 _startingAccount=false;
                 // Index 2 is selected while _backendModeReady is false, and the mode change is
@@ -62,7 +62,7 @@ public partial class MainWindow
             }else{
                 // The local service must finish starting before devices are listed; if it throws,
                 // the catch shows the not-ready status instead.
-                _startup=StartBackendAsync(fake); await _startup;BackendStatus.Text="模拟服务已就绪";_backendModeReady=true;RefreshBackendLabels();
+                _startup=StartBackendAsync(mockBackend); await _startup;BackendStatus.Text="模拟服务已就绪";_backendModeReady=true;RefreshBackendLabels();
                 await RefreshDevicesAsync(); UpdateControls();
             }
             // An operator acceptance run replaces every later startup step.
