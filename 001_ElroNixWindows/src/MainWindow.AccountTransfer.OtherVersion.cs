@@ -12,15 +12,15 @@ namespace ElroNix.Windows;
 
 public partial class MainWindow : Window
 {
-    private async Task RestartAccountStreamAsync(CancellationToken Stop)
+    private async Task RestartAccountStreamAsync(CancellationToken cancellation)
     {
         if (_account is null) return;
         _accountCancellation?.Cancel();
         if (_accountLoop is not null) await _accountLoop.ConfigureAwait(false);
-        Stop.ThrowIfCancellationRequested();
+        cancellation.ThrowIfCancellationRequested();
         _accountCancellation = new CancellationTokenSource();
         var load = _account.LoadAsync(_accountCancellation.Token);
-        var loaded = await Task.WhenAny(load, Task.Delay(TimeSpan.FromSeconds(7), Stop)).ConfigureAwait(false);
+        var loaded = await Task.WhenAny(load, Task.Delay(TimeSpan.FromSeconds(7), cancellation)).ConfigureAwait(false);
         if (loaded == load) await load.ConfigureAwait(false);
         _statusRefreshes.Clear();
         _accountLoop = RunAccountAsync();
@@ -36,26 +36,26 @@ public partial class MainWindow : Window
             await _updates.CheckIfDueAsync(_lifetime.Token).ConfigureAwait(false);
     }
 
-    private async Task<string?> GetAuthenticationTokenAsync(CancellationToken Stop)
+    private async Task<string?> GetAuthenticationTokenAsync(CancellationToken cancellation)
     {
         if (_pendingTransfer is not null)
         {
             var pending = _privateWindow is not null && _pendingTransfer.Profile == _privateWindow.Profile
                 ? _pendingTransfer
-                : await _account!.TakePendingTransferAsync(_pendingTransfer.Profile.Name, Stop).ConfigureAwait(false);
+                : await _account!.TakePendingTransferAsync(_pendingTransfer.Profile.Name, cancellation).ConfigureAwait(false);
             if (pending is not null)
             {
                 var tokenSet = new BackendTokens(pending.ProductToken, pending.LicenseToken, pending.Expires);
                 var transferredServer = _account is null
                     ? AccountServer.Standard
-                    : await _account.PendingTransferServerAsync(_pendingTransfer.Profile.Name, Stop).ConfigureAwait(false);
+                    : await _account.PendingTransferServerAsync(_pendingTransfer.Profile.Name, cancellation).ConfigureAwait(false);
                 var liveServer = AccountServerClient.LiveServers.Contains(transferredServer)
                     ? transferredServer
                     : throw new InvalidDataException();
-                _transferCarriedAuthentication = await _backend.TestAuthenticationAsync(tokenSet, Stop,
+                _transferCarriedAuthentication = await _backend.TestAuthenticationAsync(tokenSet, cancellation,
                     TimeSpan.FromMinutes(12), liveServer, liveServer == AccountServer.Standard &&
                     _account is not null && await _account.BackendModeRequiresLoopbackAsync(
-                        _pendingTransfer.Profile.Name, Stop).ConfigureAwait(false)).ConfigureAwait(false);
+                        _pendingTransfer.Profile.Name, cancellation).ConfigureAwait(false)).ConfigureAwait(false);
                 return null;
             }
         }
@@ -63,20 +63,20 @@ public partial class MainWindow : Window
         try
         {
             checkpoint = _privateWindow is null
-                ? await Task.Run(_tokenStore.Load, Stop).ConfigureAwait(false)
-                : await _privateWindow.LoadCheckpointAsync(Stop).ConfigureAwait(false);
+                ? await Task.Run(_tokenStore.Load, cancellation).ConfigureAwait(false)
+                : await _privateWindow.LoadCheckpointAsync(cancellation).ConfigureAwait(false);
         }
         catch (CredentialStoreException)
         {
-            return await _loginWindow.RequestAccountAccessCancellableAsync(Stop)
+            return await _loginWindow.RequestAccountAccessCancellableAsync(cancellation)
                 .ConfigureAwait(false);
         }
-        Stop.ThrowIfCancellationRequested();
+        cancellation.ThrowIfCancellationRequested();
         if (checkpoint is null)
         {
             _loginRestartQueued = false;
             SetState(BackendState.WaitingForLogin);
-            return await _loginWindow.RequestLoginAsync(Stop).ConfigureAwait(false);
+            return await _loginWindow.RequestLoginAsync(cancellation).ConfigureAwait(false);
         }
         try
         {
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             SetState(BackendState.Checking);
             await _backend.TestAuthenticationAsync(
                 checkpoint,
-                Stop,
+                cancellation,
                 TimeSpan.FromMinutes(12),
                 _pendingPrivateResetServer ?? AccountServer.Standard,
                 _privateWindow is null &&
@@ -93,17 +93,17 @@ public partial class MainWindow : Window
             _loginRestartQueued = false;
             return null;
         }
-        catch (OperationCanceledException) when (Stop.IsCancellationRequested)
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {
             throw;
         }
         catch
         {
-            if (_privateWindow is null) await Task.Run(() => _tokenStore.Clear(), Stop).ConfigureAwait(false);
-            else await _privateWindow.ClearCheckpointAsync(Stop).ConfigureAwait(false);
+            if (_privateWindow is null) await Task.Run(() => _tokenStore.Clear(), cancellation).ConfigureAwait(false);
+            else await _privateWindow.ClearCheckpointAsync(cancellation).ConfigureAwait(false);
             var server = _pendingPrivateResetServer ?? AccountServer.Standard;
             _pendingPrivateResetServer = null;
-            return await _loginWindow.RequestLoginAsync(Stop,
+            return await _loginWindow.RequestLoginAsync(cancellation,
                 _privateWindow?.Profile.Account == server ? null : server).ConfigureAwait(false);
         }
         finally
@@ -112,16 +112,16 @@ public partial class MainWindow : Window
         }
     }
 
-    protected override async void OnClosing(System.ComponentModel.CancelEventArgs E)
+    protected override async void OnClosing(System.ComponentModel.CancelEventArgs e)
     {
         if (_canClose) return;
         if (IsValidation)
         {
-            Argument("--smoke-output")?.Do(Output => File.AppendAllText(
-                Output + ".closing.txt",
-                $"exit_requested={_exitRequested}; closing={_closing}; tray_fixture={_validateTrayClose}; passed={File.Exists(Output + ".passed")}\n{Environment.StackTrace}\n"));
+            Argument("--smoke-output")?.Do(output => File.AppendAllText(
+                output + ".closing.txt",
+                $"exit_requested={_exitRequested}; closing={_closing}; tray_fixture={_validateTrayClose}; passed={File.Exists(output + ".passed")}\n{Environment.StackTrace}\n"));
         }
-        E.Cancel = true;
+        e.Cancel = true;
         if (!_exitRequested && (!IsValidation || _validateTrayClose) &&
             ((App)Application.Current).OperatorAcceptance is null)
         {
@@ -157,9 +157,9 @@ public partial class MainWindow : Window
                 try { await _mockAccount.CompletePendingRefreshAsync(); } catch { }
             if (_backend is not null) await _backend.DisposeAsync();
         }
-        catch (Exception Ex)
+        catch (Exception ex)
         {
-            closeFailure = Ex;
+            closeFailure = ex;
         }
         Application.Current.SessionEnding -= OnSessionEnding;
         _tray?.Dispose();
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
         }
         catch (CredentialStoreException)
         {
-            Argument("--smoke-output")?.Do(Error => File.WriteAllText(Error + ".failed", "Test credential cleanup failed."));
+            Argument("--smoke-output")?.Do(output => File.WriteAllText(output + ".failed", "Test credential cleanup failed."));
         }
         await ((App)Application.Current).ReleaseInstanceAsync();
         var cleanupOutput = _maintenanceValidationOutput;

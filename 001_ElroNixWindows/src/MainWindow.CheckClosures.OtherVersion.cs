@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         public long lastUpdate;
         public MainWindow owner;
 
-        internal void OnHealthTick(object? a, EventArgs b)
+        internal void OnHealthTick(object? sender, EventArgs e)
         {
             owner.UpdateLiveHealth(live, baseSent, baseRelay, baseCaptions);
         }
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
                 var native = Imaging.CreateBitmapSourceFromHIcon(hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                 // After converting to Bgra32, each pixel is four bytes in the order blue, green,
                 // red, alpha. The loop steps by four.
-                var pixels = vm(new FormatConvertedBitmap(native, PixelFormats.Bgra32, null, 0));
+                var pixels = Pixels(new FormatConvertedBitmap(native, PixelFormats.Bgra32, null, 0));
                 var blueInk = 0;
                 var accentInk = 0;
                 for (var i = 0; i < pixels.Length; i += 4)

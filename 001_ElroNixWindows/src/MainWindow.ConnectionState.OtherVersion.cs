@@ -6,20 +6,20 @@ namespace ElroNix.Windows;
 
 public partial class MainWindow
 {
-    private void SetConnectionBanner(BackendState State)
+    private void SetConnectionBanner(BackendState state)
     {
         if (_startup is not null) ApplyPresentation();
         Connection.Visibility = _security.Required
             ? Visibility.Visible
             : Visibility.Collapsed;
-        if (State == BackendState.Connected &&
+        if (state == BackendState.Connected &&
             (_account?.Loaded is not true || _account.Snapshot.Equals(AccountSnapshot.None) ||
              _account.Snapshot.SubscriptionStatus == BackendWireMap.FreePlan))
         {
-            State = BackendState.Disconnected;
+            state = BackendState.Disconnected;
         }
-        var broken = State is BackendState.Disconnected or BackendState.Error;
-        var busy = State is BackendState.Checking or BackendState.Starting or BackendState.Reconnecting;
+        var broken = state is BackendState.Disconnected or BackendState.Error;
+        var busy = state is BackendState.Checking or BackendState.Starting or BackendState.Reconnecting;
         Reconnect.IsEnabled = broken && !busy;
         Clear.IsEnabled = broken && !busy && Database.IsEnabled;
         Refresh.IsEnabled = broken && !busy;
@@ -39,7 +39,7 @@ public partial class MainWindow
             : snapshot.SubscriptionStatus == BackendWireMap.TrialPlan
             ? Strings.QuotaLeftTrial(snapshot.SecondsRemaining)
             : snapshot.SecondsRemaining > 0 ? Strings.QuotaLeft(snapshot.SecondsRemaining) : "";
-        Connection.Content = State switch
+        Connection.Content = state switch
         {
             BackendState.Connected =>
                 quota.Length == 0 ? Strings.Ready : $"{Strings.Ready} · {quota}",
@@ -47,28 +47,28 @@ public partial class MainWindow
             BackendState.Checking => Strings.Checking,
             _ => Strings.Reconnecting
         };
-        Connection.Foreground = State == BackendState.Connected && quota.Length == 0
+        Connection.Foreground = state == BackendState.Connected && quota.Length == 0
             ? (Brush)FindResource("ElroNixSuccess")
-            : State is BackendState.Connected or BackendState.Reconnecting or BackendState.Checking
+            : state is BackendState.Connected or BackendState.Reconnecting or BackendState.Checking
             ? (Brush)FindResource("ElroNixTextMuted")
             : (Brush)FindResource("ElroNixWarning");
         ErrorDetails.Text = "";
         ErrorDetails.Visibility = Visibility.Collapsed;
     }
 
-    private void ClearDiagnostics(Button? Selected = null)
+    private void ClearDiagnostics(Button? selected = null)
     {
         ErrorDetails.Text = "";
         ErrorDetails.Visibility = Visibility.Collapsed;
         SetConnectionBanner(_account?.Backend.State ?? BackendState.Disconnected);
     }
 
-    private void Reconnect_Click(object Sender, RoutedEventArgs E)
+    private void Reconnect_Click(object sender, RoutedEventArgs e)
     {
         _ = RetryBackendStartAsync();
     }
 
-    private void Clear_Click(object Sender, RoutedEventArgs E)
+    private void Clear_Click(object sender, RoutedEventArgs e)
     {
         _ = Task.Run(() => _diagnostics.Clear());
         ClearDiagnostics(Clear);
@@ -101,7 +101,7 @@ public partial class MainWindow
         }
     }
 
-    private async void Database_Click(object Sender, RoutedEventArgs E)
+    private async void Database_Click(object sender, RoutedEventArgs e)
     {
         if (!await StopPrivateForUseAsync()) return;
         var command = await _actions.DatabaseCommandAsync(CancellationToken.None);
@@ -119,9 +119,9 @@ public partial class MainWindow
             if (started) Close();
             else SetConnectionBanner(_backend.State);
         }
-        catch (Exception Ex)
+        catch (Exception ex)
         {
-            _diagnostics.Error(Ex.GetType().Name);
+            _diagnostics.Error(ex.GetType().Name);
             WindowsApplication.SaveDiagnostics(_diagnostics.Snapshot());
             SetConnectionBanner(_backend.State);
         }

@@ -126,15 +126,15 @@ public partial class MainWindow : Window
                         else if (Argument("--smoke-mode") == "bubble-material")
                             await BubbleMaterialValidationAsync(output);
                         else if (Argument("--smoke-mode") == "build86")
-                            await Build86ValidationAsync(output);
+                            await SubtitleSettingsValidationAsync(output);
                         else if (Argument("--smoke-mode") == "build84")
-                            await Build84ValidationAsync(output);
+                            await StatusLightValidationAsync(output);
                         else if (Argument("--smoke-mode") == "maintenance-exit")
                             await MaintenanceValidationAsync(output);
                         else if (Argument("--smoke-mode") == "private-backend")
                             await PrivateBackendValidationAsync(output);
                         else if (Argument("--smoke-mode") == "build83")
-                            await Build83ValidationAsync(output);
+                            await CaptionHistoryValidationAsync(output);
                         else if (Argument("--smoke-mode") == "live-health")
                             await LiveHealthValidationAsync(output);
                         else if (Argument("--smoke-mode") == "release-paths")

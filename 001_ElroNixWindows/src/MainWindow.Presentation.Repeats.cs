@@ -246,9 +246,9 @@ public partial class MainWindow : Window
                 && source.PixelHeight == 1024,
             "header_uses_supplied_1024_master"
         );
-        var urgentMode = RenderOptions.GetBitmapScalingMode(BrandIcon);
+        var sampling = RenderOptions.GetBitmapScalingMode(BrandIcon);
         check(
-            urgentMode == BitmapScalingMode.HighQuality && BrandIcon.SnapsToDevicePixels,
+            sampling == BitmapScalingMode.HighQuality && BrandIcon.SnapsToDevicePixels,
             "header_high_quality_scaling_and_pixel_alignment"
         );
         foreach (var scale in new[] { 1.0, 1.25, 1.5, 2.0 })
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
             }
 
             var linear = Capture(BitmapScalingMode.Linear);
-            var high = Capture(urgentMode);
+            var high = Capture(sampling);
             var linearPixels =
                 new byte[linear.PixelWidth * linear.PixelHeight * 4];
             var highPixels = new byte[linearPixels.Length];
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
             );
             encoder.Save(stream);
         }
-        RenderOptions.SetBitmapScalingMode(BrandIcon, urgentMode);
+        RenderOptions.SetBitmapScalingMode(BrandIcon, sampling);
     }
 
     private async Task MaintenanceValidationAsync(string output)

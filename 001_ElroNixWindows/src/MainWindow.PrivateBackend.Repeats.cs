@@ -429,8 +429,7 @@ public partial class MainWindow : Window
     {
         window.UpdateLayout();
         var root = (FrameworkElement)window.Content;
-        double width = root.ActualWidth;
-        var pixelWidth = (int)Math.Ceiling(width + root.Margin.Left + root.Margin.Right);
+        var pixelWidth = (int)Math.Ceiling(root.ActualWidth + root.Margin.Left + root.Margin.Right);
         var pixelHeight = (int)Math.Ceiling(root.ActualHeight + root.Margin.Top + root.Margin.Bottom);
         var visual = new DrawingVisual();
         using (var drawing = visual.RenderOpen())

@@ -122,7 +122,7 @@ public partial class MainWindow : Window
                             SaveBitmap(pixels, output + $".core-{bodyWidth}-{deviceScale}-{i:D2}-raw.png");
                             bodyFrames.Add(($"frame {i} phase {phase:F2}", pixels));
                         }
-                        SaveBuild84Sheet(bodyFrames, output + $".core-{bodyWidth}-{deviceScale}-sheet.png");
+                        SaveBackgroundSheet(bodyFrames, output + $".core-{bodyWidth}-{deviceScale}-sheet.png");
                     }
                 string diagnosticPath = output + ".core-diagnostic.json";
                 string diagnosticJson = JsonSerializer.Serialize(new

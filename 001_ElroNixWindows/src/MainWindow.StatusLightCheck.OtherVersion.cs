@@ -19,7 +19,7 @@ namespace ElroNix.Windows;
 
 public partial class MainWindow
 {
-    private async Task RunBuild84ReferenceAsync(string output)
+    private async Task RunStatusLightReferenceAsync(string output)
     {
         var checks = new List<string>();
         var pixelChecks = new List<object>();
@@ -140,7 +140,7 @@ public partial class MainWindow
                         sheet.Add((state.Name, bitmap));
                         SaveBitmap(bitmap, output + $".{percent}-{scale}-{state.Name}-raw.png");
                     }
-                    SaveBuild84Sheet(sheet, output + $".size{percent}-dpi{scale * 96:0}.png");
+                    SaveBackgroundSheet(sheet, output + $".size{percent}-dpi{scale * 96:0}.png");
                     foreach (var offsetX in new[] { 0, .125, .25, .375 })
                     {
                         foreach (var offsetY in new[] { 0, .125, .25, .375 })
@@ -312,7 +312,7 @@ public partial class MainWindow
         ((Button)_overlay.Display.FindName("DoneButton")).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Button.ClickEvent));
         await Task.Delay(100);
         Check(!_overlay.Display.IsEditing && !_overlay.Halo.IsVisible && !_overlay.Halo.ClockRunning &&
-              (NativeWindows.Styles(_overlay.Display.Handle) & 0x20 /* WS_EX_TRANSPARENT */) != 0,
+              (NativeWindows.Styles(_overlay.Display.Handle) & NativeWindows.WS_EX_TRANSPARENT) != 0,
             "actual_done_restores_passthrough_and_releases_halo");
         // Leaving validation must release the native clock even though
         // the retained overlay stays hidden for the next listening app.

@@ -13,7 +13,7 @@ namespace ElroNix.Windows;
 
 public partial class MainWindow
 {
-    private async Task RunBuild86ValidationAsync(string output)
+    private async Task RunSubtitleSettingsValidationAsync(string output)
     {
         var checks = new List<string>();
         var frames = new List<double>();
@@ -60,7 +60,7 @@ public partial class MainWindow
         foreach(var size in new int[]{100,125,150})
         foreach(var dpi in new[]{1.0,1.25,1.5,2.0})
         {
-            var add=new List<(string,System.Windows.Media.Imaging.BitmapSource)>();
+            var sheet=new List<(string,System.Windows.Media.Imaging.BitmapSource)>();
             foreach(var palette in new[]{0,1,2})foreach(var amp in new[]{.94,1.15,1.339})
             {
                 var custom=FutureLightSample.Preset(FutureLightMode.Star) with{Phase=4.95,Amp=amp,Logo=0,Weave=-.18,PeakA=.32,PeakB=-.24,
@@ -70,10 +70,10 @@ public partial class MainWindow
                  var pix=new byte[bitmap.PixelWidth*bitmap.PixelHeight*4];bitmap.CopyPixels(pix,bitmap.PixelWidth*4,0);
                 var premultiplied=true;for(int i=0;i<pix.Length;i+=4)premultiplied &= pix[i]<=pix[i+3] && pix[i+1]<=pix[i+3] && pix[i+2]<=pix[i+3];
                 Check(premultiplied && pix.Where((_,i)=>i%4==3).Any(a=>a>0) && bitmap.PixelWidth==grid.Width && bitmap.PixelHeight==grid.Height,$"palette_actual_premultiplied_grid_{size}_{dpi}_{palette}_{amp}");
-                add.Add(($"palette{palette} amp{amp}",bitmap));
+                sheet.Add(($"palette{palette} amp{amp}",bitmap));
                 palettes.Add(new{size,dippi=dpi,palette,amp,width=bitmap.PixelWidth,height=bitmap.PixelHeight});
             }
-            SaveBuild84Sheet(add,$"{output}.palettes-{size}-dpi{dpi*96:0}.png");
+            SaveBackgroundSheet(sheet,$"{output}.palettes-{size}-dpi{dpi*96:0}.png");
         }
         using(var stream=typeof(App).Assembly.GetManifestResourceStream("ElroNix.Windows.build86-palette-reference.json")!)
         using(var document=JsonDocument.Parse(stream))
@@ -99,7 +99,7 @@ public partial class MainWindow
                     deviceFrames.Add(new{size,frame,phase=custom.Phase,amp=custom.Amp,violetCyan=custom.VioletCyan,redBlue=custom.RedBlue});
                     Check(bitmap.PixelWidth==grid.Width && bitmap.PixelHeight==grid.Height,$"exact_mac_frozen_input_{size}_{frame}");
                 }
-                SaveBuild84Sheet(frozen,$"{output}.same-phase-mac-{size}.png");
+                SaveBackgroundSheet(frozen,$"{output}.same-phase-mac-{size}.png");
             }
             var frozenFrame=FutureLightSample.Preset(FutureLightMode.Star) with{Phase=4.95,Amp=1.339,Logo=0};
             var frozenBgra=FrozenPixels(render.Render(frozenFrame,2,0,0));

@@ -135,18 +135,18 @@ public partial class MainWindow : Window
 
     private bool PrivateReceiving() => !_paused && _live?.Snapshot is { Connections: 1, State: LiveStreamState.Active };
 
-    private static void Check(bool pass, string name, ref PreviewCheckState a)
+    private static void Check(bool pass, string name, ref PreviewCheckState state)
     {
         if (!pass)
             throw new InvalidOperationException(name);
-        a.checks.Add(name);
+        state.checks.Add(name);
     }
 
-    private static void Check(bool value, string name, ref FirstWindowOrchestration a)
+    private static void Check(bool value, string name, ref FirstWindowOrchestration state)
     {
         if (!value)
             throw new InvalidOperationException(name);
-        a.checks.Add(name);
+        state.checks.Add(name);
     }
 
     private void OverlayStepClick()
